@@ -85,8 +85,8 @@ namespace VoidGuns
 
             var kind = parts.Length > 1 ? parts[1] : "";
             // Prefixes are tested in order, so a word matching none of them, or an empty one,
-            // falls through to Sentry; "target" and "dummy" are checked first.
-            var key = kind.StartsWith("target") || kind.StartsWith("dummy") ? EnemyKind.Target : kind.StartsWith("leap") || kind.StartsWith("quad") || kind.StartsWith("walker") ? EnemyKind.Leaper : kind.StartsWith("titan") || kind.StartsWith("trilo") || kind.StartsWith("big") ? EnemyKind.Titan : kind.StartsWith("troop") || kind.StartsWith("human") || kind.StartsWith("soldier") ? EnemyKind.Trooper : EnemyKind.Sentry;
+            // falls through to EyeDrone; "target" and "dummy" are checked first.
+            var key = kind.StartsWith("target") || kind.StartsWith("dummy") ? EnemyKind.Sentry : kind.StartsWith("leap") || kind.StartsWith("quad") || kind.StartsWith("walker") ? EnemyKind.QuadShell : kind.StartsWith("titan") || kind.StartsWith("trilo") || kind.StartsWith("big") ? EnemyKind.Titan : kind.StartsWith("troop") || kind.StartsWith("human") || kind.StartsWith("soldier") ? EnemyKind.Trooper : EnemyKind.EyeDrone;
             var count = 1;
             // Every token that parses as an int overwrites count, so the last number wins: "enemy
             // leaper 2 5" spawns 5. Zero or negative values are passed on unchanged.

@@ -60,5 +60,8 @@ namespace VoidGuns.Content
         /// it.
         /// </summary>
         public static int LastRunFrame = -10;
+
+        /// <summary>The type of the inserted player-loop system.</summary>
+        private struct Marker { }
     }
 }

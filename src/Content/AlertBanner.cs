@@ -50,7 +50,7 @@ namespace VoidGuns.Content
             if (style == null)
                 style = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Bold, wordWrap = false };
             style.fontSize = Mathf.RoundToInt(34f * z);
-            Color tint = level == AlertLevel.Error ? new Color(1f, 0.28f, 0.22f)
+            Color tint = level == AlertLevel.Danger ? new Color(1f, 0.28f, 0.22f)
                 : level == AlertLevel.Warning ? new Color(1f, 0.62f, 0.15f)
                 : new Color(0.35f, 1f, 0.55f);
             // Warnings and errors flicker between 0.75 and 1 brightness for their first 1.5 s;

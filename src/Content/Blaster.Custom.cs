@@ -11,7 +11,7 @@ namespace VoidGuns.Content
     // shipped with that value never gets corrected afterwards.
     internal static class ConfigUpgrade
     {
-        public static void Raise<T>(ConfigEntry<T> entry, T earlierDefault)
+        public static void Raise<T>(this ConfigEntry<T> entry, T earlierDefault)
         {
             // Only a value still equal to the earlier default is touched, so a user's own choice
             // survives; when the earlier and current defaults match, nothing is written.

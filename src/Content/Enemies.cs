@@ -251,7 +251,7 @@ namespace VoidGuns.Content
         }
 
         /// <summary>Roughly the middle of a player's astronaut, for aiming at.</summary>
-        public static Vector3 Chest(Player player) => player.transform.position + player.transform.up * 1.2f;
+        public static Vector3 Chest(this Player player) => player.transform.position + player.transform.up * 1.2f;
 
         /// <summary>
         /// Which way is up near a point, taken from a living player within 60 metres of it who is
@@ -290,7 +290,7 @@ namespace VoidGuns.Content
                 ? nearest : current;
         }
 
-        public static Player NearestPlayer(Vector3 position, float range, bool needSight, Enemy from)
+        public static Player NearestPlayer(Vector3 position, float range, bool needSight = false, Enemy from = null)
         {
             Player best = null;
             float bestDistance = range * range;

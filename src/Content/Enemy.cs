@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
-using VoidGuns.Behaviors;
 
 namespace VoidGuns.Content
 {
@@ -293,7 +292,7 @@ namespace VoidGuns.Content
             {
                 // A remote hit only asks the host for damage. Health changes when the host sends
                 // it back through SetHealth.
-                EnemyMessage.ToHost(EnemyMessage.Op.Hit, Id, default(EnemyKind), Vector3.zero, default(Quaternion), damage, 0);
+                EnemyMessage.ToHost(EnemyMessage.Op.Damage, Id, default(EnemyKind), Vector3.zero, default(Quaternion), damage, 0);
             }
             // The chat line reports the damage that was asked for, not what the host ends up
             // applying.

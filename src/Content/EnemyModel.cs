@@ -224,7 +224,7 @@ namespace VoidGuns.Content
         }
 
         // Rebuild the skeleton as a Transform hierarchy and skin the mesh onto it.
-        public EnemyAnimator Build(Transform parent, int layer)
+        public EnemyAnimator Build(Transform parent, int layer = 0)
         {
             var root = new GameObject("Model_" + Manifest.id) { layer = layer };
             root.transform.SetParent(parent, false);
@@ -289,6 +289,8 @@ namespace VoidGuns.Content
         }
 
         public bool Has(string clip) => model.Clips.ContainsKey(clip);
+
+        public void Play(string clip, bool loop, float fade = 0.15f, bool overrideLock = false, float blend = -1f) => Play(clip, loop, blend >= 0f ? blend : fade, overrideLock);
 
         public void Play(string clip, bool looping, float crossfade = 0.15f, bool restart = false)
         {

@@ -19,7 +19,7 @@ internal static class PvpLoading {
     /// shownSince of -1 means it hasn't been shown yet, so the time cap doesn't apply.
     /// </summary>
     public static bool Active =>
-        PvpMatch.Match != null && !GameSessionManager.InHub && PvpPhase.Current == PvpPhaseMode.Playing &&
+        PvpMatch.Match != null && !GameSessionManager.InHub && PvpPhase.Current == PvpPhase.Phase.None &&
         !PvpScore.Ended && PvpScore.EndsAt <= 0 &&
         (shownSince < 0 || Time.unscaledTime - shownSince < 90f);
     private static float shownSince = -1f;
@@ -46,7 +46,7 @@ internal static class PvpLoading {
         // changes. An overlay that ran out its 90 s, or a match that ended, therefore stays hidden
         // instead of starting over.
         if (!Active) {
-            if (PvpMatch.Match == null || GameSessionManager.InHub || PvpPhase.Current != PvpPhaseMode.Playing)
+            if (PvpMatch.Match == null || GameSessionManager.InHub || PvpPhase.Current != PvpPhase.Phase.None)
                 shownSince = -1f;
             return;
         }

@@ -1105,7 +1105,7 @@ internal static class PvpMaps
             KeepEvaReady();
             // Walls are only kept up while the clock runs or a match phase is active, not merely
             // while a map is pinned.
-            bool within = PvpScore.EndsAt > 0 || PvpPhase.Current != PvpPhase.Phase.Outside;
+            bool within = PvpScore.EndsAt > 0 || PvpPhase.Current != PvpPhase.Phase.None;
             if (Active && within
                 && arenas.Count > 0 && arenas.TrueForAll(a => a != null))
             {

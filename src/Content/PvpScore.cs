@@ -204,7 +204,7 @@ namespace VoidGuns.Content
 
         public static void Receive(Dictionary<int, Score> scores, double endsAt, bool ended)
         {
-            if (PvpPhase.Current != PvpPhase.Phase.Live && PvpPhase.Current != PvpPhase.Phase.Lobby)
+            if (PvpPhase.Current != PvpPhase.Phase.Live && PvpPhase.Current != PvpPhase.Phase.None)
                 return;
             Scores.Clear();
             foreach (var kv in scores) Scores[kv.Key] = kv.Value;

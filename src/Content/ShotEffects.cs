@@ -27,7 +27,7 @@ internal static class ShotEffects
     /// <summary>The default range a weapon sound carries.</summary>
     private const float HearingRange = 120f;
 
-    public static void Play(Blaster blaster, Vector3 end, bool hit, bool local)
+    public static void Play(Blaster blaster, Vector3 end, bool hit, bool local = false)
     {
         Vector3 start = blaster.Muzzle != null ? blaster.Muzzle.position : blaster.transform.position;
         Material mat = BoltMaterial();

@@ -1,0 +1,5 @@
+namespace FMOD.Studio
+{
+    public struct EventInstance { }
+    public enum STOP_MODE { }
+}

@@ -1,0 +1,5 @@
+namespace CG.Client.Audio
+{
+    public class Music { }
+    public class VoiceController { }
+}

@@ -1,0 +1,4 @@
+namespace CG.Client.Combat
+{
+    public interface IHitReceiver { }
+}

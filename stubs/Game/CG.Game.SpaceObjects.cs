@@ -1,0 +1,4 @@
+namespace CG.Game.SpaceObjects
+{
+    public interface IOrbitObject { }
+}

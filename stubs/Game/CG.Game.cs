@@ -1,0 +1,4 @@
+namespace CG.Game
+{
+    public class ClientGame { }
+}

@@ -1,0 +1,4 @@
+namespace CG.GameLoopStateMachine.GameStates
+{
+    public class GSEndSession { public void OnEnter() { } }
+}

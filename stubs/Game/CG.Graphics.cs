@@ -1,0 +1,4 @@
+namespace CG.Graphics
+{
+    public class SpaceObjectOcclusionController { }
+}

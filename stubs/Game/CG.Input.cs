@@ -1,0 +1,4 @@
+namespace CG.Input
+{
+    public interface IShowCursorSource { }
+}

@@ -1,0 +1,4 @@
+namespace CG.Network
+{
+    public static class ObjectFactory { }
+}

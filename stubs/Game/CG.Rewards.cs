@@ -1,0 +1,4 @@
+namespace CG.Rewards
+{
+    public class RewardModel { }
+}

@@ -1,0 +1,4 @@
+namespace CG.Ship.Hull
+{
+    public class AbstractDoor { }
+}

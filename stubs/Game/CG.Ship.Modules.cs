@@ -1,0 +1,6 @@
+namespace CG.Ship.Modules
+{
+    public class BatteryChargerSocket { }
+    public class FabricatorModule { }
+    public class ModuleDef { }
+}

@@ -1,0 +1,4 @@
+namespace CG.Ship.Object
+{
+    public enum ResourceType { }
+}

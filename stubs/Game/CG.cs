@@ -1,0 +1,4 @@
+namespace CG
+{
+    public class AbstractCloneStarObject { }
+}

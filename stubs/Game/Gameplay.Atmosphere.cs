@@ -1,0 +1,4 @@
+namespace Gameplay.Atmosphere
+{
+    public class RoomPoint { }
+}

@@ -1,0 +1,5 @@
+namespace Gameplay.CompositeWeapons
+{
+    public class AreaWeaponProjectile { }
+    public class CompositeWeaponData { }
+}

@@ -1,0 +1,4 @@
+namespace Gameplay.Loot
+{
+    public class LootArea { }
+}

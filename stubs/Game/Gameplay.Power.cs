@@ -1,0 +1,4 @@
+namespace Gameplay.Power
+{
+    public class PowerSystem { }
+}

@@ -1,0 +1,5 @@
+namespace Gameplay.Quests
+{
+    public class QuestAssetRef { }
+    public class QuestTable { }
+}

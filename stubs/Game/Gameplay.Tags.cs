@@ -1,0 +1,7 @@
+namespace Gameplay.Tags
+{
+    public class CsTag { }
+    public class StatTagCollection { }
+    public interface IStatCollectionHolder { }
+    public interface ITaggable { }
+}

@@ -1,0 +1,4 @@
+namespace RuntimeAssets
+{
+    public class RuntimeAssetLoadingService { public System.Collections.IEnumerator Initialize() { yield break; } }
+}

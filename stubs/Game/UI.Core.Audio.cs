@@ -1,0 +1,4 @@
+namespace UI.Core.Audio
+{
+    public class SelectableVE { }
+}

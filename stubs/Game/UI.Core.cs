@@ -1,0 +1,4 @@
+namespace UI.Core
+{
+    public class CraftableDataList { }
+}

@@ -1,0 +1,4 @@
+namespace UI.Fabricator
+{
+    public class FabricatorTerminal { }
+}

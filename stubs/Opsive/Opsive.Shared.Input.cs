@@ -1,0 +1,4 @@
+namespace Opsive.Shared.Input
+{
+    public class PlayerInput { }
+}

@@ -1,0 +1,4 @@
+namespace Opsive.UltimateCharacterController.Camera
+{
+    public class CameraController { }
+}

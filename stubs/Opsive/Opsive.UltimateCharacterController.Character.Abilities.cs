@@ -1,0 +1,5 @@
+namespace Opsive.UltimateCharacterController.Character.Abilities
+{
+    public class Ability { public virtual bool CanStartAbility() => true; }
+    public class SpeedChangeToggle { }
+}

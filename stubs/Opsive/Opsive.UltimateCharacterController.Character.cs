@@ -1,0 +1,4 @@
+namespace Opsive.UltimateCharacterController.Character
+{
+    public class CharacterIK { }
+}

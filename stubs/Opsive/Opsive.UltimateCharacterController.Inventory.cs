@@ -1,0 +1,4 @@
+namespace Opsive.UltimateCharacterController.Inventory
+{
+    public class Inventory { }
+}

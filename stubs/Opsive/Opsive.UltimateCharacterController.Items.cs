@@ -1,0 +1,4 @@
+namespace Opsive.UltimateCharacterController.Items
+{
+    public class CharacterItem { }
+}

@@ -1,0 +1,4 @@
+namespace Opsive.UltimateCharacterController.Objects.CharacterAssist
+{
+    public class AbilityIKTarget { }
+}

@@ -1,0 +1,4 @@
+namespace Opsive.UltimateCharacterController.Traits
+{
+    public class Attribute { }
+}

@@ -1,0 +1,4 @@
+namespace UnityEngine.Rendering.HighDefinition
+{
+    public class HDAdditionalLightData { }
+}
