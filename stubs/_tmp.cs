@@ -1,23 +1,6 @@
-namespace CG.Client.Player.Input { public class __P32735 { } }
 namespace CG.Client.Player.Interactions { public class __P19504 { } }
 namespace CG.Client.Ship { public class __P17774 { } }
-namespace CG.Client.UserData { public class __P28319 { } }
 namespace CG.DTO { public class __P23149 { } }
-namespace CG.Game.Inventory { public class __P23979 { } }
-namespace CG.Game.Map { public class __P26461 { } }
-namespace CG.GameLoopStateMachine { public class __P14596 { } }
-namespace CG.Objects.Inventory { public class __P8693 { } }
-namespace CG.Server.Game.Loot { public class __P16184 { } }
 namespace CG.Ship { public class __P5602 { } }
-namespace Gameplay.CompositeWeapons.Effects { public class __P1534 { } }
-namespace Gameplay.Hub { public class __P27203 { } }
-namespace Gameplay.Utilities { public class __P25838 { } }
-namespace Opsive.UltimateCharacterController.Character.Abilities.Items { public class __P21300 { } }
-namespace Opsive.UltimateCharacterController.Items.Actions.Impact { public class __P757 { } }
-namespace Opsive.UltimateCharacterController.Networking.Character { public class __P25970 { } }
-namespace Opsive.UltimateCharacterController.Objects.ItemAssist { public class __P21566 { } }
-namespace Opsive.UltimateCharacterController.Traits.Damage { public class __P10989 { } }
 namespace ToolClasses { public class __P5320 { } }
-namespace UI.Ping { public class __P26510 { } }
 namespace Utility { public class __P18195 { } }
-namespace VoidGuns.Content { public class GunModel {} public class GunMaterialDef {} }

@@ -824,6 +824,8 @@ namespace VoidGuns.Content
             GUI.color = oldColor;
         }
 
+        private static void HostTick() => throw new System.NotImplementedException();
+
         // Shown in the final scoreboard.
         public static string Headline()
         {

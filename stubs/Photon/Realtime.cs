@@ -46,7 +46,7 @@ namespace Photon.Realtime
     {
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public int PlayerCount => Players.Count;
-        public Player GetPlayer(int id) => Players.TryGetValue(id, out Player p) ? p : null;
+        public Player GetPlayer(int id, bool findMaster = false) => Players.TryGetValue(id, out Player p) ? p : findMaster ? Pun.PhotonNetwork.MasterClient : null;
 
         public bool SetCustomProperties(Hashtable propertiesToSet)
         {

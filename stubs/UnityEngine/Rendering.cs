@@ -81,6 +81,7 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
 
         public void SetTriangles(int[] triangles, int submesh) { this.triangles = triangles; }
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) { this.triangles = triangles; if (calculateBounds) RecalculateBounds(); }
         public int[] GetTriangles(int submesh) => triangles;
 
         public void RecalculateBounds()
@@ -162,6 +163,17 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) { pixels = (Color[])colors.Clone(); }
+        public void SetPixels32(Color32[] colors) { pixels = colors.Select(c => (Color)c).ToArray(); }
+        public byte[] EncodeToPNG() => Png.Encode(width, height, pixels);
+
+        internal bool Load(byte[] data)
+        {
+            if (!Png.TryDecode(data, out int w, out int h, out Color[] decoded)) return false;
+            width = w;
+            height = h;
+            pixels = decoded;
+            return true;
+        }
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
@@ -270,6 +282,7 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
+        public bool loop { get; set; }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
         public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); }
@@ -299,6 +312,7 @@ namespace UnityEngine
 
     public class ParticleSystemRenderer : Renderer { }
 
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
 

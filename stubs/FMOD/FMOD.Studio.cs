@@ -1,5 +1,0 @@
-namespace FMOD.Studio
-{
-    public struct EventInstance { }
-    public enum STOP_MODE { }
-}

@@ -1,5 +1,0 @@
-namespace CG.Client.Audio
-{
-    public class Music { }
-    public class VoiceController { }
-}

@@ -1,4 +1,0 @@
-namespace CG.Client.Combat
-{
-    public interface IHitReceiver { }
-}

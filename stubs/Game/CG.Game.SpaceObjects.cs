@@ -1,4 +1,0 @@
-namespace CG.Game.SpaceObjects
-{
-    public interface IOrbitObject { }
-}

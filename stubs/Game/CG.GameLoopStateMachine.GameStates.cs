@@ -1,4 +1,0 @@
-namespace CG.GameLoopStateMachine.GameStates
-{
-    public class GSEndSession { public void OnEnter() { } }
-}

@@ -1,4 +1,0 @@
-namespace CG.Graphics
-{
-    public class SpaceObjectOcclusionController { }
-}

@@ -1,4 +1,0 @@
-namespace CG.Input
-{
-    public interface IShowCursorSource { }
-}

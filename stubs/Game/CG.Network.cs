@@ -1,4 +1,0 @@
-namespace CG.Network
-{
-    public static class ObjectFactory { }
-}

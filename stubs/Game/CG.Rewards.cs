@@ -1,4 +1,0 @@
-namespace CG.Rewards
-{
-    public class RewardModel { }
-}

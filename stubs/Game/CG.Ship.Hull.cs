@@ -1,4 +1,0 @@
-namespace CG.Ship.Hull
-{
-    public class AbstractDoor { }
-}

@@ -1,4 +1,0 @@
-namespace CG.Ship.Object
-{
-    public enum ResourceType { }
-}

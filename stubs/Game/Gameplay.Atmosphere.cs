@@ -1,4 +1,0 @@
-namespace Gameplay.Atmosphere
-{
-    public class RoomPoint { }
-}

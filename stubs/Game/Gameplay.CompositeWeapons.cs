@@ -1,5 +1,0 @@
-namespace Gameplay.CompositeWeapons
-{
-    public class AreaWeaponProjectile { }
-    public class CompositeWeaponData { }
-}

@@ -1,4 +1,0 @@
-namespace Gameplay.Loot
-{
-    public class LootArea { }
-}

@@ -1,4 +1,0 @@
-namespace Gameplay.Power
-{
-    public class PowerSystem { }
-}

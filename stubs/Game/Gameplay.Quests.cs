@@ -1,5 +1,0 @@
-namespace Gameplay.Quests
-{
-    public class QuestAssetRef { }
-    public class QuestTable { }
-}

@@ -1,4 +1,0 @@
-namespace UI.Core.Audio
-{
-    public class SelectableVE { }
-}

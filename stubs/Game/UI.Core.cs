@@ -1,4 +1,0 @@
-namespace UI.Core
-{
-    public class CraftableDataList { }
-}

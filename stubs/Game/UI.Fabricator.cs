@@ -1,4 +1,0 @@
-namespace UI.Fabricator
-{
-    public class FabricatorTerminal { }
-}

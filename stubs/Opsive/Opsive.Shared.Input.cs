@@ -1,4 +1,0 @@
-namespace Opsive.Shared.Input
-{
-    public class PlayerInput { }
-}

@@ -1,4 +1,0 @@
-namespace Opsive.UltimateCharacterController.Camera
-{
-    public class CameraController { }
-}

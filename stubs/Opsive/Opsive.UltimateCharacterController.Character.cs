@@ -1,4 +1,0 @@
-namespace Opsive.UltimateCharacterController.Character
-{
-    public class CharacterIK { }
-}

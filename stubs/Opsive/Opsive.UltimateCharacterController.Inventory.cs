@@ -1,4 +1,0 @@
-namespace Opsive.UltimateCharacterController.Inventory
-{
-    public class Inventory { }
-}

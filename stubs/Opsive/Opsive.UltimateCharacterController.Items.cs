@@ -1,4 +1,0 @@
-namespace Opsive.UltimateCharacterController.Items
-{
-    public class CharacterItem { }
-}

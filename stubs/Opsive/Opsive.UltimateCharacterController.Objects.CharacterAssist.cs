@@ -1,4 +1,0 @@
-namespace Opsive.UltimateCharacterController.Objects.CharacterAssist
-{
-    public class AbilityIKTarget { }
-}

@@ -1,4 +1,0 @@
-namespace Opsive.UltimateCharacterController.Traits
-{
-    public class Attribute { }
-}
