@@ -115,10 +115,24 @@ namespace VoidGuns.Content
         private static readonly Dictionary<int, Carrier> Carriers =
             new Dictionary<int, Carrier>();
 
-        private static readonly HumanBodyBones[][] RightFingers;
-        private static readonly HumanBodyBones[][] LeftFingers;
-        private static readonly float[] JointAngles;
-        private static readonly float[] ThumbAngles;
+        private static readonly HumanBodyBones[][] RightFingers =
+        {
+            new[] { HumanBodyBones.RightLittleProximal, HumanBodyBones.RightLittleIntermediate, HumanBodyBones.RightLittleDistal },
+            new[] { HumanBodyBones.RightIndexProximal, HumanBodyBones.RightIndexIntermediate, HumanBodyBones.RightIndexDistal },
+            new[] { HumanBodyBones.RightMiddleProximal, HumanBodyBones.RightMiddleIntermediate, HumanBodyBones.RightMiddleDistal },
+            new[] { HumanBodyBones.RightRingProximal, HumanBodyBones.RightRingIntermediate, HumanBodyBones.RightRingDistal },
+            new[] { HumanBodyBones.RightThumbProximal, HumanBodyBones.RightThumbIntermediate, HumanBodyBones.RightThumbDistal },
+        };
+        private static readonly HumanBodyBones[][] LeftFingers =
+        {
+            new[] { HumanBodyBones.LeftLittleProximal, HumanBodyBones.LeftLittleIntermediate, HumanBodyBones.LeftLittleDistal },
+            new[] { HumanBodyBones.LeftIndexProximal, HumanBodyBones.LeftIndexIntermediate, HumanBodyBones.LeftIndexDistal },
+            new[] { HumanBodyBones.LeftMiddleProximal, HumanBodyBones.LeftMiddleIntermediate, HumanBodyBones.LeftMiddleDistal },
+            new[] { HumanBodyBones.LeftRingProximal, HumanBodyBones.LeftRingIntermediate, HumanBodyBones.LeftRingDistal },
+            new[] { HumanBodyBones.LeftThumbProximal, HumanBodyBones.LeftThumbIntermediate, HumanBodyBones.LeftThumbDistal },
+        };
+        private static readonly float[] JointAngles = { 60f, 75f, 45f };
+        private static readonly float[] ThumbAngles = { 15f, 30f, 35f };
 
         /// <summary>
         /// Throttle instants for the reach log and the relearn log.

@@ -1,5 +1,4 @@
 using CG.Game;
-using CG.Game.Player;
 using Gameplay.Damage;
 using Gameplay.Utilities;
 using Photon.Pun;
@@ -30,7 +29,7 @@ namespace CG.Space
     }
 
     /// <summary>The crew's ship: its hull takes hits and its modules hang below it.</summary>
-    public class PlayerControlledShip : OrbitObject, IDamageReceiver
+    public class PlayerControlledShip : SpaceCraft, IDamageReceiver
     {
         public Transform Transform => transform;
         public GameObject GameObject => gameObject;
@@ -52,5 +51,6 @@ namespace CG.Space
             => photonView.RPC("ShipHit", RpcTarget.Others, viewId, damage, damageTypeIndex, point, rotation);
     }
 
-    public class SpaceCraft : OrbitObject { }
+    /// <summary>A ship in space.</summary>
+    public class SpaceCraft : AbstractCloneStarObject { }
 }

@@ -362,7 +362,7 @@ namespace UnityEngine
 
         private static bool IsSerialized(FieldInfo f)
         {
-            if (f.IsNotSerialized || f.IsLiteral || typeof(Delegate).IsAssignableFrom(f.FieldType)) return false;
+            if (f.IsDefined(typeof(NonSerializedAttribute), false) || f.IsLiteral || typeof(Delegate).IsAssignableFrom(f.FieldType)) return false;
             // The stand-ins keep their whole state in a copy; other code follows the engine's rule.
             if (f.DeclaringType.Assembly == Engine) return true;
             return (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && IsSerializableType(f.FieldType);
@@ -373,8 +373,8 @@ namespace UnityEngine
             if (type.IsPrimitive || type.IsEnum || type == typeof(string) || typeof(Object).IsAssignableFrom(type)) return true;
             if (type.IsArray) return IsSerializableType(type.GetElementType());
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return IsSerializableType(type.GetGenericArguments()[0]);
-            if (type.IsValueType) return type.Assembly == Engine || type.IsSerializable;
-            return type.IsSerializable && !type.IsInterface && !type.IsAbstract;
+            if (type.IsValueType) return type.Assembly == Engine || type.IsDefined(typeof(SerializableAttribute), false);
+            return type.IsDefined(typeof(SerializableAttribute), false) && !type.IsInterface && !type.IsAbstract;
         }
 
         private static object CopyValue(object value, Dictionary<object, object> map)
@@ -399,7 +399,7 @@ namespace UnityEngine
             }
             Type type = value.GetType();
             if (type.IsPrimitive || type.IsEnum || type.IsValueType) return value;
-            if (type.IsSerializable && type.Assembly != typeof(object).Assembly && !(value is IDictionary))
+            if (type.IsDefined(typeof(SerializableAttribute), false) && type.Assembly != typeof(object).Assembly && !(value is IDictionary))
             {
                 object copy = Activator.CreateInstance(type, true);
                 CopyFields(value, copy, map);

@@ -1,0 +1,294 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using CG.Game;
+using CG.Game.Player;
+using CG.Objects;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+namespace VoidGuns.Example
+{
+    /// <summary>
+    /// Plays the part of the game, BepInEx and VoidManager for the plug-in: makes a profile, starts
+    /// the game's session, loads the plug-in from the profile, runs frames and carries out typed
+    /// lines (README lists the words).
+    /// </summary>
+    public sealed class Host
+    {
+        public const float FrameTime = 1f / 30f;
+        private static Host started;
+
+        public string Profile { get; }
+        public string PluginFolder => Path.Combine(Paths.PluginPath, "VoidGuns");
+        public string ConfigFile => Path.Combine(Paths.ConfigPath, "VoidGuns.cfg");
+
+        /// <summary>What the last line printed.</summary>
+        public List<string> Output { get; } = new List<string>();
+
+        /// <summary>Every log line since the start.</summary>
+        public List<string> Log { get; } = new List<string>();
+
+        private readonly TextWriter echo;
+
+        private Host(string profile, TextWriter echo)
+        {
+            Profile = profile;
+            this.echo = echo;
+        }
+
+        /// <summary>Starts the game once per process: the profile, the plug-in and a run with the crew aboard.</summary>
+        public static Host Start(string profile = null, TextWriter echo = null)
+        {
+            if (started != null) return started;
+            profile ??= Path.Combine(Path.GetTempPath(), "voidguns-profile-" + Environment.ProcessId);
+            var host = new Host(profile, echo ?? Console.Out);
+            started = host;
+            Paths.SetProfile(profile);
+            Directory.CreateDirectory(host.PluginFolder);
+            string built = AppContext.BaseDirectory;
+            File.Copy(Path.Combine(built, "VoidGuns.dll"), Path.Combine(host.PluginFolder, "VoidGuns.dll"), true);
+            foreach (string dir in new[] { "Guns", "Enemies" })
+                if (Directory.Exists(Path.Combine(built, dir))) Copy(Path.Combine(built, dir), Path.Combine(host.PluginFolder, dir));
+            VoidManager.Registry.ChatShown += line => host.Output.Add(line);
+            BepInEx.Logging.ManualLogSource.Logged += (level, line) => { host.Output.Add(line); host.Log.Add(line); };
+            StandInGame.Boot("You");
+            Chainloader.LoadAll();
+            StandInGame.StartRun(null);
+            host.Frames(10);
+            return host;
+        }
+
+        private static void Copy(string from, string to)
+        {
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(to, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
+        }
+
+        /// <summary>Runs frames of the game.</summary>
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                EngineLoop.Frame(FrameTime);
+                IVisualElementScheduler.RunDue();
+            }
+        }
+
+        public void Wait(float seconds) => Frames(Mathf.Max(1, Mathf.RoundToInt(seconds / FrameTime)));
+
+        private void Say(string text)
+        {
+            Output.Add(text);
+            echo.WriteLine(text);
+        }
+
+        /// <summary>Carries out one typed line; returns what it printed (chat, log and answers).</summary>
+        public List<string> Do(string line)
+        {
+            Output.Clear();
+            line = (line ?? "").Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return new List<string>();
+            if (line.StartsWith("/"))
+            {
+                VoidManager.Registry.Chat(line);
+                Frames(1);
+                return new List<string>(Output);
+            }
+            string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            string rest = line.Substring(w[0].Length).Trim();
+            try { Command(w[0].ToLowerInvariant(), w.Skip(1).ToArray(), rest); }
+            catch (Exception e) { Say("error: " + e.Message); }
+            return new List<string>(Output);
+        }
+
+        private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        private LocalPlayer Me => LocalPlayer.Instance;
+
+        private void Command(string word, string[] a, string rest)
+        {
+            switch (word)
+            {
+                case "wait": Wait(a.Length > 0 ? F(a[0]) : 1f); break;
+                case "frames": Frames(a.Length > 0 ? int.Parse(a[0]) : 1); break;
+                case "screen": foreach (string s in Screen()) Say(s); break;
+                case "status": Say(Status()); break;
+                case "press": InputState.Press(Control(a[0])); Frames(2); break;
+                case "hold": InputState.Hold(Control(a[0])); Frames(1); break;
+                case "release": InputState.Release(Control(a[0])); Frames(1); break;
+                case "fire":
+                    if (a.Length > 0) { InputState.Hold("leftButton"); Wait(F(a[0])); InputState.Release("leftButton"); }
+                    else InputState.Press("leftButton");
+                    Frames(2);
+                    break;
+                case "aim":
+                    if (a.Length > 0 && a[0] == "off") InputState.Release("rightButton"); else InputState.Hold("rightButton");
+                    Frames(10);
+                    break;
+                case "look": Me.GetComponent<Opsive.Shared.Input.PlayerInput>().AddLook(new Vector2(F(a[0]), a.Length > 1 ? F(a[1]) : 0f)); Frames(1); break;
+                case "lookat": Me.CamControl.LookAt(Point(a)); Frames(1); Say("looking at " + Point(a)); break;
+                case "move": Me.GetComponent<PlayerBody>().WalkTo(Me.transform.TransformPoint(new Vector3(F(a[0]), F(a[1]), F(a[2])))); Wait(new Vector3(F(a[0]), F(a[1]), F(a[2])).magnitude / 4f + 0.2f); Say(Status()); break;
+                case "goto": Me.transform.position = new Vector3(F(a[0]), F(a[1]), F(a[2])); Frames(2); Say(Status()); break;
+                case "pickup": PickUp(); break;
+                case "join": Say("joined: " + StandInGame.Join(rest.Length > 0 ? rest : "Crewmate").name); Frames(1); break;
+                case "client": PhotonNetwork.SetMasterClient(PhotonNetwork.PlayerListOthers.FirstOrDefault() ?? PhotonNetwork.AddPlayer("Host")); Say("you are now a client; the host is " + PhotonNetwork.MasterClient.NickName); break;
+                case "host": PhotonNetwork.SetMasterClient(PhotonNetwork.LocalPlayer); Say("you are the host"); break;
+                case "api": Api(a[0], a.Skip(1).ToArray()); break;
+                case "quit": break;
+                default: Say("unknown word: " + word); break;
+            }
+        }
+
+        private static string Control(string name)
+        {
+            string n = name.ToLowerInvariant();
+            if (n == "left" || n == "mouse1" || n == "fire") return "leftButton";
+            if (n == "right" || n == "mouse2") return "rightButton";
+            return Enum.TryParse(name, true, out Key key) ? key.ToString() : name;
+        }
+
+        /// <summary>A point from "x y z", "enemy [id]" or "station".</summary>
+        private Vector3 Point(string[] a)
+        {
+            if (a.Length >= 3) return new Vector3(F(a[0]), F(a[1]), F(a[2]));
+            if (a.Length >= 1 && a[0] == "enemy")
+            {
+                var all = Enemies();
+                var e = a.Length > 1 ? all.FirstOrDefault(x => x.Key == int.Parse(a[1])) : all.OrderBy(x => (x.Value - Me.transform.position).sqrMagnitude).FirstOrDefault();
+                return e.Value;
+            }
+            throw new ArgumentException("say x y z, or enemy [id]");
+        }
+
+        /// <summary>Every enemy of the plug-in, by id, at its centre.</summary>
+        private static List<KeyValuePair<int, Vector3>> Enemies()
+        {
+            var list = new List<KeyValuePair<int, Vector3>>();
+            foreach (var (id, pos) in EnemyPositions()) list.Add(new KeyValuePair<int, Vector3>(id, pos));
+            return list;
+        }
+
+        private static IEnumerable<(int, Vector3)> EnemyPositions()
+        {
+            foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+            {
+                Type t = b.GetType();
+                for (Type x = t; x != null; x = x.BaseType)
+                    if (x.FullName == "VoidGuns.Content.Enemy")
+                    {
+                        int id = (int)x.GetField("Id").GetValue(b);
+                        var col = b.GetComponent<Collider>();
+                        yield return (id, col != null ? col.bounds.center : b.transform.position);
+                        break;
+                    }
+            }
+        }
+
+        private void PickUp()
+        {
+            var item = UnityEngine.Object.FindObjectsOfType<Grabbable>()
+                .Where(g => g.GetComponent<CarryableObject>()?.Carrier == null && g.IsInteractive)
+                .OrderBy(g => (g.transform.position - Me.transform.position).sqrMagnitude).FirstOrDefault();
+            if (item == null) { Say("nothing to pick up"); return; }
+            var ability = Me.Locomotion.GetAbility<CG.Client.Ship.Interactions.CarryableInteract>();
+            ability.StartInteraction(item);
+            Frames(2);
+            Say(Me.Payload == item.GetComponent<CarryableObject>() ? "picked up " + item.name : "couldn't pick up " + item.name);
+        }
+
+        /// <summary>Calls a VoidGunsApi method by name, as another plug-in would, and prints the result.</summary>
+        private void Api(string name, string[] args)
+        {
+            MethodInfo m = typeof(VoidGunsApi).GetMethods().FirstOrDefault(x => x.Name == name && x.GetParameters().Count(p => !p.IsOut) == ArgCount(x, args));
+            if (m == null)
+            {
+                PropertyInfo prop = typeof(VoidGunsApi).GetProperty(name);
+                FieldInfo field = typeof(VoidGunsApi).GetField(name);
+                Say(name + " = " + (prop != null ? prop.GetValue(null) : field != null ? field.GetValue(null) : "no such member"));
+                return;
+            }
+            var values = new List<object>();
+            int i = 0;
+            foreach (ParameterInfo p in m.GetParameters())
+            {
+                if (p.IsOut) { values.Add(null); continue; }
+                Type t = p.ParameterType;
+                if (t == typeof(Vector3)) { values.Add(new Vector3(F(args[i]), F(args[i + 1]), F(args[i + 2]))); i += 3; }
+                else if (t == typeof(Quaternion)) { values.Add(Quaternion.Euler(F(args[i]), F(args[i + 1]), F(args[i + 2]))); i += 3; }
+                else if (t == typeof(int)) values.Add(int.Parse(args[i++]));
+                else if (t == typeof(float)) values.Add(F(args[i++]));
+                else if (t == typeof(string)) values.Add(args[i++]);
+                else if (t == typeof(List<Vector3>)) values.Add(new List<Vector3>());
+                else if (t == typeof(Func<Vector3, bool?>)) values.Add(Containment(args[i++]));
+                else throw new ArgumentException("can't pass a " + t.Name);
+            }
+            object[] call = values.ToArray();
+            object result = m.Invoke(null, call);
+            var outs = m.GetParameters().Select((p, k) => p.IsOut || p.ParameterType == typeof(List<Vector3>) ? p.Name + " = " + Show(call[k]) : null).Where(x => x != null);
+            Say(name + " -> " + (m.ReturnType == typeof(void) ? "done" : Show(result)) + (outs.Any() ? " (" + string.Join(", ", outs) + ")" : ""));
+            Frames(1);
+        }
+
+        private static int ArgCount(MethodInfo m, string[] args)
+        {
+            int n = 0;
+            foreach (ParameterInfo p in m.GetParameters())
+                if (!p.IsOut) n += p.ParameterType == typeof(Vector3) || p.ParameterType == typeof(Quaternion) ? 3 : p.ParameterType == typeof(List<Vector3>) ? 0 : 1;
+            return n == args.Length ? m.GetParameters().Count(p => !p.IsOut) : -1;
+        }
+
+        private static readonly Dictionary<string, Func<Vector3, bool?>> checks = new Dictionary<string, Func<Vector3, bool?>>();
+
+        /// <summary>A named containment check: "box:x1,z1,x2,z2" keeps points inside that box of x and z.</summary>
+        private static Func<Vector3, bool?> Containment(string spec)
+        {
+            if (checks.TryGetValue(spec, out var known)) return known;
+            float[] b = spec.Substring(spec.IndexOf(':') + 1).Split(',').Select(F).ToArray();
+            Func<Vector3, bool?> check = p => p.x >= b[0] && p.z >= b[1] && p.x <= b[2] && p.z <= b[3];
+            return checks[spec] = check;
+        }
+
+        private static string Show(object o) => o switch
+        {
+            null => "null",
+            Vector3 v => v.ToString("0.0", CultureInfo.InvariantCulture),
+            float f => f.ToString("0.##", CultureInfo.InvariantCulture),
+            System.Collections.IEnumerable e when !(o is string) => "[" + string.Join("; ", e.Cast<object>().Select(Show)) + "]",
+            _ => o.ToString(),
+        };
+
+        /// <summary>Where the local player is and what they hold.</summary>
+        public string Status()
+        {
+            var me = Me;
+            if (me == null) return "no local player";
+            return string.Format(CultureInfo.InvariantCulture, "you: at {0}, health {1:0}/{2:0}{3}, holding {4}{5}{6}",
+                me.transform.position.ToString("0.0", CultureInfo.InvariantCulture), me.HitPoints, me.MaxHitPoints.Value, me.IsDead ? " (dead)" : "",
+                me.Payload != null ? me.Payload.name : "nothing", me.IsInSpace ? ", in space" : "",
+                GameSessionManager.InHub ? ", in the hub" : "");
+        }
+
+        /// <summary>The last frame's screen: what OnGUI drew, and the UI elements on show.</summary>
+        public IEnumerable<string> Screen()
+        {
+            foreach (DrawnItem item in GUI.Drawn)
+                if (item.Text != null && GUI.Strip(item.Text).Length > 0) yield return item.Kind + " \"" + GUI.Strip(item.Text) + "\" at " + item.Rect;
+                else if (item.Kind == "texture" && item.Rect.width * item.Rect.height > 4f) yield return "bar/box " + item.Rect + " " + item.Color;
+            foreach (UIDocument doc in UnityEngine.Object.FindObjectsOfType<UIDocument>())
+                foreach (VisualElement e in doc.rootVisualElement.Descendants())
+                    if (e is TextElement t && e.Shown && t.text.Length > 0) yield return (e is Button ? "ui button \"" : "ui \"") + t.text + "\"";
+        }
+    }
+}
