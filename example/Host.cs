@@ -142,6 +142,7 @@ namespace VoidGuns.Example
                 case "move": Me.GetComponent<PlayerBody>().WalkTo(Me.transform.TransformPoint(new Vector3(F(a[0]), F(a[1]), F(a[2])))); Wait(new Vector3(F(a[0]), F(a[1]), F(a[2])).magnitude / 4f + 0.2f); Say(Status()); break;
                 case "goto": Me.transform.position = new Vector3(F(a[0]), F(a[1]), F(a[2])); Frames(2); Say(Status()); break;
                 case "pickup": PickUp(); break;
+                case "near": foreach (string s in Near(a.Length > 0 ? F(a[0]) : 10f)) Say(s); break;
                 case "join": Say("joined: " + StandInGame.Join(rest.Length > 0 ? rest : "Crewmate").name); Frames(1); break;
                 case "client": PhotonNetwork.SetMasterClient(PhotonNetwork.PlayerListOthers.FirstOrDefault() ?? PhotonNetwork.AddPlayer("Host")); Say("you are now a client; the host is " + PhotonNetwork.MasterClient.NickName); break;
                 case "host": PhotonNetwork.SetMasterClient(PhotonNetwork.LocalPlayer); Say("you are the host"); break;
@@ -181,20 +182,7 @@ namespace VoidGuns.Example
         }
 
         private static IEnumerable<(int, Vector3)> EnemyPositions()
-        {
-            foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
-            {
-                Type t = b.GetType();
-                for (Type x = t; x != null; x = x.BaseType)
-                    if (x.FullName == "VoidGuns.Content.Enemy")
-                    {
-                        int id = (int)x.GetField("Id").GetValue(b);
-                        var col = b.GetComponent<Collider>();
-                        yield return (id, col != null ? col.bounds.center : b.transform.position);
-                        break;
-                    }
-            }
-        }
+            => Content.Enemy.All.Values.Where(e => e != null).Select(e => (e.Id, e.GetComponent<Collider>() != null ? e.GetComponent<Collider>().bounds.center : e.transform.position));
 
         private void PickUp()
         {
@@ -268,6 +256,17 @@ namespace VoidGuns.Example
             System.Collections.IEnumerable e when !(o is string) => "[" + string.Join("; ", e.Cast<object>().Select(Show)) + "]",
             _ => o.ToString(),
         };
+
+        /// <summary>The items and enemies within a distance of the camera, nearest first.</summary>
+        public IEnumerable<string> Near(float radius)
+        {
+            Vector3 eye = Me.CamControl.transform.position;
+            var things = UnityEngine.Object.FindObjectsOfType<CarryableObject>().Where(c => c.transform.parent == null || c.Carrier != null)
+                .Select(c => (c.transform.position, c.name + (c.GetComponent<Content.Blaster>() is Content.Blaster b ? " (gun " + b.DefId + ")" : "") + (c.Carrier != null ? " carried" : "")))
+                .Concat(EnemyPositions().Select(e => (e.Item2, "enemy " + e.Item1)));
+            foreach (var (at, what) in things.Where(t => (t.Item1 - eye).magnitude <= radius).OrderBy(t => (t.Item1 - eye).sqrMagnitude))
+                yield return string.Format(CultureInfo.InvariantCulture, "{0} at {1:0.0} m {2}", what, (at - eye).magnitude, at.ToString("0.0", CultureInfo.InvariantCulture));
+        }
 
         /// <summary>Where the local player is and what they hold.</summary>
         public string Status()

@@ -165,17 +165,18 @@ namespace Gameplay.Loot
 
         public static GUIDUnion Roll(List<GUIDUnion> candidates)
         {
-            float total = candidates.Sum(g => Weight(g));
+            float total = candidates.Sum(g => WeightOf(g));
             float r = UnityEngine.Random.value * total;
             foreach (GUIDUnion g in candidates)
             {
-                r -= Weight(g);
+                r -= WeightOf(g);
                 if (r <= 0f) return g;
             }
             return candidates[candidates.Count - 1];
         }
 
-        private static float Weight(GUIDUnion g) => Weights.TryGetValue(g, out float w) ? w : 1f;
+        /// <summary>An item's weight in a roll; 1 unless the tables say otherwise.</summary>
+        public static float WeightOf(GUIDUnion g) => Weights.TryGetValue(g, out float w) ? w : 1f;
     }
 }
 

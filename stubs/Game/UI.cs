@@ -43,6 +43,9 @@ namespace UI.Core
     {
         public FabricatorUpgradeData SurvivorFabricatorData = new FabricatorUpgradeData();
         public FabricatorUpgradeData EndlessFabricatorData = new FabricatorUpgradeData();
+
+        /// <summary>What the endless run awards at each sector's end.</summary>
+        public List<GUIDUnion> EndlessRewards = new List<GUIDUnion>();
     }
 }
 

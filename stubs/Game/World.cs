@@ -131,6 +131,7 @@ namespace CG.Game
                     list.StaticCraftables.Add(new CraftableItem { CraftItemRef = new CraftableItemRef { AssetGuid = tier == 0 ? PowerCell : tier == 1 ? Battery : ChargeStationBox } });
                     track.FabricatorTiers.Add(new FabricatorTier { CraftableDataList = list });
                 }
+            table.EndlessRewards.AddRange(new[] { Battery, ChargeStationBox, Alloys });
             foreach (var item in new[] { powerCell, wrench, battery })
                 CraftingDataContainer.Instance.RegisterRuntimeAsset(item.ContainerGuid, Recipe(item.ContainerGuid, 20));
 
