@@ -141,7 +141,10 @@ namespace VoidGuns.Example
                 case "lookat": Me.CamControl.LookAt(Point(a)); Frames(1); Say("looking at " + Point(a)); break;
                 case "move": Me.GetComponent<PlayerBody>().WalkTo(Me.transform.TransformPoint(new Vector3(F(a[0]), F(a[1]), F(a[2])))); Wait(new Vector3(F(a[0]), F(a[1]), F(a[2])).magnitude / 4f + 0.2f); Say(Status()); break;
                 case "goto": Me.transform.position = new Vector3(F(a[0]), F(a[1]), F(a[2])); Frames(2); Say(Status()); break;
-                case "pickup": PickUp(); break;
+                case "pickup": PickUp(rest); break;
+                case "throw": Carry().StartThrow(); Frames(1); Carry().EndThrow(); Frames(2); Say(Status()); break;
+                case "insert": Insert(); break;
+                case "sent": Sent(); break;
                 case "near": foreach (string s in Near(a.Length > 0 ? F(a[0]) : 10f)) Say(s); break;
                 case "join": Say("joined: " + StandInGame.Join(rest.Length > 0 ? rest : "Crewmate").name); Frames(1); break;
                 case "client": PhotonNetwork.SetMasterClient(PhotonNetwork.PlayerListOthers.FirstOrDefault() ?? PhotonNetwork.AddPlayer("Host")); Say("you are now a client; the host is " + PhotonNetwork.MasterClient.NickName); break;
@@ -182,18 +185,43 @@ namespace VoidGuns.Example
         }
 
         private static IEnumerable<(int, Vector3)> EnemyPositions()
-            => Content.Enemy.All.Values.Where(e => e != null).Select(e => (e.Id, e.GetComponent<Collider>() != null ? e.GetComponent<Collider>().bounds.center : e.transform.position));
+            => Content.Enemy.All.Values.Where(e => e != null).Select(e => (e.Id, EnemyCentre(e)));
 
-        private void PickUp()
+        private static Vector3 EnemyCentre(Content.Enemy e) => e.GetComponent<Collider>() != null ? e.GetComponent<Collider>().bounds.center : e.transform.position;
+
+        private CG.Client.Ship.Interactions.CarryableInteract Carry() => Me.Locomotion.GetAbility<CG.Client.Ship.Interactions.CarryableInteract>();
+
+        /// <summary>Picks up the nearest item lying free (whose name or gun id holds the word, if one is given).</summary>
+        private void PickUp(string word)
         {
             var item = UnityEngine.Object.FindObjectsOfType<Grabbable>()
                 .Where(g => g.GetComponent<CarryableObject>()?.Carrier == null && g.IsInteractive)
+                .Where(g => word.Length == 0 || g.name.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0 || g.GetComponent<Content.Blaster>()?.DefId == word)
                 .OrderBy(g => (g.transform.position - Me.transform.position).sqrMagnitude).FirstOrDefault();
             if (item == null) { Say("nothing to pick up"); return; }
-            var ability = Me.Locomotion.GetAbility<CG.Client.Ship.Interactions.CarryableInteract>();
-            ability.StartInteraction(item);
+            Carry().StartInteraction(item);
             Frames(2);
             Say(Me.Payload == item.GetComponent<CarryableObject>() ? "picked up " + item.name : "couldn't pick up " + item.name);
+        }
+
+        /// <summary>The game's insert: the item in hand goes into the nearest socket, if it takes it.</summary>
+        private void Insert()
+        {
+            var socket = UnityEngine.Object.FindObjectsOfType<CG.Client.Ship.Interactions.SocketInteractable>()
+                .OrderBy(s => (s.transform.position - Me.transform.position).sqrMagnitude).FirstOrDefault();
+            if (socket == null) { Say("no socket here"); return; }
+            var held = Me.Payload;
+            Carry().StartInteraction(socket);
+            Frames(2);
+            Say(held != null && socket.SocketActor.Socket.Payload == held ? "put " + held.name + " in " + socket.name : "the socket " + socket.name + " didn't take it");
+        }
+
+        /// <summary>The messages this client sent to the other players since the last look.</summary>
+        private void Sent()
+        {
+            foreach (var (to, id, args) in VoidManager.Registry.Outbox)
+                Say("to " + to.NickName + ": " + id.Substring(id.LastIndexOf('.') + 1) + " " + string.Join(", ", args.Select(Show)));
+            VoidManager.Registry.Outbox.Clear();
         }
 
         /// <summary>Calls a VoidGunsApi method by name, as another plug-in would, and prints the result.</summary>
@@ -263,7 +291,7 @@ namespace VoidGuns.Example
             Vector3 eye = Me.CamControl.transform.position;
             var things = UnityEngine.Object.FindObjectsOfType<CarryableObject>().Where(c => c.transform.parent == null || c.Carrier != null)
                 .Select(c => (c.transform.position, c.name + (c.GetComponent<Content.Blaster>() is Content.Blaster b ? " (gun " + b.DefId + ")" : "") + (c.Carrier != null ? " carried" : "")))
-                .Concat(EnemyPositions().Select(e => (e.Item2, "enemy " + e.Item1)));
+                .Concat(Content.Enemy.All.Values.Where(e => e != null).Select(e => (EnemyCentre(e), string.Format(CultureInfo.InvariantCulture, "enemy {0} {1} ({2:0.#}/{3:0} HP)", e.Id, Content.Enemies.NameOf(e.Kind), e.Health, e.MaxHealth))));
             foreach (var (at, what) in things.Where(t => (t.Item1 - eye).magnitude <= radius).OrderBy(t => (t.Item1 - eye).sqrMagnitude))
                 yield return string.Format(CultureInfo.InvariantCulture, "{0} at {1:0.0} m {2}", what, (at - eye).magnitude, at.ToString("0.0", CultureInfo.InvariantCulture));
         }
@@ -279,12 +307,22 @@ namespace VoidGuns.Example
                 GameSessionManager.InHub ? ", in the hub" : "");
         }
 
-        /// <summary>The last frame's screen: what OnGUI drew, and the UI elements on show.</summary>
+        /// <summary>The last frame's screen: what OnGUI drew (text, and bars and boxes), and the UI elements on show.</summary>
         public IEnumerable<string> Screen()
         {
+            string last = null;
             foreach (DrawnItem item in GUI.Drawn)
-                if (item.Text != null && GUI.Strip(item.Text).Length > 0) yield return item.Kind + " \"" + GUI.Strip(item.Text) + "\" at " + item.Rect;
-                else if (item.Kind == "texture" && item.Rect.width * item.Rect.height > 4f) yield return "bar/box " + item.Rect + " " + item.Color;
+            {
+                string text = item.Text != null ? GUI.Strip(item.Text) : null;
+                if (!string.IsNullOrEmpty(text))
+                {
+                    // A label drawn twice in a row (a text shadow) is shown once.
+                    if (text != last) yield return item.Kind + " \"" + text + "\" at " + item.Rect;
+                    last = text;
+                }
+                else if (item.Kind == "texture" && item.Rect.width > 2f && item.Rect.height > 2f)
+                    yield return "bar " + item.Rect + " " + item.Color;
+            }
             foreach (UIDocument doc in UnityEngine.Object.FindObjectsOfType<UIDocument>())
                 foreach (VisualElement e in doc.rootVisualElement.Descendants())
                     if (e is TextElement t && e.Shown && t.text.Length > 0) yield return (e is Button ? "ui button \"" : "ui \"") + t.text + "\"";

@@ -1,4 +1,7 @@
 using System.Linq;
+using CG.Game.Player;
+using UnityEngine;
+using VoidGuns.Content;
 using VoidGuns.Example;
 using Xunit;
 
@@ -11,7 +14,45 @@ namespace VoidGuns.Tests
     {
         public static Host Host => Host.Start();
 
+        public static LocalPlayer Me => LocalPlayer.Instance;
+
         /// <summary>The lines a typed line printed, joined.</summary>
         public static string Do(string line) => string.Join("\n", Host.Do(line));
+
+        /// <summary>Empty hands, no enemies, standing at the ship's centre.</summary>
+        public static void Reset()
+        {
+            _ = Host;
+            // Whatever ran before left no exception in any frame.
+            Assert.Empty(EngineLoop.Errors);
+            if (Me.Payload != null) Me.Carrier.TryReleaseCarryable();
+            Do("/guns enemy clear");
+            Do("goto 0 0 0");
+            Me.HitPoints = Me.MaxHitPoints.Value;
+            Host.Wait(0.5f);
+        }
+
+        /// <summary>A fresh gun of that id, in hand.</summary>
+        public static Blaster Hold(string id)
+        {
+            Reset();
+            GunDef def = GunDefs.All.First(d => d.Id == id);
+            Transform cam = Me.CamControl.transform;
+            CG.Network.ObjectFactory.InstantiateSpaceObjectByGUID(def.Guid, cam.position + cam.forward * 1.2f, Quaternion.identity);
+            Host.Frames(2);
+            Assert.Contains("picked up", Do("pickup " + id));
+            Host.Frames(2);
+            return Me.Payload.GetComponent<Blaster>();
+        }
+
+        /// <summary>A test target at a distance ahead, with the view on it.</summary>
+        public static Enemy Target(float distance)
+        {
+            Plugin.EnemySpawnDistance.Value = distance;
+            Do("/guns enemy target");
+            Enemy target = Enemy.All.Values.Last();
+            Do("lookat enemy " + target.Id);
+            return target;
+        }
     }
 }

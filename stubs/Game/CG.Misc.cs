@@ -181,6 +181,12 @@ namespace CG.Client.Ship.Interactions
         {
             if (interactable is Grabbable g) PickupGrabable(g);
             else if (interactable is TakeoverChair chair) chair.TrySitInChair();
+            else if (interactable is SocketInteractable socket && Payload != null && socket.SocketActor.Socket.CanInsert(Payload))
+            {
+                CarryableObject item = Payload;
+                Owner.Carrier.TryReleaseCarryable();
+                socket.SocketActor.Socket.TryInsertCarryable(item);
+            }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -94,7 +94,7 @@ namespace CG.Objects
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool DoesAccept(CarryableObject carryable) => carryable != null && Accepts.Contains(carryable.ContainerGuid);
 
-        public bool CanInsert(CarryableObject carryable) => Payload == null && carryable != null && carryable.Carrier == null && DoesAccept(carryable);
+        public bool CanInsert(CarryableObject carryable) => Payload == null && carryable != null && DoesAccept(carryable);
 
         public Promise TryInsertCarryable(CarryableObject carryable)
         {

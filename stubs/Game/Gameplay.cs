@@ -135,7 +135,7 @@ namespace Gameplay.CompositeWeapons.Effects
     /// <summary>A barrel's firing sounds.</summary>
     public class ProjectileBarrelAudioEffects : MonoBehaviour
     {
-        public FMODUnity.EventReference onFire;
+        private FMODUnity.StudioEventEmitter onFire;
     }
 }
 

@@ -82,15 +82,30 @@ namespace UI.MainHUD
         }
     }
 
+    /// <summary>The hover panel, and the carried-item panel (its card and keys) while something is carried.</summary>
     public class ContextInfoDisplay : HudPanel
     {
         private VisualElement carryableContainer;
+        private Label carried;
+        private CG.Objects.CarryableObject shown;
 
         protected override void Awake()
         {
             base.Awake();
             carryableContainer = new VisualElement { name = "carryable" };
+            carryableContainer.Add(carried = new Label { name = "carried" });
+            carryableContainer.Add(new Label { name = "keys", text = "[Q] Drop  [LMB hold] Throw" });
             container.Add(carryableContainer);
+            carryableContainer.style.display = DisplayStyle.None;
+        }
+
+        private void Update()
+        {
+            var payload = CG.Game.Player.LocalPlayer.Instance != null ? CG.Game.Player.LocalPlayer.Instance.Payload : null;
+            if (payload == shown) return;
+            shown = payload;
+            carried.text = payload != null ? "Carrying " + payload.name : "";
+            carryableContainer.style.display = payload != null ? DisplayStyle.Flex : DisplayStyle.None;
         }
     }
 

@@ -96,6 +96,7 @@ namespace CG.Game
                 socketGo.transform.localPosition = new Vector3(-0.3f + 0.6f * i, 1f, 0.3f);
                 var socket = socketGo.AddComponent<BatteryChargerSocket>();
                 socket.Accepts.Add(Battery);
+                socketGo.AddComponent<SocketInteractable>().SocketActor = new SocketActor { Socket = socket };
                 var panel = socketGo.AddComponent<global::Client.Player.Interactions.ContextInfoProvider>();
                 SceneData.Set(panel, "overrideContextInfo", true);
                 SceneData.Set(panel, "overridenContextInfo", global::Client.Player.Interactions.ContextInfo.Create(null, "Battery Socket", "Charges a battery."));
@@ -146,7 +147,9 @@ namespace CG.Game
             // Ship weapons: the energy gatling's barrel carries its fire sound; the kinetic one's round is a small streak.
             var barrel = new GameObject("Barrel_Energy_Gatling");
             barrel.transform.SetParent(templates.transform, false);
-            barrel.AddComponent<Gameplay.CompositeWeapons.Effects.ProjectileBarrelAudioEffects>().onFire = FMODUnity.RuntimeManager.PathToEventReference("event:/Weapons/Turret_Energy_Gatling/Fire");
+            var fire = barrel.AddComponent<FMODUnity.StudioEventEmitter>();
+            fire.EventReference = FMODUnity.RuntimeManager.PathToEventReference("event:/Weapons/Turret_Energy_Gatling/Fire");
+            SceneData.Set(barrel.AddComponent<Gameplay.CompositeWeapons.Effects.ProjectileBarrelAudioEffects>(), "onFire", fire);
             var energy = new Gameplay.CompositeWeapons.CompositeWeaponData { name = "Turret_Energy_Gatling_01", Data = new Gameplay.CompositeWeapons.WeaponDataSet { BarrelElements = new Gameplay.CompositeWeapons.BarrelElements() } };
             energy.Data.BarrelElements.Barrels[Gameplay.CompositeWeapons.WeaponBarrelPresentationType.Standard] = new ResourceAssetDef<GameObject> { Asset = barrel };
             CompositeWeaponDataContainer.Instance.RegisterRuntimeAsset(new GUIDUnion("0c000000000000000000000000000001"), new CompositeWeaponDataDef { Ref = new ResourceAssetRef { AssetGuid = new GUIDUnion("0c000000000000000000000000000001") }, Asset = energy });
@@ -318,6 +321,7 @@ namespace CG.Game
                     var s = socket.AddComponent<CarryablesSocket>();
                     s.Accepts.Add(PowerCell);
                     s.Accepts.Add(Battery);
+                    socket.AddComponent<SocketInteractable>().SocketActor = new SocketActor { Socket = s };
                 }
             }
             var fabricator = new GameObject("Fabricator");
