@@ -144,6 +144,8 @@ namespace VoidGuns.Example
                 case "pickup": PickUp(rest); break;
                 case "throw": Carry().StartThrow(); Frames(1); Carry().EndThrow(); Frames(2); Say(Status()); break;
                 case "insert": Insert(); break;
+                case "sit": Sit(); break;
+                case "stand": Me.Locomotion.GetAbility<CG.Game.Player.SittingInChair>().StopAbility(); Frames(1); Say(Status()); break;
                 case "sent": Sent(); break;
                 case "near": foreach (string s in Near(a.Length > 0 ? F(a[0]) : 10f)) Say(s); break;
                 case "join": Say("joined: " + StandInGame.Join(rest.Length > 0 ? rest : "Crewmate").name); Frames(1); break;
@@ -214,6 +216,18 @@ namespace VoidGuns.Example
             Carry().StartInteraction(socket);
             Frames(2);
             Say(held != null && socket.SocketActor.Socket.Payload == held ? "put " + held.name + " in " + socket.name : "the socket " + socket.name + " didn't take it");
+        }
+
+        /// <summary>Sits in the nearest chair, through the game's interaction.</summary>
+        private void Sit()
+        {
+            var chair = UnityEngine.Object.FindObjectsOfType<CG.Client.Ship.Interactions.TakeoverChair>()
+                .OrderBy(c => (c.transform.position - Me.transform.position).sqrMagnitude).FirstOrDefault();
+            if (chair == null) { Say("no chair here"); return; }
+            Carry().StartInteraction(chair);
+            Frames(2);
+            bool seated = Me.Locomotion.GetAbility<CG.Game.Player.SittingInChair>().IsActive;
+            Say(seated ? "sitting in " + chair.name : "not seated (" + Status() + ")");
         }
 
         /// <summary>The messages this client sent to the other players since the last look.</summary>

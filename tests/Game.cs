@@ -27,6 +27,9 @@ namespace VoidGuns.Tests
             Assert.Empty(EngineLoop.Errors);
             if (Me.Payload != null) Me.Carrier.TryReleaseCarryable();
             Do("/guns enemy clear");
+            // Loose guns and pickups from earlier tests are cleared away.
+            foreach (Blaster gun in Object.FindObjectsOfType<Blaster>()) Object.Destroy(gun.gameObject);
+            foreach (AlloyPickup pickup in Object.FindObjectsOfType<AlloyPickup>()) Object.Destroy(pickup.gameObject);
             Do("goto 0 0 0");
             Me.HitPoints = Me.MaxHitPoints.Value;
             Host.Wait(0.5f);

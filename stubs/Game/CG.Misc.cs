@@ -158,7 +158,11 @@ namespace CG.Client.Ship.Interactions
         {
             var player = CG.Game.Player.LocalPlayer.Instance;
             var sit = player != null && player.Locomotion != null ? player.Locomotion.GetAbility<CG.Game.Player.SittingInChair>() : null;
-            if (sit == null || player.Payload != null) return;
+            if (sit == null) return;
+            // Taking a seat ends carrying: what is in the hands is let go.
+            var carry = player.Locomotion.GetAbility<CarryableInteract>();
+            if (player.Payload != null && carry != null) carry.StopAbility();
+            if (player.Payload != null) return;
             if (player.Locomotion.TryStartAbility(sit)) player.transform.position = transform.position;
         }
     }

@@ -62,7 +62,7 @@ namespace CG.Game
             {
                 "event:/Ship/Alarm_Hostile_Boarding (one-shot)", "event:/Ship/Alarm_Fire", "event:/Ship/Engine_Hum",
                 "event:/Ship/Engine_Thrust", "event:/Weapons/Turret_Energy_Gatling/Fire (one-shot)", "event:/Weapons/Beamcaster/Fire (one-shot)",
-                "event:/Creatures/Drone_Hover", "event:/Music/Tally",
+                "event:/Creatures/Drone_Hover", "event:/Creatures/EnemyExplosion_Large_Generic (one-shot)", "event:/Music/Tally",
             });
             RuntimeAssets.RuntimeAssetLoadingService.Loading += FillContainers;
             CG.GameLoopStateMachine.GameStates.GSLoadingGame.Loading += () => EnterHub();
