@@ -147,6 +147,10 @@ namespace VoidGuns.Example
                 case "sit": Sit(); break;
                 case "stand": Me.Locomotion.GetAbility<CG.Game.Player.SittingInChair>().StopAbility(); Frames(1); Say(Status()); break;
                 case "sent": Sent(); break;
+                case "click": Click(rest); break;
+                case "slider": GUI.SetSlider(string.Join(" ", a.Take(a.Length - 1)), F(a[a.Length - 1])); Frames(2); Say(GUI.Pending ? "no slider after a label with that text" : "slider set"); GUI.ClearPending(); break;
+                case "shipfire": ShipFire(a, true); break;
+                case "shiphit": ShipFire(a, false); break;
                 case "near": foreach (string s in Near(a.Length > 0 ? F(a[0]) : 10f)) Say(s); break;
                 case "join": Say("joined: " + StandInGame.Join(rest.Length > 0 ? rest : "Crewmate").name); Frames(1); break;
                 case "client": PhotonNetwork.SetMasterClient(PhotonNetwork.PlayerListOthers.FirstOrDefault() ?? PhotonNetwork.AddPlayer("Host")); Say("you are now a client; the host is " + PhotonNetwork.MasterClient.NickName); break;
@@ -228,6 +232,67 @@ namespace VoidGuns.Example
             Frames(2);
             bool seated = Me.Locomotion.GetAbility<CG.Game.Player.SittingInChair>().IsActive;
             Say(seated ? "sitting in " + chair.name : "not seated (" + Status() + ")");
+        }
+
+        /// <summary>A ship weapon fires at a point (or an enemy): an explosive round bursts there, a plain round hits the first thing in its way.</summary>
+        private void ShipFire(string[] a, bool area)
+        {
+            Vector3 at = Point(a);
+            Transform ship = ClientGame.Current.PlayerShip.transform;
+            Vector3 from = ship.TransformPoint(new Vector3(0f, 8f, 21f));
+            if (area) Gameplay.CompositeWeapons.WeaponProjectile.Launch<Gameplay.CompositeWeapons.AreaWeaponProjectile>(from, at, 60f);
+            else Gameplay.CompositeWeapons.WeaponProjectile.Launch<Gameplay.CompositeWeapons.WeaponProjectile>(from, at + (at - from).normalized * 2f, 60f);
+            Frames(2);
+            Say((area ? "ship weapon blast at " : "ship weapon round at ") + at.ToString("0.0", CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>
+        /// Clicks what shows this text: a drawn button or toggle ("Reset after Spawn distance"
+        /// picks the first one after a label holding the second text), a UI button, a UI card, or
+        /// a drawn label (a click at its middle).
+        /// </summary>
+        private void Click(string text)
+        {
+            string after = null;
+            int cut = text.IndexOf(" after ", StringComparison.OrdinalIgnoreCase);
+            if (cut > 0) { after = text.Substring(cut + 7); text = text.Substring(0, cut); }
+            bool drawn = GUI.Drawn.Any(d => (d.Kind == "button" || d.Kind.StartsWith("toggle") || d.Kind.StartsWith("tab")) && string.Equals(GUI.Strip(d.Text), text, StringComparison.OrdinalIgnoreCase));
+            if (drawn)
+            {
+                GUI.Click(text, after);
+                Frames(2);
+                bool missed = GUI.Pending;
+                GUI.ClearPending();
+                Say(missed ? "\"" + text + "\" wasn't drawn" + (after != null ? " after \"" + after + "\"" : "") : "clicked \"" + text + "\"");
+                return;
+            }
+            foreach (UIDocument doc in UnityEngine.Object.FindObjectsOfType<UIDocument>())
+                foreach (VisualElement e in doc.rootVisualElement.Descendants().Where(e => e.Shown))
+                {
+                    if (e is Button b && string.Equals(b.text, text, StringComparison.OrdinalIgnoreCase))
+                    {
+                        b.Click();
+                        Frames(2);
+                        Say(b.enabledSelf ? "clicked \"" + text + "\"" : "\"" + text + "\" is disabled");
+                        return;
+                    }
+                    if (e is UI.Core.Audio.SelectableVE card && card.Descendants().OfType<Label>().Any(l => string.Equals(l.text, text, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        card.Click();
+                        Frames(2);
+                        Say("clicked card \"" + text + "\"");
+                        return;
+                    }
+                }
+            DrawnItem label = GUI.Drawn.FirstOrDefault(d => d.Text != null && string.Equals(GUI.Strip(d.Text), text, StringComparison.OrdinalIgnoreCase));
+            if (label != null)
+            {
+                GUI.ClickAt(label.Rect.center);
+                Frames(2);
+                Say("clicked at \"" + text + "\"");
+                return;
+            }
+            Say("nothing shows \"" + text + "\"");
         }
 
         /// <summary>The messages this client sent to the other players since the last look.</summary>

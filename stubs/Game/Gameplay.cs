@@ -100,6 +100,30 @@ namespace Gameplay.CompositeWeapons
     {
         public float Damage = 50f;
 
+        /// <summary>
+        /// Flies from a point towards another: the first thing in the way that takes damage is
+        /// hit; an area round bursts there (or at the end of its flight) and damages the area.
+        /// </summary>
+        public static void Launch<T>(Vector3 from, Vector3 to, float damage) where T : WeaponProjectile
+        {
+            var go = new GameObject(typeof(T).Name);
+            go.transform.SetPositionAndRotation(from, Quaternion.LookRotation(to - from));
+            T round = go.AddComponent<T>();
+            round.Damage = damage;
+            Vector3 at = to;
+            var hits = Physics.RaycastAll(from, to - from, Vector3.Distance(from, to), ~0, QueryTriggerInteraction.Collide).OrderBy(h => h.distance);
+            foreach (RaycastHit hit in hits)
+            {
+                var receiver = hit.collider.GetComponents<MonoBehaviour>().OfType<IDamageReceiver>().FirstOrDefault();
+                if (receiver == null) continue;
+                at = hit.point;
+                if (!(round is AreaWeaponProjectile)) round.ImpactDamageReceiver(receiver, hit.point, hit.normal, 1f);
+                break;
+            }
+            if (round is AreaWeaponProjectile area) area.DamageTargetsInArea(at);
+            Object.Destroy(go);
+        }
+
         /// <summary>One hit on a receiver, scaled by the damage factor.</summary>
         protected void ImpactDamageReceiver(IDamageReceiver receiver, Vector3 point, Vector3 normal, float damageFactor)
         {

@@ -144,6 +144,15 @@ namespace CG.Game
             var ship = new ShipLoadoutData { name = "Frigate" };
             ShipLoadoutDataContainer.Instance.RegisterRuntimeAsset(new GUIDUnion("0b000000000000000000000000000001"), new ShipLoadoutDataDef { Ref = new ResourceAssetRef { AssetGuid = new GUIDUnion("0b000000000000000000000000000001") }, Asset = ship });
 
+            // The HOLLOW interceptor, and the burst it leaves when destroyed.
+            var burst = new GameObject("VFX_ShipExplosion_HOLLOW");
+            burst.transform.SetParent(templates.transform, false);
+            burst.AddComponent<ParticleSystem>();
+            var hollow = Template("Interceptor_HOLLOW", new GUIDUnion("0f000000000000000000000000000001"));
+            hollow.AddComponent<SpaceCraft>();
+            hollow.AddComponent<VFX.OrbitObjectDeathEffect>().DeathVfxPrefabs.Add(new VFX.DeathVfx { Prefab = burst });
+            Register(hollow, new GUIDUnion("0f000000000000000000000000000001"), "HOLLOW Interceptor", "A HOLLOW ship.");
+
             // Ship weapons: the energy gatling's barrel carries its fire sound; the kinetic one's round is a small streak.
             var barrel = new GameObject("Barrel_Energy_Gatling");
             barrel.transform.SetParent(templates.transform, false);

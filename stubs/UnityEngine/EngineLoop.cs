@@ -34,6 +34,12 @@ namespace UnityEngine
             Time.frameCount++;
             InputSystem.InputState.BeginFrame();
             RunSystem(LowLevel.PlayerLoop.Current);
+            Vector2? click = GUI.TakeMouse();
+            if (click.HasValue)
+            {
+                Event.current = new Event { type = EventType.MouseDown, mousePosition = click.Value, button = 0 };
+                foreach (MonoBehaviour b in Active()) Call(b, "OnGUI");
+            }
             GUI.BeginFrame();
             foreach (MonoBehaviour b in Active()) Call(b, "OnGUI");
             FrameDrawn?.Invoke();

@@ -115,6 +115,19 @@ namespace UnityEngine
 
         public static void ClearPending() { pendingClick = null; pendingSlider = null; }
 
+        /// <summary>A left click at a point of the screen, sent as a MouseDown event next frame.</summary>
+        public static void ClickAt(Vector2 point) { pendingMouse = point; }
+
+        private static Vector2? pendingMouse;
+
+        /// <summary>The mouse click waiting for the next frame's OnGUI, taken once.</summary>
+        internal static Vector2? TakeMouse()
+        {
+            Vector2? m = pendingMouse;
+            pendingMouse = null;
+            return m;
+        }
+
         internal static void BeginFrame()
         {
             drawn.Clear();
@@ -188,15 +201,14 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        private static float x, y, rowHeight;
+        private static float x, y, left, rowHeight;
         private static int horizontal;
         private const float Line = 22f;
 
-        internal static void Reset() { x = 10f; y = 10f; horizontal = 0; rowHeight = Line; }
+        internal static void Reset() { x = left = 10f; y = 10f; horizontal = 0; rowHeight = Line; }
 
-        /// <summary>Places the window at a corner so drawn rectangles read sensibly.</summary>
-        public static void BeginArea(Rect screenRect) { x = screenRect.x; y = screenRect.y; }
-        public static void EndArea() { }
+        public static void BeginArea(Rect screenRect) { x = left = screenRect.x; y = screenRect.y; }
+        public static void EndArea() { x = left = 10f; }
 
         private static Rect Next(GUILayoutOption[] options, float width = 100f, float height = Line)
         {
@@ -223,7 +235,7 @@ namespace UnityEngine
 
         public static void EndHorizontal()
         {
-            if (horizontal > 0 && --horizontal == 0) { x = 10f; y += rowHeight + 2f; }
+            if (horizontal > 0 && --horizontal == 0) { x = left; y += rowHeight + 2f; }
         }
 
         public static void BeginVertical(params GUILayoutOption[] options) { }

@@ -37,7 +37,11 @@ namespace VoidManager
                     foreach (string alias in command.CommandAliases()) Commands[alias] = command;
                 }
                 else if (typeof(ModMessage).IsAssignableFrom(type)) Messages[ModMessage.GetIdentifier(type)] = (ModMessage)Create(type);
-                else if (typeof(ModSettingsMenu).IsAssignableFrom(type)) SettingsMenus.Add((ModSettingsMenu)Create(type));
+                else if (typeof(ModSettingsMenu).IsAssignableFrom(type))
+                {
+                    SettingsMenus.Add((ModSettingsMenu)Create(type));
+                    SettingsWindow.Ensure();
+                }
             }
         }
 
