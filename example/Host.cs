@@ -142,6 +142,9 @@ namespace VoidGuns.Example
                 case "move": Me.GetComponent<PlayerBody>().WalkTo(Me.transform.TransformPoint(new Vector3(F(a[0]), F(a[1]), F(a[2])))); Wait(new Vector3(F(a[0]), F(a[1]), F(a[2])).magnitude / 4f + 0.2f); Say(Status()); break;
                 case "goto": Me.transform.position = new Vector3(F(a[0]), F(a[1]), F(a[2])); Frames(2); Say(Status()); break;
                 case "pickup": PickUp(rest); break;
+                case "board": Place(StandInGame.Station.transform.TransformPoint(new Vector3(0f, 0f, -20f))); break;
+                case "eva": Place(ClientGame.Current.PlayerShip.transform.TransformPoint(new Vector3(10.5f, 1f, 0f))); break;
+                case "ship": Place(ClientGame.Current.PlayerShip.transform.position); break;
                 case "throw": Carry().StartThrow(); Frames(1); Carry().EndThrow(); Frames(2); Say(Status()); break;
                 case "insert": Insert(); break;
                 case "sit": Sit(); break;
@@ -194,6 +197,14 @@ namespace VoidGuns.Example
             => Content.Enemy.All.Values.Where(e => e != null).Select(e => (e.Id, EnemyCentre(e)));
 
         private static Vector3 EnemyCentre(Content.Enemy e) => e.GetComponent<Collider>() != null ? e.GetComponent<Collider>().bounds.center : e.transform.position;
+
+        /// <summary>Puts the player at a place (aboard the station, outside the ship, back aboard).</summary>
+        private void Place(Vector3 at)
+        {
+            Me.transform.position = at;
+            Frames(2);
+            Say(Status());
+        }
 
         private CG.Client.Ship.Interactions.CarryableInteract Carry() => Me.Locomotion.GetAbility<CG.Client.Ship.Interactions.CarryableInteract>();
 
@@ -380,9 +391,10 @@ namespace VoidGuns.Example
         {
             var me = Me;
             if (me == null) return "no local player";
-            return string.Format(CultureInfo.InvariantCulture, "you: at {0}, health {1:0}/{2:0}{3}, holding {4}{5}{6}",
+            var supplies = GameSessionSuppliesManager.Instance;
+            return string.Format(CultureInfo.InvariantCulture, "you: at {0}, health {1:0}/{2:0}{3}, holding {4}{5}{6}" + (supplies != null ? ", ship alloys " + supplies.AlloyCount : ""),
                 me.transform.position.ToString("0.0", CultureInfo.InvariantCulture), me.HitPoints, me.MaxHitPoints.Value, me.IsDead ? " (dead)" : "",
-                me.Payload != null ? me.Payload.name : "nothing", me.IsInSpace ? ", in space" : "",
+                me.Payload != null ? me.Payload.name : "nothing", (me.IsInSpace ? ", in space" : "") + (me.Platform != null ? ", on " + me.Platform.name : ""),
                 GameSessionManager.InHub ? ", in the hub" : "");
         }
 

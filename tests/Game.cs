@@ -27,12 +27,15 @@ namespace VoidGuns.Tests
             Assert.Empty(EngineLoop.Errors);
             if (Me.Payload != null) Me.Carrier.TryReleaseCarryable();
             Do("/guns enemy clear");
+            Plugin.EnemySpawnDistance.Value = (float)Plugin.EnemySpawnDistance.DefaultValue;
             // Loose guns and pickups from earlier tests are cleared away.
-            foreach (Blaster gun in Object.FindObjectsOfType<Blaster>()) Object.Destroy(gun.gameObject);
-            foreach (AlloyPickup pickup in Object.FindObjectsOfType<AlloyPickup>()) Object.Destroy(pickup.gameObject);
+            foreach (Blaster gun in Object.FindObjectsOfType<Blaster>()) Object.DestroyImmediate(gun.gameObject);
+            foreach (AlloyPickup pickup in Object.FindObjectsOfType<AlloyPickup>()) Object.DestroyImmediate(pickup.gameObject);
             Do("goto 0 0 0");
-            Me.HitPoints = Me.MaxHitPoints.Value;
             Host.Wait(0.5f);
+            Me.HitPoints = Me.MaxHitPoints.Value;
+            PersonalShield.Remove();
+            Holster.Empty("test");
         }
 
         /// <summary>A fresh gun of that id, in hand.</summary>

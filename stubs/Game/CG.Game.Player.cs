@@ -180,11 +180,27 @@ namespace CG.Game.Player
         public Clonetube ActiveClonetube;
     }
 
-    /// <summary>A clone tube the player wakes in.</summary>
+    /// <summary>A clone tube the dead wake in; its door opens after a moment, or when asked from inside.</summary>
     public class Clonetube : MonoBehaviour
     {
         public InClonetube Occupant;
+        public float OpensAfter = 3f;
+        private float openAt;
+
+        public void Respawn(Player player)
+        {
+            player.Respawn(transform.position, transform.rotation);
+            var ability = player.Locomotion != null ? player.Locomotion.GetAbility<InClonetube>() : null;
+            if (ability == null) return;
+            ability.ActiveClonetube = this;
+            Occupant = ability;
+            player.Locomotion.TryStartAbility(ability);
+            openAt = Time.time + OpensAfter;
+        }
+
         public void RequestOpenDoorFromInside() { Occupant?.StopAbility(); Occupant = null; }
+
+        private void Update() { if (Occupant != null && Time.time >= openAt) RequestOpenDoorFromInside(); }
     }
 
     /// <summary>The character's oxygen.</summary>

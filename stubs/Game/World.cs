@@ -82,7 +82,7 @@ namespace CG.Game
             var powerCell = Item("Carryable_PowerCell", PowerCell, new Vector3(0.2f, 0.3f, 0.2f), true);
             var wrench = Item("Carryable_Wrench", Wrench, new Vector3(0.08f, 0.08f, 0.45f), false);
             var battery = Item("Carryable_Battery", Battery, new Vector3(0.25f, 0.35f, 0.25f), true);
-            Item("Carryable_Alloys", Alloys, new Vector3(0.3f, 0.2f, 0.3f), true);
+            Item("Item_Alloy_01", Alloys, new Vector3(0.3f, 0.2f, 0.3f), true);
 
             // The battery charge station: a module with two charger sockets, and its build box.
             var station = Template("Module_BatteryChargeStation", ChargeStation);
@@ -347,6 +347,10 @@ namespace CG.Game
             rack.transform.SetParent(shipGo.transform, false);
             rack.transform.localPosition = new Vector3(-6f, 0f, 10f);
             rack.AddComponent<JetpackEquipper>();
+            var tube = new GameObject("CloneTube");
+            tube.transform.SetParent(shipGo.transform, false);
+            tube.transform.localPosition = new Vector3(-6f, 0f, -15f);
+            tube.AddComponent<Clonetube>();
             var slot = new GameObject("ModuleSlot");
             slot.transform.SetParent(shipGo.transform, false);
             slot.transform.localPosition = new Vector3(6f, 0f, -12f);
@@ -576,7 +580,9 @@ namespace CG.Game
     public class PlayerBody : MonoBehaviour
     {
         public float WalkSpeed = 4f;
+        public float RespawnTime = 4f;
         private Vector3? walkTo;
+        private float deadSince = -1f;
 
         /// <summary>Walks to a world point.</summary>
         public void WalkTo(Vector3 point) => walkTo = point;
@@ -585,6 +591,14 @@ namespace CG.Game
         {
             var player = GetComponent<CG.Game.Player.Player>();
             var locomotion = player.Locomotion;
+            // The dead wake again in the ship's clone tube after a while.
+            if (player.IsDead)
+            {
+                if (deadSince < 0f) deadSince = Time.time;
+                var tube = FindObjectOfType<Clonetube>();
+                if (Time.time - deadSince >= RespawnTime && tube != null) tube.Respawn(player);
+            }
+            else deadSince = -1f;
             Vector3 before = transform.position;
             if (walkTo.HasValue && !player.IsDead)
             {
