@@ -143,7 +143,7 @@ namespace VoidGuns.Example
                 case "goto": Me.transform.position = new Vector3(F(a[0]), F(a[1]), F(a[2])); Frames(2); Say(Status()); break;
                 case "pickup": PickUp(rest); break;
                 case "board": Place(StandInGame.Station.transform.TransformPoint(new Vector3(0f, 0f, -20f))); break;
-                case "eva": Place(ClientGame.Current.PlayerShip.transform.TransformPoint(new Vector3(10.5f, 1f, 0f))); break;
+                case "eva": Place(ClientGame.Current.PlayerShip.transform.TransformPoint(new Vector3(22f, 2f, 0f))); break;
                 case "ship": Place(ClientGame.Current.PlayerShip.transform.position); break;
                 case "throw": Carry().StartThrow(); Frames(1); Carry().EndThrow(); Frames(2); Say(Status()); break;
                 case "insert": Insert(); break;

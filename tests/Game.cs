@@ -26,6 +26,14 @@ namespace VoidGuns.Tests
             // Whatever ran before left no exception in any frame.
             Assert.Empty(EngineLoop.Errors);
             if (Me.Payload != null) Me.Carrier.TryReleaseCarryable();
+            // Alone in the room again, as its host.
+            Photon.Pun.PhotonNetwork.SetMasterClient(Photon.Pun.PhotonNetwork.LocalPlayer);
+            foreach (var other in Photon.Pun.PhotonNetwork.PlayerListOthers)
+            {
+                Photon.Pun.PhotonNetwork.RemovePlayer(other);
+                var body = CG.Game.ClientGame.Current?.GetPlayer(other.ActorNumber);
+                if (body != null) Object.DestroyImmediate(body.gameObject);
+            }
             Do("/guns enemy clear");
             Plugin.EnemySpawnDistance.Value = (float)Plugin.EnemySpawnDistance.DefaultValue;
             // Loose guns and pickups from earlier tests are cleared away.
@@ -33,6 +41,7 @@ namespace VoidGuns.Tests
             foreach (AlloyPickup pickup in Object.FindObjectsOfType<AlloyPickup>()) Object.DestroyImmediate(pickup.gameObject);
             Do("goto 0 0 0");
             Host.Wait(0.5f);
+            Encounters.Reset();
             Me.HitPoints = Me.MaxHitPoints.Value;
             PersonalShield.Remove();
             Holster.Empty("test");
