@@ -150,6 +150,11 @@ namespace VoidGuns.Example
                 case "sit": Sit(); break;
                 case "stand": Me.Locomotion.GetAbility<CG.Game.Player.SittingInChair>().StopAbility(); Frames(1); Say(Status()); break;
                 case "sent": Sent(); break;
+                case "offered": Say("the fabricator offers: " + string.Join(", ", Fabricator().Offered().Select(NameOf))); break;
+                case "fabricate": Fabricate(rest); break;
+                case "build": Build(); break;
+                case "hover": Hover(rest); break;
+                case "loot": Loot(a.Length > 0 ? int.Parse(a[0]) : 100); break;
                 case "click": Click(rest); break;
                 case "slider": GUI.SetSlider(string.Join(" ", a.Take(a.Length - 1)), F(a[a.Length - 1])); Frames(2); Say(GUI.Pending ? "no slider after a label with that text" : "slider set"); GUI.ClearPending(); break;
                 case "shipfire": ShipFire(a, true); break;
@@ -304,6 +309,59 @@ namespace VoidGuns.Example
                 return;
             }
             Say("nothing shows \"" + text + "\"");
+        }
+
+        private static CG.Ship.Modules.FabricatorModule Fabricator() => ClientGame.Current.PlayerShip.GetModule<CG.Ship.Modules.FabricatorModule>();
+
+        /// <summary>An item's shown name: its hover header, or its asset's name.</summary>
+        private static string NameOf(GUIDUnion guid)
+            => ResourceAssets.CloneStarObjectContainer.Instance.TryGetByGuid(guid, out var def) && def.ContextInfo?.HeaderText != null ? def.ContextInfo.HeaderText
+             : ResourceAssets.CarryableContainer.Instance.TryGetByGuid(guid, out var c) && c.Asset != null ? c.Asset.name : guid.ToString();
+
+        /// <summary>The fabricator makes an item it offers whose name holds the words.</summary>
+        private void Fabricate(string words)
+        {
+            var guid = Fabricator().Offered().Where(g => NameOf(g).IndexOf(words, StringComparison.OrdinalIgnoreCase) >= 0).Cast<GUIDUnion?>().FirstOrDefault();
+            if (guid == null) { Say("the fabricator doesn't offer \"" + words + "\""); return; }
+            var made = Fabricator().Fabricate(guid.Value);
+            Frames(2);
+            Say(made != null ? "fabricated " + NameOf(guid.Value) + " (" + made.name + ")" : "couldn't fabricate " + NameOf(guid.Value) + " (alloys?)");
+        }
+
+        /// <summary>Builds the nearest build box into the ship's free module slot.</summary>
+        private void Build()
+        {
+            var box = UnityEngine.Object.FindObjectsOfType<CG.Ship.Modules.BuildBox>().OrderBy(b => (b.transform.position - Me.transform.position).sqrMagnitude).FirstOrDefault();
+            var slot = UnityEngine.Object.FindObjectsOfType<CG.Ship.Modules.ModuleSlot>().FirstOrDefault(s => s.Module == null);
+            if (box == null || slot == null) { Say(box == null ? "no build box" : "no free module slot"); return; }
+            var module = slot.Build(box);
+            Frames(2);
+            Say(module != null ? "built " + module.name + " at " + slot.transform.position.ToString("0.0", CultureInfo.InvariantCulture) : "couldn't build " + box.name);
+        }
+
+        /// <summary>The hover text of the nearest item (whose name holds the word, if one is given).</summary>
+        private void Hover(string word)
+        {
+            var item = UnityEngine.Object.FindObjectsOfType<global::Client.Player.Interactions.ContextInfoProvider>()
+                .Where(p => word.Length == 0 || p.name.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0)
+                .OrderBy(p => (p.transform.position - Me.transform.position).sqrMagnitude).FirstOrDefault();
+            if (item == null) { Say("nothing to hover"); return; }
+            var view = item.Show();
+            Say("[" + view.Header + "] " + GUI.Strip(view.Body.Replace("\n", " ")));
+        }
+
+        /// <summary>Rolls the station's loot area many times and counts what it dropped.</summary>
+        private void Loot(int rolls)
+        {
+            var area = StandInGame.Station.GetComponentInChildren<Gameplay.Loot.LootArea>();
+            area.Spawned.Clear();
+            for (int i = 0; i < rolls; i++) area.SpawnLoot();
+            Frames(1);
+            foreach (var item in UnityEngine.Object.FindObjectsOfType<CarryableObject>().Where(c => (c.transform.position - area.transform.position).sqrMagnitude < 0.01f))
+                UnityEngine.Object.Destroy(item.gameObject);
+            Frames(1);
+            foreach (var g in area.Spawned.GroupBy(g => g).OrderByDescending(g => g.Count()))
+                Say(string.Format(CultureInfo.InvariantCulture, "{0}: {1} of {2} ({3:0.0}%)", NameOf(g.Key), g.Count(), rolls, 100f * g.Count() / rolls));
         }
 
         /// <summary>The messages this client sent to the other players since the last look.</summary>

@@ -294,7 +294,9 @@ namespace CG.Game
             ClientGame.Current = game;
             LoadAssets();
             Hud();
-            new GameObject("Supplies").AddComponent<GameSessionSuppliesManager>().gameObject.AddComponent<PhotonView>();
+            var supplies = new GameObject("Supplies").AddComponent<GameSessionSuppliesManager>();
+            supplies.gameObject.AddComponent<PhotonView>();
+            supplies.ModifyAlloyCount(150, ResourceChangeAlloy.RewardForLevelCompletion, default);
             new GameObject("Music").AddComponent<MusicController>();
             new GameObject("Voice").AddComponent<VoiceController>();
 
@@ -354,6 +356,7 @@ namespace CG.Game
             var slot = new GameObject("ModuleSlot");
             slot.transform.SetParent(shipGo.transform, false);
             slot.transform.localPosition = new Vector3(6f, 0f, -12f);
+            slot.AddComponent<ModuleSlot>();
             var engine = new GameObject("Engine");
             engine.transform.SetParent(shipGo.transform, false);
             engine.AddComponent<PlayerShipMovementAudio>().Emitter = engine.AddComponent<FMODUnity.StudioEventEmitter>();

@@ -399,9 +399,11 @@ namespace UnityEngine
             }
             Type type = value.GetType();
             if (type.IsPrimitive || type.IsEnum || type.IsValueType) return value;
-            if (type.IsDefined(typeof(SerializableAttribute), false) && type.Assembly != typeof(object).Assembly && !(value is IDictionary))
+            // Serializable classes are copied, and so is the stand-ins' own plain data.
+            if ((type.IsDefined(typeof(SerializableAttribute), false) || type.Assembly == Engine) && type.Assembly != typeof(object).Assembly && !(value is IDictionary))
             {
-                object copy = Activator.CreateInstance(type, true);
+                object copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(type, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
                 CopyFields(value, copy, map);
                 return copy;
             }
