@@ -140,7 +140,12 @@ namespace VoidGuns.Example
                 case "look": Me.GetComponent<Opsive.Shared.Input.PlayerInput>().AddLook(new Vector2(F(a[0]), a.Length > 1 ? F(a[1]) : 0f)); Frames(1); break;
                 case "lookat": Me.CamControl.LookAt(Point(a)); Frames(1); Say("looking at " + Point(a)); break;
                 case "move": Me.GetComponent<PlayerBody>().WalkTo(Me.transform.TransformPoint(new Vector3(F(a[0]), F(a[1]), F(a[2])))); Wait(new Vector3(F(a[0]), F(a[1]), F(a[2])).magnitude / 4f + 0.2f); Say(Status()); break;
-                case "goto": Me.transform.position = new Vector3(F(a[0]), F(a[1]), F(a[2])); Frames(2); Say(Status()); break;
+                case "goto":
+                    var other = PhotonNetwork.PlayerListOthers.Select(p => ClientGame.Current.GetPlayer(p.ActorNumber)).FirstOrDefault(p => p != null && p.name == a[a.Length - 1]);
+                    (other ?? (CG.Game.Player.Player)Me).transform.position = Point(other != null ? a.Take(a.Length - 1).ToArray() : a);
+                    Frames(2);
+                    Say(Status());
+                    break;
                 case "pickup": PickUp(rest); break;
                 case "board": Place(StandInGame.Station.transform.TransformPoint(new Vector3(0f, 0f, -20f))); break;
                 case "eva": Place(ClientGame.Current.PlayerShip.transform.TransformPoint(new Vector3(22f, 2f, 0f))); break;
@@ -160,6 +165,10 @@ namespace VoidGuns.Example
                 case "shipfire": ShipFire(a, true); break;
                 case "shiphit": ShipFire(a, false); break;
                 case "near": foreach (string s in Near(a.Length > 0 ? F(a[0]) : 10f)) Say(s); break;
+                case "leave": Me.Locomotion.GetAbility<CG.Game.Player.InClonetube>().ActiveClonetube?.RequestOpenDoorFromInside(); Frames(1); Say(Status()); break;
+                case "hub": GameSessionManager.Instance.EndSession(); Frames(2); Say(Status()); break;
+                case "map": UnityEngine.Object.FindObjectOfType<GalaxyMapUIController>().OpenMap(); Frames(1); foreach (string s in Screen()) Say(s); break;
+                case "from": From(a[0], a[1], a.Skip(2).ToArray()); break;
                 case "join": Say("joined: " + StandInGame.Join(rest.Length > 0 ? rest : "Crewmate").name); Frames(1); break;
                 case "client": PhotonNetwork.SetMasterClient(PhotonNetwork.PlayerListOthers.FirstOrDefault() ?? PhotonNetwork.AddPlayer("Host")); Say("you are now a client; the host is " + PhotonNetwork.MasterClient.NickName); break;
                 case "host": PhotonNetwork.SetMasterClient(PhotonNetwork.LocalPlayer); Say("you are the host"); break;
@@ -177,7 +186,7 @@ namespace VoidGuns.Example
             return Enum.TryParse(name, true, out Key key) ? key.ToString() : name;
         }
 
-        /// <summary>A point from "x y z", "enemy [id]" or "station".</summary>
+        /// <summary>A point from "x y z", "enemy [id]" or "site A|B" (a bomb site).</summary>
         private Vector3 Point(string[] a)
         {
             if (a.Length >= 3) return new Vector3(F(a[0]), F(a[1]), F(a[2]));
@@ -187,7 +196,8 @@ namespace VoidGuns.Example
                 var e = a.Length > 1 ? all.FirstOrDefault(x => x.Key == int.Parse(a[1])) : all.OrderBy(x => (x.Value - Me.transform.position).sqrMagnitude).FirstOrDefault();
                 return e.Value;
             }
-            throw new ArgumentException("say x y z, or enemy [id]");
+            if (a.Length >= 2 && a[0] == "site") return Content.PvpBomb.SiteWorld(Content.PvpBomb.Current, a[1].ToUpperInvariant() == "A" ? 0 : 1);
+            throw new ArgumentException("say x y z, enemy [id] or site A|B");
         }
 
         /// <summary>Every enemy of the plug-in, by id, at its centre.</summary>
@@ -370,6 +380,16 @@ namespace VoidGuns.Example
             foreach (var (to, id, args) in VoidManager.Registry.Outbox)
                 Say("to " + to.NickName + ": " + id.Substring(id.LastIndexOf('.') + 1) + " " + string.Join(", ", args.Select(Show)));
             VoidManager.Registry.Outbox.Clear();
+        }
+
+        /// <summary>Another player's client sends this client a message of the plug-in, as Photon would hand it in.</summary>
+        private void From(string name, string message, string[] args)
+        {
+            var sender = PhotonNetwork.PlayerList.First(p => p.NickName == name);
+            object[] values = args.Select(v => int.TryParse(v, out int i) ? i : float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : bool.TryParse(v, out bool b) ? b : (object)v).ToArray();
+            VoidManager.Registry.Receive("VoidGuns.Content." + message, values, sender);
+            Frames(2);
+            Say(name + " sent " + message + " " + string.Join(", ", values.Select(Show)));
         }
 
         /// <summary>Calls a VoidGunsApi method by name, as another plug-in would, and prints the result.</summary>

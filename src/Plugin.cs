@@ -211,6 +211,7 @@ public class Plugin : BaseUnityPlugin
 
         Content.PvpBanner.Draw();
         Content.PvpClasses.Draw();
+        Content.PvpTeams.DrawTags();
         Content.PvpProtection.Draw();
         Content.PvpScore.Draw();
         Content.PvpCountdown.Draw();

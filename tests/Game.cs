@@ -25,6 +25,9 @@ namespace VoidGuns.Tests
             _ = Host;
             // Whatever ran before left no exception in any frame.
             Assert.Empty(EngineLoop.Errors);
+            // A plain run: a match or a pinned arena is left for the hub, and the hub for a new run.
+            if (PvpMatch.Match != null || PvpMaps.Pin != null) { Do("hub"); Host.Wait(3); }
+            if (GameSessionManager.InHub) { CG.Game.StandInGame.StartRun(null); Host.Frames(10); }
             if (Me.Payload != null) Me.Carrier.TryReleaseCarryable();
             // Alone in the room again, as its host.
             Photon.Pun.PhotonNetwork.SetMasterClient(Photon.Pun.PhotonNetwork.LocalPlayer);
@@ -40,11 +43,19 @@ namespace VoidGuns.Tests
             foreach (Blaster gun in Object.FindObjectsOfType<Blaster>()) Object.DestroyImmediate(gun.gameObject);
             foreach (AlloyPickup pickup in Object.FindObjectsOfType<AlloyPickup>()) Object.DestroyImmediate(pickup.gameObject);
             Do("goto 0 0 0");
+            Me.CamControl.LookAt(Me.CamControl.transform.position + Vector3.forward);
             Host.Wait(0.5f);
             Encounters.Reset();
             Me.HitPoints = Me.MaxHitPoints.Value;
             PersonalShield.Remove();
             Holster.Empty("test");
+        }
+
+        /// <summary>Runs frames until the condition holds, for at most that many seconds.</summary>
+        public static void Until(System.Func<bool> done, float seconds)
+        {
+            for (int i = 0; i < seconds / Host.FrameTime && !done(); i++) Host.Frames(1);
+            Assert.True(done());
         }
 
         /// <summary>A fresh gun of that id, in hand.</summary>

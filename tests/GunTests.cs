@@ -25,6 +25,7 @@ namespace VoidGuns.Tests
         [Fact]
         public void GiveSpawnsTheGunAheadOfTheCameraAndIsHostOnly()
         {
+            Game.Reset();
             Assert.Contains("Shuriken PDR spawned in front of you", Game.Do("/guns give rifle"));
             Transform cam = CG.Game.Player.LocalPlayer.Instance.CamControl.transform;
             Vector3 spot = cam.position + cam.forward * 1.5f;

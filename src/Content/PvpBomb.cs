@@ -824,7 +824,66 @@ namespace VoidGuns.Content
             GUI.color = oldColor;
         }
 
-        private static void HostTick() => throw new System.NotImplementedException();
+        // The host's round clock: prep gives way to live; live ends on a wiped-out team, the bomb or the
+        // clock; after the result has shown, the match ends at the target or the next round starts with
+        // the sides swapped and everyone sent home.
+        private static void HostTick()
+        {
+            var state = Current;
+            if (state == null) return;
+            var now = Now;
+            if (state.Phase == "prep")
+            {
+                if (now < state.Until) return;
+                var live = state.Copy();
+                live.Phase = "live";
+                live.Until = now + RoundTime.Value;
+                Publish(live);
+                Plugin.Log.LogInfo($"Search & Destroy: round {state.Round} live");
+            }
+            else if (state.Phase == "live")
+            {
+                var attackers = Count(state.Attackers);
+                var defenders = Count(1 - state.Attackers);
+                if (state.Bomb == "planted" && now >= state.PlantedAt + BombTimer.Value)
+                {
+                    HostExplode(state);
+                    EndRound(state, state.Attackers, "the bomb exploded", BombBoom);
+                }
+                else if (defenders.total > 0 && defenders.alive == 0)
+                    EndRound(state, state.Attackers, "defenders wiped out", null);
+                // Once planted, only the bomb or a defuse decides for the defenders.
+                else if (state.Bomb == BombNone && attackers.total > 0 && attackers.alive == 0)
+                    EndRound(state, 1 - state.Attackers, "attackers wiped out", null);
+                else if (state.Bomb == BombNone && now >= state.Until)
+                    EndRound(state, 1 - state.Attackers, "no plant in time", null);
+            }
+            else if (state.Phase == "post" && now >= state.Until)
+            {
+                var next = state.Copy();
+                int target = Target(state);
+                if (state.Wins[0] >= target || state.Wins[1] >= target)
+                {
+                    next.Phase = "over";
+                    Publish(next);
+                    Plugin.Log.LogInfo($"Search & Destroy: {PvpTeams.Names[state.Wins[0] >= target ? 0 : 1]} wins the match {state.Wins[0]}-{state.Wins[1]}");
+                    PvpScore.HostEnd();
+                    return;
+                }
+                next.Round++;
+                next.Attackers = 1 - state.Attackers;
+                next.Phase = "prep";
+                next.Until = now + PrepSeconds.Value;
+                next.Bomb = BombNone;
+                next.Site = -1;
+                next.Winner = -1;
+                next.Reason = "";
+                roundDead.Clear();
+                Publish(next);
+                PvpMaps.SendTeamsHome();
+                Plugin.Log.LogInfo($"Search & Destroy: round {next.Round}, {PvpTeams.Names[next.Attackers]} attacking");
+            }
+        }
 
         // Shown in the final scoreboard.
         public static string Headline()

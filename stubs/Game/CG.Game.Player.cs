@@ -180,12 +180,10 @@ namespace CG.Game.Player
         public Clonetube ActiveClonetube;
     }
 
-    /// <summary>A clone tube the dead wake in; its door opens after a moment, or when asked from inside.</summary>
+    /// <summary>A clone tube the crew starts a run in and the dead wake in; its door opens when asked from inside.</summary>
     public class Clonetube : MonoBehaviour
     {
         public InClonetube Occupant;
-        public float OpensAfter = 3f;
-        private float openAt;
 
         public void Respawn(Player player)
         {
@@ -195,12 +193,9 @@ namespace CG.Game.Player
             ability.ActiveClonetube = this;
             Occupant = ability;
             player.Locomotion.TryStartAbility(ability);
-            openAt = Time.time + OpensAfter;
         }
 
         public void RequestOpenDoorFromInside() { Occupant?.StopAbility(); Occupant = null; }
-
-        private void Update() { if (Occupant != null && Time.time >= openAt) RequestOpenDoorFromInside(); }
     }
 
     /// <summary>The character's oxygen.</summary>

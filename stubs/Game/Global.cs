@@ -118,6 +118,8 @@ public class CompositeSpacePlatform : CG.AbstractCloneStarObject
     public void LoadStructure() { BuiltWithSeed = Seed; }
 
     public int BuiltWithSeed { get; private set; }
+
+    private void Start() => LoadStructure();
 }
 
 /// <summary>The hub's galaxy map: a list of game-mode cards and the card of the one shown, with the button that starts it.</summary>

@@ -147,6 +147,14 @@ namespace UI.MainHUD
         public void OnEnter() => UIDoc.rootVisualElement.style.display = DisplayStyle.Flex;
 
         public void OnExit() => UIDoc.rootVisualElement.style.display = DisplayStyle.None;
+
+        /// <summary>Escape opens and closes it.</summary>
+        private void Update()
+        {
+            if (!UnityEngine.InputSystem.Keyboard.current[UnityEngine.InputSystem.Key.Escape].wasPressedThisFrame) return;
+            if (UIDoc.rootVisualElement.style.display.value == DisplayStyle.None) OnEnter();
+            else OnExit();
+        }
     }
 
     /// <summary>The stack of open menu screens.</summary>
@@ -160,6 +168,23 @@ namespace UI.MainHUD
     public class PlayerMarkerProvider : MonoBehaviour
     {
         private Dictionary<CG.Game.Player.Player, VisualElement> _nameMarkers = new Dictionary<CG.Game.Player.Player, VisualElement>();
+        private UIDocument doc;
+
+        private void Awake() { doc = gameObject.AddComponent<UIDocument>(); }
+
+        /// <summary>Each other player gets a name tag.</summary>
+        private void Update()
+        {
+            foreach (var player in FindObjectsOfType<CG.Game.Player.Player>())
+            {
+                if (player is CG.Game.Player.LocalPlayer || _nameMarkers.ContainsKey(player)) continue;
+                var tag = new VisualElement { name = "nametag" };
+                var label = new Label { text = player.name };
+                tag.Add(label);
+                doc.rootVisualElement.Add(tag);
+                _nameMarkers[player] = label;
+            }
+        }
     }
 
     /// <summary>The co-op crew panel.</summary>

@@ -144,6 +144,16 @@ namespace CG.Game
             var ship = new ShipLoadoutData { name = "Frigate" };
             ShipLoadoutDataContainer.Instance.RegisterRuntimeAsset(new GUIDUnion("0b000000000000000000000000000001"), new ShipLoadoutDataDef { Ref = new ResourceAssetRef { AssetGuid = new GUIDUnion("0b000000000000000000000000000001") }, Asset = ship });
 
+            // Stations that can be placed in a sector.
+            foreach (var (name, n) in new[] { ("SpacePlatforms/SpacePlatform_NEUTRAL_Download_01", 2), ("SpacePlatforms/SpacePlatform_NEUTRAL_RaidStructure_02", 3), ("SpacePlatforms/SpacePlatform_NEUTRAL_Armory_01", 4), ("Wrecks/Wreck_Frigate_01", 5) })
+            {
+                var guid = new GUIDUnion("0e00000000000000000000000000000" + n);
+                var go = Template(name, guid);
+                go.name = name.Substring(name.IndexOf('/') + 1);
+                BuildStation(go);
+                Register(go, guid, go.name, "A station.");
+            }
+
             // The HOLLOW interceptor, and the burst it leaves when destroyed.
             var burst = new GameObject("VFX_ShipExplosion_HOLLOW");
             burst.transform.SetParent(templates.transform, false);
@@ -182,14 +192,20 @@ namespace CG.Game
 
         private static BoxCollider Box(GameObject go, Vector3 size, Vector3 center)
         {
-            var filter = go.AddComponent<MeshFilter>();
-            filter.sharedMesh = new Mesh { name = go.name, vertices = new[] { center - size * 0.5f, center + size * 0.5f } };
-            filter.sharedMesh.RecalculateBounds();
-            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = go.name };
+            Shape(go, size, center);
             var c = go.AddComponent<BoxCollider>();
             c.size = size;
             c.center = center;
             return c;
+        }
+
+        /// <summary>A box that renders.</summary>
+        private static void Shape(GameObject go, Vector3 size, Vector3 center)
+        {
+            var filter = go.AddComponent<MeshFilter>();
+            filter.sharedMesh = new Mesh { name = go.name, vertices = new[] { center - size * 0.5f, center + size * 0.5f } };
+            filter.sharedMesh.RecalculateBounds();
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = go.name };
         }
 
         /// <summary>A carryable item with a grip and hand targets; box colliders or a capsule.</summary>
@@ -362,18 +378,19 @@ namespace CG.Game
             engine.AddComponent<PlayerShipMovementAudio>().Emitter = engine.AddComponent<FMODUnity.StudioEventEmitter>();
             engine.GetComponent<PlayerShipMovementAudio>().Emitter.EventReference = FMODUnity.RuntimeManager.PathToEventReference("event:/Ship/Engine_Hum");
 
-            Station = BuildStation(new Vector3(0f, 0f, 150f));
+            var stationGo = new GameObject("Station_Outpost");
+            stationGo.transform.position = new Vector3(0f, 0f, 150f);
+            stationGo.AddComponent<PhotonView>();
+            Station = BuildStation(stationGo);
+            Station.ContainerGuid = new GUIDUnion("0e000000000000000000000000000001");
             Crew(new Vector3(0f, 0f, 0f), ship.Platform);
+            if (LocalPlayer.Instance != null) tube.GetComponent<Clonetube>().Respawn(LocalPlayer.Instance);
         }
 
         /// <summary>A station: a platform with two rooms joined by a corridor, walls, a door, a lever, power, lights and loot.</summary>
-        private static CompositeSpacePlatform BuildStation(Vector3 at)
+        private static CompositeSpacePlatform BuildStation(GameObject go)
         {
-            var go = new GameObject("Station_Outpost");
-            go.transform.position = at;
-            go.AddComponent<PhotonView>();
             var station = go.AddComponent<CompositeSpacePlatform>();
-            station.ContainerGuid = new GUIDUnion("0e000000000000000000000000000001");
             var floor = Slab("StationFloor", go.transform, new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 60f), InteriorLayer);
             floor.AddComponent<SpacePlatform>();
             Slab("StationRoof", go.transform, new Vector3(0f, 6f, 0f), new Vector3(40f, 1f, 60f), SpaceObjectsLayer);
@@ -383,6 +400,7 @@ namespace CG.Game
                 ("WallNorth", new Vector3(0f, 2.75f, 30.5f), new Vector3(40f, 7.5f, 1f)), ("WallSouth", new Vector3(0f, 2.75f, -30.5f), new Vector3(40f, 7.5f, 1f)),
                 ("Divider", new Vector3(0f, 2.75f, 0f), new Vector3(32f, 7.5f, 1f)),
             }) Slab(name, go.transform, pos, size, InteriorLayer);
+            foreach (var slab in go.GetComponentsInChildren<BoxCollider>(true)) Shape(slab.gameObject, slab.size, Vector3.zero);
             Volume("RoomSouth", go.transform, new Vector3(0f, 2.75f, -15f), new Vector3(40f, 6.5f, 29f)).AddComponent<Room>();
             Volume("RoomNorth", go.transform, new Vector3(0f, 2.75f, 15f), new Vector3(40f, 6.5f, 29f)).AddComponent<Room>();
             var door = new GameObject("Door");
