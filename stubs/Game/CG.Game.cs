@@ -51,7 +51,10 @@ namespace CG.Game
             DestinationSector = null;
         }
     }
+}
 
+namespace ToolClasses
+{
     /// <summary>The game's own values.</summary>
     public static class CloneStarConstants
     {

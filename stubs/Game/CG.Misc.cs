@@ -269,13 +269,13 @@ namespace CG.GameLoopStateMachine.GameStates
         public override void OnEnter()
         {
             SceneManager.sceneLoaded += OnSceneLoaded;
-            SceneManager.LoadScene(CG.Game.CloneStarConstants.LoadingScreenSceneIndex, LoadSceneMode.Additive);
+            SceneManager.LoadScene(ToolClasses.CloneStarConstants.LoadingScreenSceneIndex, LoadSceneMode.Additive);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            if (scene.buildIndex != CG.Game.CloneStarConstants.LoadingScreenSceneIndex) return;
+            if (scene.buildIndex != ToolClasses.CloneStarConstants.LoadingScreenSceneIndex) return;
             SceneManager.sceneLoaded -= OnSceneLoaded;
             GameStateMachine.Instance.ChangeState<GSTally>();
         }
