@@ -125,6 +125,10 @@ namespace VoidGuns.Example
                 case "frames": Frames(a.Length > 0 ? int.Parse(a[0]) : 1); break;
                 case "screen": foreach (string s in Screen()) Say(s); break;
                 case "status": Say(Status()); break;
+                case "players":
+                    foreach (var p in PhotonNetwork.PlayerList.Select(p => ClientGame.Current?.GetPlayer(p.ActorNumber)).Where(p => p != null))
+                        Say(string.Format(CultureInfo.InvariantCulture, "{0}: at {1}, health {2:0}/{3:0}{4}", p.name, p.transform.position.ToString("0.0", CultureInfo.InvariantCulture), p.HitPoints, p.MaxHitPoints.Value, p.IsDead ? " (dead)" : ""));
+                    break;
                 case "press": InputState.Press(Control(a[0])); Frames(2); break;
                 case "hold": InputState.Hold(Control(a[0])); Frames(1); break;
                 case "release": InputState.Release(Control(a[0])); Frames(1); break;
