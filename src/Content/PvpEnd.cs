@@ -92,8 +92,7 @@ namespace VoidGuns.Content
                 y += rowH + 2 * s;
             }
             // The host ends the session 20 s after the match ended.
-            double now = Photon.Pun.PhotonNetwork.InRoom ? Photon.Pun.PhotonNetwork.Time : Time.timeAsDouble;
-            int left = Mathf.Max(0, Mathf.CeilToInt((float)(PvpScore.EndedAt + 20 - now)));
+            int left = Mathf.Max(0, Mathf.CeilToInt((float)(PvpScore.EndedAt + 20 - PvpPhase.Now)));
             GUI.color = new Color(1f, 1f, 1f, 0.8f);
             GUI.Label(new Rect(x, y + 20 * s, w, 30 * s), $"Back to the hub in {left} s", footer);
             GUI.color = prev;
