@@ -41,6 +41,17 @@ namespace VoidGuns.Tests
         }
 
         [Fact]
+        public void HoldingTheTriggerOnTheRifleJamsItOnExactlyItsOverheatShotsShot()
+        {
+            Blaster gun = Game.Hold("challenger");
+            float charge = gun.Charge;
+            Game.Do("hold left");
+            Game.Until(() => gun.Overheated, 5);
+            Game.Do("release left");
+            Assert.Equal(gun.Def.OverheatShots.Value, charge - gun.Charge);
+        }
+
+        [Fact]
         public void AKineticGunWithAnEmptyMagazineDoesNotFireUntilReloaded()
         {
             Blaster gun = Game.Hold("revolver");

@@ -25,12 +25,12 @@ namespace VoidGuns.Tests
             _ = Host;
             // Whatever ran before left no exception in any frame.
             Assert.Empty(EngineLoop.Errors);
-            // A plain run: a match or a pinned arena is left for the hub, and the hub for a new run.
+            // The room's host again, then a plain run: a match or a pinned arena is left for the hub, and the hub for a new run.
+            Photon.Pun.PhotonNetwork.SetMasterClient(Photon.Pun.PhotonNetwork.LocalPlayer);
             if (PvpMatch.Match != null || PvpMaps.Pin != null) { Do("hub"); Host.Wait(3); }
             if (GameSessionManager.InHub) { CG.Game.StandInGame.StartRun(null); Host.Frames(10); }
             if (Me.Payload != null) Me.Carrier.TryReleaseCarryable();
-            // Alone in the room again, as its host.
-            Photon.Pun.PhotonNetwork.SetMasterClient(Photon.Pun.PhotonNetwork.LocalPlayer);
+            // Alone in the room again.
             foreach (var other in Photon.Pun.PhotonNetwork.PlayerListOthers)
             {
                 Photon.Pun.PhotonNetwork.RemovePlayer(other);

@@ -199,6 +199,16 @@ namespace VoidGuns.Tests
         }
 
         [Fact]
+        public void AClientsEndScreenCountsDownFromTheHostsEndMessage()
+        {
+            Pvp.Start(PvpMatch.ModeName, "Rival");
+            Game.Do("client");
+            Game.Do("from Rival PvpScoreMessage 5");
+            Game.Host.Wait(5);
+            Assert.Contains(Game.Host.Screen(), l => l.StartsWith("label \"Back to the hub in 15 s\""));
+        }
+
+        [Fact]
         public void ReturnToHubInTheEscapeMenuEndsTheMatchAtOnce()
         {
             Pvp.Start(PvpMatch.ModeName);

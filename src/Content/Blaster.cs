@@ -532,8 +532,9 @@ namespace VoidGuns.Content
             if (GunCharger.Enabled.Value && !PvpMaps.Active) Charge = Mathf.Max(0f, Charge - 1f);
             if (Def.Kinetic) { Magazine--; if (Magazine <= 0) StartReload(); }
             // Each shot adds one OverheatShots share; with 20 shots the gun jams on the twentieth.
+            // Float shares can sum to just under 1, so it jams within half a share of full.
             Overheat = Mathf.Min(1f, Overheat + 1f / Mathf.Max(1f, Def.OverheatShots.Value));
-            if (Overheat >= 1f) { Overheated = true; ShotEffects.PlayLocal("weapon-jam", 0.49f); }
+            if (Overheat >= 1f - 0.5f / Mathf.Max(1f, Def.OverheatShots.Value)) { Overheated = true; ShotEffects.PlayLocal("weapon-jam", 0.49f); }
         }
 
         // Vents a jammed gun over the vent time; otherwise cools once firing has

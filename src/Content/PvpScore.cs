@@ -209,7 +209,7 @@ namespace VoidGuns.Content
             Scores.Clear();
             foreach (var kv in scores) Scores[kv.Key] = kv.Value;
             EndsAt = endsAt;
-            if (ended && !Ended) { Ended = true; PvpEnd.Begin(); }
+            if (ended && !Ended) { Ended = true; EndedAt = Now; PvpEnd.Begin(); }
         }
 
         // ---- per frame ----
