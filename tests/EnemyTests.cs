@@ -29,6 +29,29 @@ namespace VoidGuns.Tests
         }
 
         [Fact]
+        public void ATrooperShotFromBeyondItsAggroRangeTurnsOnTheShooter()
+        {
+            Game.Reset();
+            float aggro = TrooperSettings.AggroRange.Value;
+            TrooperSettings.AggroRange.Value = 10f;
+            try
+            {
+                // The trooper stands 17 m down the deck, out of its aggro range; a shot from here
+                // draws it, so it fires back.
+                Game.Me.transform.position = new Vector3(-6f, 0f, -17f);
+                int id = VoidGunsApi.Spawn("trooper", new Vector3(-6f, 0f, 0f), Quaternion.Euler(0f, 180f, 0f));
+                Game.Host.Wait(1f);
+                Assert.Equal(Game.Me.MaxHitPoints.Value, Game.Me.HitPoints);
+                Enemies.HostDamage(id, 1f);
+                Game.Until(() => Game.Me.HitPoints < Game.Me.MaxHitPoints.Value, 2);
+            }
+            finally
+            {
+                TrooperSettings.AggroRange.Value = aggro;
+            }
+        }
+
+        [Fact]
         public void DamageToZeroKillsDropsAndRemovesTheEnemy()
         {
             Game.Reset();

@@ -251,6 +251,10 @@ namespace VoidGuns.Tests
                 }
                 else Game.Do(string.Format(System.Globalization.CultureInfo.InvariantCulture, "from Rival PvpBombMessage 0 0 {0:0.0##} {1:0.0##} {2:0.0##}", state.Sites[0].x, state.Sites[0].y, state.Sites[0].z));
                 Assert.Equal("planted", PvpBomb.Current.Bomb);
+                // Only the planted site's ring turns red.
+                Game.Host.Frames(1);
+                Color Ring(string site) => GameObject.Find("VoidGuns_BombSite" + site).GetComponent<LineRenderer>().sharedMaterial.GetColor("_UnlitColor");
+                Assert.Equal((new Color(1f, 0.25f, 0.15f), new Color(1f, 0.75f, 0.2f)), (Ring("A"), Ring("B")));
                 Game.Until(() => !PvpProtection.Active, 10);
                 defender.transform.position = siteA + Vector3.right * 2f;
                 Game.Until(() => PvpBomb.Current.Phase == "post", PvpBomb.BombTimer.Value + 1f);

@@ -1,3 +1,4 @@
+using System.Linq;
 using CG.Game.Player;
 using UnityEngine;
 
@@ -84,9 +85,9 @@ namespace VoidGuns.Content
                     return;
                 }
             }
-            // Hits come back from RaycastAll in no set order, so the first entry that isn't
-            // skipped ends the bolt, not necessarily the nearest one.
-            foreach (var hit in Physics.RaycastAll(before, dir, distance, Enemies.SightMask, QueryTriggerInteraction.Ignore))
+            // Hits come back from RaycastAll in no set order, so they are sorted: the nearest one
+            // that isn't skipped ends the bolt.
+            foreach (var hit in Physics.RaycastAll(before, dir, distance, Enemies.SightMask, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
             {
                 // Enemies and players are ignored by the raycast: players are handled by the
                 // capsule test above, and enemies never block their own side's bolts.

@@ -251,6 +251,7 @@ namespace VoidGuns.Content
         {
             RuntimeAssetTable table = DataTable<RuntimeAssetTable>.Instance;
             var done = new List<string>();
+            bool listed = false;
             foreach ((string ship, FabricatorUpgradeData data) in new[]
                 { ("Survivor", table.SurvivorFabricatorData), ("Endless", table.EndlessFabricatorData) })
             {
@@ -260,6 +261,7 @@ namespace VoidGuns.Content
                     CraftableDataList list = data.FabricatorTiers[i].CraftableDataList;
                     if (list == null) continue;
                     if (!list.Craftables.Any(item => item != null && item.AssetGuid == beside)) continue;
+                    listed = true;
                     // Skipped when the gun is already listed, so repeat calls never add a
                     // duplicate.
                     if (list.Craftables.Any(item => item != null && item.AssetGuid == guid)) continue;
@@ -269,7 +271,7 @@ namespace VoidGuns.Content
                     done.Add(ship + " " + i);
                 }
             }
-            return done.Count > 0 ? "beside it on tiers " + string.Join(", ", done)
+            return listed ? "beside it on tiers " + string.Join(", ", done)
                 : "(it isn't listed) " + OfferFromStart(guid);
         }
 

@@ -48,6 +48,8 @@ namespace VoidGuns.Content
                 if (obj == null) { gone.Add(entry.Key); continue; }
 
                 var player = PlayerOf(entry.Key);
+                // Outside a room another actor's entry is left from the room: dropped with its mesh.
+                if (player == null && !Photon.Pun.PhotonNetwork.InRoom) { UnityEngine.Object.Destroy(obj); gone.Add(entry.Key); continue; }
                 var animator = player != null ? HumanAnimator(player) : null;
                 // Hidden rather than removed while the body is missing or dead, so it returns
                 // without a new message.
@@ -85,9 +87,10 @@ namespace VoidGuns.Content
 
         private static CG.Game.Player.Player PlayerOf(int actor)
         {
-            // Outside a room, actor 0 or any actor is the local player.
-            if (!Photon.Pun.PhotonNetwork.InRoom || actor == 0) return CG.Game.Player.LocalPlayer.Instance; // yourself
-            if (CG.Game.ClientGame.Current == null) return null;
+            // Actor 0, or outside a room the local actor, is the local player; no other actor has
+            // a body outside a room.
+            if (actor == 0 || !Photon.Pun.PhotonNetwork.InRoom && actor == Photon.Pun.PhotonNetwork.LocalPlayer?.ActorNumber) return CG.Game.Player.LocalPlayer.Instance; // yourself
+            if (!Photon.Pun.PhotonNetwork.InRoom || CG.Game.ClientGame.Current == null) return null;
             return CG.Game.ClientGame.Current.GetPlayer(actor);
         }
 

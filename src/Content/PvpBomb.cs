@@ -596,7 +596,7 @@ namespace VoidGuns.Content
                 var line = rings[site];
                 // Red once that site's bomb is out, so there's no doubt which one it is.
                 var color = state.Bomb == "planted" && state.Site == site ? new Color(1f, 0.25f, 0.15f) : new Color(1f, 0.75f, 0.2f);
-                line.sharedMaterial = Unlit(ref ringMaterial, "VoidGuns_BombRing", color, 6f);
+                line.sharedMaterial = Unlit(ref ringMaterials[site], "VoidGuns_BombRing", color, 6f);
                 line.startWidth = line.endWidth = 0.08f;
                 var center = SiteWorld(state, site);
                 var up = arena.up;
@@ -662,7 +662,8 @@ namespace VoidGuns.Content
         private static string action;
         private static bool requested;
         private static GameObject bomb;
-        private static Material ringMaterial;
+        /// <summary>One per site, since Unlit rewrites a cached material's colour on every call.</summary>
+        private static readonly Material[] ringMaterials = new Material[2];
         private static Material bombMaterial;
         private static Material lightMaterial;
         private static Transform bombLight;

@@ -117,7 +117,7 @@ namespace VoidGuns.Content
         {
             get
             {
-                if (!PhotonNetwork.InRoom) return null;
+                if (!PhotonNetwork.InRoom) return offline;
                 // The host's own word stands once it has set one; everyone else reads the
                 // room, falling back to what was last set here.
                 if (PhotonNetwork.IsMasterClient && owned) return offline;

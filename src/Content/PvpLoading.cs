@@ -244,13 +244,13 @@ internal static class PvpMapInfo {
     /// The picture is saved as <c>Maps/&lt;key&gt;.png</c>.</summary>
     public static System.Collections.IEnumerator Capture(string key) {
         Plugin.HideOverlay = true;
-        // Each root's own display value is remembered, so roots that were already hidden stay
-        // hidden after the capture.
-        var hidden = new List<(VisualElement root, DisplayStyle shown)>();
+        // Each root's own inline display style is remembered, so roots that were already hidden
+        // (inline or by their stylesheet) stay hidden after the capture.
+        var hidden = new List<(VisualElement root, StyleEnum<DisplayStyle> shown)>();
         foreach (var doc in UnityEngine.Object.FindObjectsOfType<UIDocument>()) {
             var root = doc != null ? doc.rootVisualElement : null;
             if (root == null) continue;
-            hidden.Add((root, root.style.display.value));
+            hidden.Add((root, root.style.display));
             root.style.display = DisplayStyle.None;
         }
         // One frame has to pass for the hidden layout to take effect.

@@ -61,6 +61,8 @@ internal static class PvpMaps
                 catch (System.Exception e)
                 {
                     Plugin.Log.LogWarning($"PvP: couldn't read {FilePath}: {e.Message}");
+                    // A file that can't be parsed is kept beside it, since the next Save writes over it.
+                    if (e is Newtonsoft.Json.JsonException) System.IO.File.Copy(FilePath, FilePath + ".bak", true);
                 }
                 file ??= new MapFile();
                 // Bundled maps are merged only into memory, but the next Save writes them into the
@@ -1167,7 +1169,7 @@ internal static class PvpMaps
 
     /// <summary>The pinned map(s): on the host that pinned them its own value, otherwise the room
     /// property, falling back to the local one.</summary>
-    public static string Pin => !PhotonNetwork.InRoom ? null
+    public static string Pin => !PhotonNetwork.InRoom ? offlinePin
         : PhotonNetwork.IsMasterClient && pinOwned
             ? offlinePin
             : ((Photon.Realtime.RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(RoomKey, out var value) && value is string text

@@ -77,7 +77,7 @@ internal static class PvpMatch
         {
             if (!PhotonNetwork.InRoom)
             {
-                return null;
+                return offlineMatch;
             }
             // While the host owns the match, its own value wins over the room property, which may
             // still hold the previous value until SetCustomProperties comes back.

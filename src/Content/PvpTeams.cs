@@ -39,7 +39,7 @@ namespace VoidGuns.Content
         {
             get
             {
-                if (!PhotonNetwork.InRoom) return null;
+                if (!PhotonNetwork.InRoom) return offlineTeams;
                 // The master answers from its own copy first, so a table it just wrote is used
                 // before the room property update comes back.
                 if (PhotonNetwork.IsMasterClient && offlineTeams != null) return offlineTeams;

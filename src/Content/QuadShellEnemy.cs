@@ -450,8 +450,9 @@ namespace VoidGuns.Content
             if (Time.time >= nextGravityCheck) { nextGravityCheck = Time.time + 1f; UpdateGravity(); }
             float range = QuadShellSettings.AggroRange.Value;
             // The drop-off range is wider than the pick-up range: the squared distance is allowed
-            // 1.5 times range squared, so a target is kept out to about 1.22 times the range.
-            if (target != null && (target.IsDead || (Enemies.Chest(target) - position).sqrMagnitude > range * range * 1.5f)) target = null;
+            // 4 times range squared, so a target is kept out to twice the range, as far as
+            // HostOnDamaged searches.
+            if (target != null && (target.IsDead || (Enemies.Chest(target) - position).sqrMagnitude > range * range * 4f)) target = null;
             target = Enemies.Retarget(this, eyePos, range, target);
             bool seen = target != null && Enemies.InSight(eyePos, target, this);
             lostSight = seen ? 0f : lostSight + dt;

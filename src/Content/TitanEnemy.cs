@@ -225,8 +225,8 @@ namespace VoidGuns.Content
             for (int i = 0; i < feet.Length; i++)
             {
                 if (feet[i] == null) continue;
-                // Foot height in the animator's space, at model scale.
-                float h = animator.transform.InverseTransformPoint(feet[i].position).y / scale;
+                // Foot height in the animator's space, which already undoes the model scale.
+                float h = animator.transform.InverseTransformPoint(feet[i].position).y;
                 // The gap between 0.12 and 0.06 is hysteresis: a foot has to rise clearly before
                 // its next touchdown counts, so a foot jittering near the ground plays one step,
                 // not many.
@@ -482,9 +482,9 @@ namespace VoidGuns.Content
             var pos = Position;
             var sight = eye.position;
             float range = TitanSettings.AggroRange.Value;
-            // A target is dropped beyond about 1.22 times aggro range (the square root of 1.5),
+            // A target is dropped beyond twice the aggro range, as far as HostOnDamaged searches,
             // wider than the pickup range, so it isn't dropped and re-picked at the edge.
-            if (target != null && (target.IsDead || (Enemies.Chest(target) - pos).sqrMagnitude > range * range * 1.5f))
+            if (target != null && (target.IsDead || (Enemies.Chest(target) - pos).sqrMagnitude > range * range * 4f))
                 target = null;
             target = Enemies.Retarget(this, sight, range, target);
             bool seen = target != null && Enemies.InSight(sight, target, this);

@@ -497,9 +497,10 @@ namespace VoidGuns.Content
             // side of a wall isn't "seen".
             {
                 float range = TrooperSettings.AggroRange.Value;
-                // The squared comparison with 1.5 means a target is dropped beyond about 1.22× the
-                // aggro range. This gives some hysteresis against retargeting.
-                if (target != null && (target.IsDead || (Enemies.Chest(target) - position).sqrMagnitude > range * range * 1.5f))
+                // The squared comparison with 4 means a target is dropped beyond twice the aggro
+                // range, as far as HostOnDamaged searches. This gives some hysteresis against
+                // retargeting.
+                if (target != null && (target.IsDead || (Enemies.Chest(target) - position).sqrMagnitude > range * range * 4f))
                     target = null;
                 target = Enemies.Retarget(this, eyePoint, range, target);
             }
