@@ -197,9 +197,9 @@ namespace VoidGuns.Content
             }
             if (next != null)
             {
-                // Only a fresh target resets the velocity estimate; changing from one target to
-                // another keeps it.
-                if (target == null)
+                // A fresh target, or a change to another one (somewhere else), resets the velocity
+                // estimate; the same target keeps it.
+                if (target == null || target() != next())
                 {
                     lastTargetPosition = next();
                     targetVelocity = Vector3.zero;
