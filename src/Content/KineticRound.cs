@@ -32,14 +32,14 @@ internal static class KineticRound
     public static bool Play(Vector3 start, Vector3 end, Transform frame, GunDef gun)
     {
         GameObject template = Template();
-        if ((UnityEngine.Object)template == (UnityEngine.Object)null)
+        if (template == null)
             return false;
 
-        GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(template);
-        ((UnityEngine.Object)gameObject).name = "VoidGuns_KineticRound";
+        GameObject gameObject = UnityEngine.Object.Instantiate(template);
+        gameObject.name = "VoidGuns_KineticRound";
         // With a frame, the round is parented to it and both endpoints become local to it, so the
         // flight follows a moving ship instead of being left behind.
-        if ((UnityEngine.Object)frame != (UnityEngine.Object)null)
+        if (frame != null)
         {
             gameObject.transform.SetParent(frame, false);
             start = frame.InverseTransformPoint(start);
@@ -48,15 +48,12 @@ internal static class KineticRound
         gameObject.transform.localPosition = start;
         // The template's local forward is the round's own travel direction,
         // so the aim direction is used as-is.
-        Vector3 lhs = end - start;
+        Vector3 direction = end - start;
         // A zero-length shot has no direction; LookRotation would complain, so identity is used.
-        gameObject.transform.localRotation = lhs.sqrMagnitude > 1E-06f ? Quaternion.LookRotation(lhs) : Quaternion.identity;
-        float num = Plugin.KineticRoundScale.Value * gun.RoundScale;
-        Transform transform = gameObject.transform;
-        Vector3 localScale;
+        gameObject.transform.localRotation = direction.sqrMagnitude > 1E-06f ? Quaternion.LookRotation(direction) : Quaternion.identity;
+        float scale = Plugin.KineticRoundScale.Value * gun.RoundScale;
         // The stretch lengthens the round along its travel axis only.
-        localScale = new Vector3(num, num, num * Plugin.KineticRoundStretch.Value);
-        transform.localScale = localScale;
+        gameObject.transform.localScale = new Vector3(scale, scale, scale * Plugin.KineticRoundStretch.Value);
         gameObject.SetActive(true);
         // Speed is floored at 20 so a low or zero setting cannot stretch a flight out or divide by
         // zero; at 20 units a second a 100-unit shot takes 5 seconds.
@@ -69,38 +66,38 @@ internal static class KineticRound
     {
         // A cached template or a finished search both return at once, so a null template stays
         // null until restart.
-        if ((UnityEngine.Object)template != (UnityEngine.Object)null || looked)
+        if (template != null || looked)
             return template;
         looked = true;
         try
         {
             // Candidates are ordered turret variants first, then non-Heavy names, then by name, so
             // the same round is chosen every time.
-            foreach (ResourceAssets.CompositeWeaponDataDef compositeWeaponDataDef in ResourceAssets.ResourceAssetContainer<ResourceAssets.CompositeWeaponDataContainer, Gameplay.CompositeWeapons.CompositeWeaponData, ResourceAssets.CompositeWeaponDataDef>.Instance.AssetDescriptions.Where<ResourceAssets.CompositeWeaponDataDef>((Func<ResourceAssets.CompositeWeaponDataDef, bool>)(def =>
+            foreach (ResourceAssets.CompositeWeaponDataDef compositeWeaponDataDef in ResourceAssets.ResourceAssetContainer<ResourceAssets.CompositeWeaponDataContainer, Gameplay.CompositeWeapons.CompositeWeaponData, ResourceAssets.CompositeWeaponDataDef>.Instance.AssetDescriptions.Where(def =>
             {
-                UnityEngine.Object asset = ((ResourceAssets.ResourceAssetDef<Gameplay.CompositeWeapons.CompositeWeaponData>)def)?.Asset;
-                return asset != (UnityEngine.Object)null && asset.name.IndexOf("Kinetic_Gatling", StringComparison.OrdinalIgnoreCase) >= 0;
-            })).OrderBy<ResourceAssets.CompositeWeaponDataDef, int>((Func<ResourceAssets.CompositeWeaponDataDef, int>)(def => ((ResourceAssets.ResourceAssetDef<Gameplay.CompositeWeapons.CompositeWeaponData>)def).Asset.name.StartsWith("Turret_", StringComparison.OrdinalIgnoreCase) ? 0 : 1)).ThenBy<ResourceAssets.CompositeWeaponDataDef, int>((Func<ResourceAssets.CompositeWeaponDataDef, int>)(def => ((ResourceAssets.ResourceAssetDef<Gameplay.CompositeWeapons.CompositeWeaponData>)def).Asset.name.IndexOf("Heavy", StringComparison.OrdinalIgnoreCase) >= 0 ? 1 : 0)).ThenBy<ResourceAssets.CompositeWeaponDataDef, string>((Func<ResourceAssets.CompositeWeaponDataDef, string>)(def => ((ResourceAssets.ResourceAssetDef<Gameplay.CompositeWeapons.CompositeWeaponData>)def).Asset.name)).ToList<ResourceAssets.CompositeWeaponDataDef>())
+                UnityEngine.Object asset = def?.Asset;
+                return asset != null && asset.name.IndexOf("Kinetic_Gatling", StringComparison.OrdinalIgnoreCase) >= 0;
+            }).OrderBy(def => def.Asset.name.StartsWith("Turret_", StringComparison.OrdinalIgnoreCase) ? 0 : 1).ThenBy(def => def.Asset.name.IndexOf("Heavy", StringComparison.OrdinalIgnoreCase) >= 0 ? 1 : 0).ThenBy(def => def.Asset.name).ToList())
             {
-                UnityEngine.Object asset = ((ResourceAssets.ResourceAssetDef<Gameplay.CompositeWeapons.CompositeWeaponData>)compositeWeaponDataDef).Asset.Data?.ProjectileElement?.Asset;
+                UnityEngine.Object asset = compositeWeaponDataDef.Asset.Data?.ProjectileElement?.Asset;
                 // The projectile element may be a GameObject or a component on one; both are
                 // accepted.
                 GameObject gameObject = asset as GameObject ?? (asset as Component)?.gameObject;
-                if (!((UnityEngine.Object)gameObject == (UnityEngine.Object)null))
+                if (gameObject != null)
                 {
                     template = Strip(gameObject);
-                    Plugin.Log.LogInfo((object)("Kinetic rounds: " + ((UnityEngine.Object)gameObject).name + " from " + ((UnityEngine.Object)((ResourceAssets.ResourceAssetDef<Gameplay.CompositeWeapons.CompositeWeaponData>)compositeWeaponDataDef).Asset).name + "; visuals: " + string.Join(", ", template.GetComponentsInChildren<Component>(true).Select<Component, string>((Func<Component, string>)(c => ((object)c).GetType().Name)).Distinct<string>())));
+                    Plugin.Log.LogInfo("Kinetic rounds: " + gameObject.name + " from " + compositeWeaponDataDef.Asset.name + "; visuals: " + string.Join(", ", template.GetComponentsInChildren<Component>(true).Select(c => c.GetType().Name).Distinct()));
                     return template;
                 }
             }
-            Plugin.Log.LogWarning((object)"Kinetic rounds: no kinetic gatling projectile found; using the plain tracer");
+            Plugin.Log.LogWarning("Kinetic rounds: no kinetic gatling projectile found; using the plain tracer");
         }
         catch (Exception ex)
         {
-            Plugin.Log.LogWarning((object)string.Format("Kinetic rounds: {0}", (object)ex));
+            Plugin.Log.LogWarning(string.Format("Kinetic rounds: {0}", ex));
             // Any failure leaves no template and, because the search is marked done, is logged
             // only once.
-            template = (GameObject)null;
+            template = null;
         }
         return template;
     }
@@ -111,15 +108,15 @@ internal static class KineticRound
     /// </summary>
     private static GameObject Strip(GameObject prefab)
     {
-        GameObject gameObject1 = new GameObject("VoidGuns_KineticRoundHolder");
-        gameObject1.SetActive(false);
-        UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object)gameObject1);
-        GameObject go = UnityEngine.Object.Instantiate<GameObject>(prefab, gameObject1.transform);
-        ((UnityEngine.Object)go).name = "VoidGuns_KineticRoundTemplate";
+        GameObject holder = new GameObject("VoidGuns_KineticRoundHolder");
+        holder.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(holder);
+        GameObject go = UnityEngine.Object.Instantiate(prefab, holder.transform);
+        go.name = "VoidGuns_KineticRoundTemplate";
         // Scripts go first, since they may depend on the joints, bodies and colliders removed
         // after them.
         foreach (MonoBehaviour monoBehaviour in go.GetComponentsInChildren<MonoBehaviour>(true))
-            UnityEngine.Object.DestroyImmediate((UnityEngine.Object)monoBehaviour);
+            UnityEngine.Object.DestroyImmediate(monoBehaviour);
         // Joints must go before Rigidbodies, which they require.
         foreach (UnityEngine.Object component in go.GetComponentsInChildren<Joint>(true))
             UnityEngine.Object.DestroyImmediate(component);
@@ -129,25 +126,25 @@ internal static class KineticRound
             UnityEngine.Object.DestroyImmediate(component);
         foreach (UnityEngine.Object light in go.GetComponentsInChildren<Light>(true))
             UnityEngine.Object.DestroyImmediate(light);
-        List<MeshFilter> list = go.GetComponentsInChildren<MeshFilter>(true).Where<MeshFilter>((Func<MeshFilter, bool>)(m => (UnityEngine.Object)m.sharedMesh != (UnityEngine.Object)null)).ToList<MeshFilter>();
+        List<MeshFilter> meshFilters = go.GetComponentsInChildren<MeshFilter>(true).Where(m => m.sharedMesh != null).ToList();
         // Non-round meshes lose their renderer only when some elongated piece exists; otherwise
         // everything is kept so the round is never invisible.
-        if (list.Any<MeshFilter>(IsRound))
+        if (meshFilters.Any(IsRound))
         {
-            foreach (MeshFilter meshFilter in list.Where<MeshFilter>((Func<MeshFilter, bool>)(m => !IsRound(m))))
+            foreach (MeshFilter meshFilter in meshFilters.Where(m => !IsRound(m)))
             {
-                Plugin.Log.LogInfo((object)string.Format("Kinetic rounds: dropped the round glow {0} ({1})", (object)((UnityEngine.Object)meshFilter).name, (object)meshFilter.sharedMesh.bounds.size));
-                UnityEngine.Object.DestroyImmediate((UnityEngine.Object)((Component)meshFilter).GetComponent<MeshRenderer>());
+                Plugin.Log.LogInfo(string.Format("Kinetic rounds: dropped the round glow {0} ({1})", meshFilter.name, meshFilter.sharedMesh.bounds.size));
+                UnityEngine.Object.DestroyImmediate(meshFilter.GetComponent<MeshRenderer>());
             }
         }
         foreach (UnityEngine.Object particleSystemRenderer in go.GetComponentsInChildren<ParticleSystemRenderer>(true))
-            Plugin.Log.LogInfo((object)("Kinetic rounds: particles " + ((UnityEngine.Object)particleSystemRenderer).name));
+            Plugin.Log.LogInfo("Kinetic rounds: particles " + particleSystemRenderer.name);
         // Trails are scaled by the global setting only, as their width does not follow the
         // transform scale; the per-gun factor applies to the transform alone.
-        float num = Plugin.KineticRoundScale.Value;
+        float scale = Plugin.KineticRoundScale.Value;
         foreach (TrailRenderer component in go.GetComponentsInChildren<TrailRenderer>(true))
         {
-            component.widthMultiplier *= num;
+            component.widthMultiplier *= scale;
             // Trails are capped at 0.12 seconds so a long game trail does not linger behind a
             // short flight.
             component.time = Mathf.Min(component.time, 0.12f);
@@ -162,10 +159,10 @@ internal static class KineticRound
             component.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         // Unparented and deactivated before the holder is destroyed, so the template survives
         // while the holder's Destroy is deferred.
-        go.transform.SetParent((Transform)null, false);
+        go.transform.SetParent(null, false);
         go.SetActive(false);
-        UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object)go);
-        UnityEngine.Object.Destroy((UnityEngine.Object)gameObject1);
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        UnityEngine.Object.Destroy(holder);
         return go;
     }
 
@@ -175,12 +172,12 @@ internal static class KineticRound
     /// </summary>
     internal static bool IsRound(MeshFilter m)
     {
-        Vector3 b = Vector3.Scale(m.sharedMesh.bounds.size, ((Component)m).transform.lossyScale);
-        float num = Mathf.Max(new float[3] { b.x, b.y, b.z });
+        Vector3 b = Vector3.Scale(m.sharedMesh.bounds.size, m.transform.lossyScale);
+        float maxDimension = Mathf.Max(b.x, b.y, b.z);
         // The shortest side is floored at 0.0001 so a flat mesh does not divide by zero; a 0.1 by
         // 0.1 by 0.3 piece gives 3 and counts.
         float minDimension = Mathf.Max(0.0001f, Mathf.Min(b.x, Mathf.Min(b.y, b.z)));
-        return num / minDimension > 2.5f;
+        return maxDimension / minDimension > 2.5f;
     }
 
     private sealed class Flight : MonoBehaviour
@@ -196,38 +193,38 @@ internal static class KineticRound
 
         public void Init(Vector3 start, Vector3 end, float speed)
         {
-            this.from = start;
-            this.to = end;
+            from = start;
+            to = end;
             // At least 0.02 seconds, so a shot with equal ends still lasts a frame or two.
-            this.duration = Mathf.Max(0.02f, Vector3.Distance(start, end) / speed);
+            duration = Mathf.Max(0.02f, Vector3.Distance(start, end) / speed);
         }
 
         private void Update()
         {
-            if ((double)this.fade >= 0.0)
+            if (fade >= 0f)
             {
-                this.fade += Time.deltaTime;
-                if ((double)this.fade > 0.35)
-                    UnityEngine.Object.Destroy((UnityEngine.Object)((Component)this).gameObject);
+                fade += Time.deltaTime;
+                if (fade > 0.35f)
+                    UnityEngine.Object.Destroy(gameObject);
             }
             else
             {
-                this.age += Time.deltaTime;
-                float t = Mathf.Clamp01(this.age / this.duration);
-                ((Component)this).transform.localPosition = Vector3.Lerp(this.from, this.to, t);
+                age += Time.deltaTime;
+                float t = Mathf.Clamp01(age / duration);
+                transform.localPosition = Vector3.Lerp(from, to, t);
                 // On arrival, renderers other than trails are hidden and particles stop emitting,
                 // so trails and live particles can die out over 0.35 seconds before the object is
                 // destroyed.
-                if ((double)t < 1.0)
+                if (t < 1f)
                     return;
-                foreach (Renderer componentsInChild in ((Component)this).GetComponentsInChildren<Renderer>())
+                foreach (Renderer renderer in GetComponentsInChildren<Renderer>())
                 {
-                    if (!(componentsInChild is TrailRenderer))
-                        componentsInChild.enabled = false;
+                    if (!(renderer is TrailRenderer))
+                        renderer.enabled = false;
                 }
-                foreach (ParticleSystem componentsInChild in ((Component)this).GetComponentsInChildren<ParticleSystem>())
-                    componentsInChild.Stop(true, ParticleSystemStopBehavior.StopEmitting);
-                this.fade = 0.0f;
+                foreach (ParticleSystem particles in GetComponentsInChildren<ParticleSystem>())
+                    particles.Stop(true, ParticleSystemStopBehavior.StopEmitting);
+                fade = 0f;
             }
         }
     }
