@@ -27,10 +27,10 @@ internal static class PersonalShield
 
     public static void Bind(ConfigFile config)
     {
-        MediumShare = config.Bind<float>("Shield", "MediumShare", 0.25f, new ConfigDescription("A medium shield's size, as a share of your maximum health.", (AcceptableValueBase)new AcceptableValueRange<float>(0.0f, 2f), Array.Empty<object>()));
-        HeavyShare = config.Bind<float>("Shield", "HeavyShare", 0.5f, new ConfigDescription("A heavy shield's size, as a share of your maximum health.", (AcceptableValueBase)new AcceptableValueRange<float>(0.0f, 2f), Array.Empty<object>()));
-        MediumDrop = config.Bind<float>("Shield", "MediumDropChance", 0.1f, new ConfigDescription("Chance a killed enemy drops a medium shield cell (Titans and the Warden: double).", (AcceptableValueBase)new AcceptableValueRange<float>(0.0f, 1f), Array.Empty<object>()));
-        HeavyDrop = config.Bind<float>("Shield", "HeavyDropChance", 0.03f, new ConfigDescription("Chance a killed enemy drops a heavy shield cell instead (Titans and the Warden: double).", (AcceptableValueBase)new AcceptableValueRange<float>(0.0f, 1f), Array.Empty<object>()));
+        MediumShare = config.Bind<float>("Shield", "MediumShare", 0.25f, new ConfigDescription("A medium shield's size, as a share of your maximum health.", new AcceptableValueRange<float>(0.0f, 2f)));
+        HeavyShare = config.Bind<float>("Shield", "HeavyShare", 0.5f, new ConfigDescription("A heavy shield's size, as a share of your maximum health.", new AcceptableValueRange<float>(0.0f, 2f)));
+        MediumDrop = config.Bind<float>("Shield", "MediumDropChance", 0.1f, new ConfigDescription("Chance a killed enemy drops a medium shield cell (Titans and the Warden: double).", new AcceptableValueRange<float>(0.0f, 1f)));
+        HeavyDrop = config.Bind<float>("Shield", "HeavyDropChance", 0.03f, new ConfigDescription("Chance a killed enemy drops a heavy shield cell instead (Titans and the Warden: double).", new AcceptableValueRange<float>(0.0f, 1f)));
         // No range limit is set, unlike the other shield settings.
         RefillMultiplier = config.Bind<float>("Shield", "RefillMultiplier", 2f, "A kill refills your shield by this many times the percent it heals you (user: double).");
     }
@@ -47,17 +47,16 @@ internal static class PersonalShield
         get
         {
             LocalPlayer instance = LocalPlayer.Instance;
-            double num;
-            if (!((UnityEngine.Object)instance != (UnityEngine.Object)null))
+            float maxHealth;
+            if (instance == null)
             {
-                num = 1.0;
+                maxHealth = 1f;
             }
             else
             {
-                ModifiablePrimitive<float, FloatModifier> maxHitPoints = ((OrbitObject)instance).MaxHitPoints;
-                num = UnityEngine.Mathf.Max(0.01f, maxHitPoints.Value);
+                maxHealth = Mathf.Max(0.01f, instance.MaxHitPoints.Value);
             }
-            return (float)num;
+            return maxHealth;
         }
     }
 
@@ -75,16 +74,16 @@ internal static class PersonalShield
         Capacity = Mathf.Max(Capacity, ShareOf(tier) * MaxHealth);
         Current = Capacity;
         LocalPlayer instance = LocalPlayer.Instance;
-        if ((UnityEngine.Object)instance != (UnityEngine.Object)null)
+        if (instance != null)
             ShotEffects.PlayAt("rifle-power-cell-insert", instance.transform.position, 0.8f, 20f, 1.25f);
-        Plugin.Log.LogInfo((object)string.Format("Shield: {0} picked up, {1:0}% of max health", (object)NameOf(tier), (object)(Current / MaxHealth * 100f)));
+        Plugin.Log.LogInfo(string.Format("Shield: {0} picked up, {1:0}% of max health", NameOf(tier), Current / MaxHealth * 100f));
     }
 
     /// <summary>A kill refills the shield by this share of its capacity, times the refill multiplier.</summary>
     public static void Refill(float share)
     {
         // With no shield equipped a kill refills nothing.
-        if ((double)Capacity <= 0.0)
+        if (Capacity <= 0f)
             return;
         share *= RefillMultiplier.Value;
         // Example: capacity 50, current 10, share 0.1 and multiplier 2 adds 10, giving 20, capped
@@ -111,7 +110,7 @@ internal static class PersonalShield
                 Equip(2);
                 return string.Format("heavy shield on ({0:0}% of your max health)", Current / MaxHealth * 100f);
             case "fill":
-                if ((double)Capacity <= 0.0)
+                if (Capacity <= 0f)
                     return "no shield to fill";
                 Fill();
                 return "shield filled";
@@ -119,7 +118,7 @@ internal static class PersonalShield
                 Remove();
                 return "shield off";
             default:
-                if ((double)Capacity <= 0.0)
+                if (Capacity <= 0f)
                     return "no shield (use medium, heavy, fill or off)";
                 return string.Format("shield {0:0}/{1:0}% (use medium, heavy, fill or off)", Current / MaxHealth * 100f, Capacity / MaxHealth * 100f);
         }
@@ -129,7 +128,7 @@ internal static class PersonalShield
     {
         LocalPlayer instance = LocalPlayer.Instance;
         // The shield is cleared only when the local player is missing or dead and a shield exists.
-        if (!((UnityEngine.Object)instance == (UnityEngine.Object)null) && !((Player)instance).IsDead || (double)Capacity <= 0.0) return;
+        if (instance != null && !instance.IsDead || Capacity <= 0f) return;
         Remove();
     }
 
@@ -137,12 +136,12 @@ internal static class PersonalShield
     {
         // Returns what the shield did not take: with 30 stored and 50 incoming, 20 passes through
         // and the shield is empty.
-        if ((double)Current <= 0.0 || (double)raw <= 0.0)
+        if (Current <= 0f || raw <= 0f)
             return raw;
-        float num = Mathf.Min(Current, raw);
-        Current -= num;
+        float absorbed = Mathf.Min(Current, raw);
+        Current -= absorbed;
         flashUntil = Time.time + 0.15f;
-        return raw - num;
+        return raw - absorbed;
     }
 
     private static float flashUntil;
@@ -151,16 +150,16 @@ internal static class PersonalShield
     public static void Draw()
     {
         LocalPlayer instance = LocalPlayer.Instance;
-        if ((double)Capacity <= 0.0 || (UnityEngine.Object)instance == (UnityEngine.Object)null || ((Player)instance).IsDead) return;
+        if (Capacity <= 0f || instance == null || instance.IsDead) return;
         {
             // The bar's position is in 1080p pixels, scaled to the screen height.
-            float scale = (float)Screen.height / 1080.0f;
+            float scale = Screen.height / 1080.0f;
             Rect pos = new Rect(252f * scale, 1003f * scale, 197f * scale, 7f * scale);
-            Color color = Time.time < (double)flashUntil ? Color.white : new Color(0.35f, 0.75f, 1f, 0.95f);
+            Color color = Time.time < flashUntil ? Color.white : new Color(0.35f, 0.75f, 1f, 0.95f);
             GUI.color = new Color(0.0f, 0.0f, 0.0f, 0.6f);
-            GUI.DrawTexture(new Rect(pos.x - 1f, pos.y - 1f, pos.width + 2f, pos.height + 2f), (Texture)Texture2D.whiteTexture);
+            GUI.DrawTexture(new Rect(pos.x - 1f, pos.y - 1f, pos.width + 2f, pos.height + 2f), Texture2D.whiteTexture);
             GUI.color = color;
-            GUI.DrawTexture(new Rect(pos.x, pos.y, pos.width * Mathf.Clamp01(Current / Capacity), pos.height), (Texture)Texture2D.whiteTexture);
+            GUI.DrawTexture(new Rect(pos.x, pos.y, pos.width * Mathf.Clamp01(Current / Capacity), pos.height), Texture2D.whiteTexture);
             GUI.color = Color.white;
             if (style == null)
                 style = new GUIStyle(GUI.skin.label) { fontStyle = FontStyle.Bold };
@@ -188,20 +187,20 @@ internal static class ShieldAbsorbPatch
 {
     private static void Prefix(CustomCharacterHealth __instance, ref float damage, OrbitObject attacker, DamageType damageType, Vector3 point, Quaternion rotation, bool friendlyFire)
     {
-        if ((double)PersonalShield.Current <= 0.0 || (double)damage <= 0.0)
+        if (PersonalShield.Current <= 0f || damage <= 0f)
             return;
         LocalPlayer instance = LocalPlayer.Instance;
-        if ((UnityEngine.Object)instance == (UnityEngine.Object)null || !((Component)__instance).transform.IsChildOf(((Component)instance).transform) && (UnityEngine.Object)((Component)__instance).gameObject != (UnityEngine.Object)((Component)instance).gameObject)
+        if (instance == null || !__instance.transform.IsChildOf(instance.transform) && __instance.gameObject != instance.gameObject)
             return;
         // The shield works on raw damage, after the game's own calculation, not on the passed
         // value.
-        float num2 = __instance.CalculateRawDamage(damage, attacker, damageType, point, rotation, friendlyFire);
-        if ((double)num2 <= 0.0)
+        float raw = __instance.CalculateRawDamage(damage, attacker, damageType, point, rotation, friendlyFire);
+        if (raw <= 0f)
             return;
-        float num3 = PersonalShield.Absorb(num2);
+        float passed = PersonalShield.Absorb(raw);
         // The passed damage is scaled by the share that got through, so the game's own reductions
         // still apply: raw 40, 10 through, damage is quartered.
-        damage *= num3 / num2;
+        damage *= passed / raw;
     }
 }
 
@@ -211,11 +210,11 @@ public class ShieldMessage : ModMessage
     internal static void Give(Player player, int tier)
     {
         // Without a room or a matching player nothing is sent.
-        int num = PvpScore.ActorOf(player);
-        global::Photon.Realtime.Player player1 = PhotonNetwork.CurrentRoom?.GetPlayer(num, false);
-        if (player1 == null)
+        int actor = PvpScore.ActorOf(player);
+        global::Photon.Realtime.Player receiver = PhotonNetwork.CurrentRoom?.GetPlayer(actor, false);
+        if (receiver == null)
             return;
-        ModMessage.Send("VoidGuns", ModMessage.GetIdentifier(typeof(ShieldMessage)), player1, new object[2] { num, tier }, true);
+        ModMessage.Send("VoidGuns", ModMessage.GetIdentifier(typeof(ShieldMessage)), receiver, new object[2] { actor, tier }, true);
     }
 
     public override void Handle(object[] arguments, Photon.Realtime.Player sender)

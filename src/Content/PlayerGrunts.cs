@@ -16,7 +16,7 @@ internal static class PlayerGrunts
 {
     public static ConfigEntry<float> Volume;
 
-    public static void Bind(ConfigFile config) => Volume = config.Bind<float>("Audio", "GruntVolume", 1f, new ConfigDescription("Volume of the grunt when a player is shot.", new AcceptableValueRange<float>(0.0f, 3f), Array.Empty<object>()));
+    public static void Bind(ConfigFile config) => Volume = config.Bind<float>("Audio", "GruntVolume", 1f, new ConfigDescription("Volume of the grunt when a player is shot.", new AcceptableValueRange<float>(0.0f, 3f)));
     /// <summary>
     /// Each player's next allowed grunt time; entries are never removed.
     /// </summary>
@@ -24,10 +24,9 @@ internal static class PlayerGrunts
 
     public static void Play(Player player, Vector3 at)
     {
-        if (player == null || (double)Volume.Value <= 0.0)
+        if (player == null || Volume.Value <= 0f)
             return;
-        float num;
-        if (nextGrunt.TryGetValue(player, out num) && (double)Time.time < (double)num)
+        if (nextGrunt.TryGetValue(player, out float next) && Time.time < next)
             return;
         // At most one grunt every 0.4 seconds per player.
         nextGrunt[player] = Time.time + 0.4f;
@@ -40,19 +39,19 @@ internal static class PlayerGrunts
             ShotEffects.PlayAt(name, at, Volume.Value, 30f, 1f);
     }
 
-    [HarmonyPatch(typeof (Player), "ApplyHitDamageInternal")]
+    [HarmonyPatch(typeof(Player), "ApplyHitDamageInternal")]
     private static class HitPatch
     {
         private static void Postfix(Player __instance, float damage, int damageTypeIndex, bool __runOriginal)
         {
             // Skipped when another prefix stopped the original, so cancelled hits make no sound.
-            if (!__runOriginal || damage <= 0.0 || (UnityEngine.Object) __instance != (UnityEngine.Object) LocalPlayer.Instance)
+            if (!__runOriginal || damage <= 0f || __instance != LocalPlayer.Instance)
                 return;
             DamageType defaultDamageType = DataTable<DamageTypesTable>.Instance.defaultDamageType;
             // Only the default damage type counts as plain damage.
-            if (defaultDamageType == (UnityEngine.Object) null || damageTypeIndex != defaultDamageType.Index)
+            if (defaultDamageType == null || damageTypeIndex != defaultDamageType.Index)
                 return;
-            PlayerGrunts.Play(__instance, ((Component) __instance).transform.position);
+            PlayerGrunts.Play(__instance, __instance.transform.position);
         }
     }
 }
