@@ -9,7 +9,7 @@ using VoidGuns.Content;
 
 namespace VoidGuns;
 
-[BepInPlugin("VoidGuns", "Void Guns", "0.5.1")]
+[BepInPlugin(MyPluginInfo.GUID, MyPluginInfo.Name, MyPluginInfo.Version)]
 [BepInDependency("VoidCrewModdingTeam.VoidManager")]
 public class Plugin : BaseUnityPlugin
 {
@@ -408,7 +408,7 @@ public class Plugin : BaseUnityPlugin
         };
         // Patch classes are applied one by one instead of with a single PatchAll. One broken patch
         // is then logged and skipped while the rest still apply.
-        Harmony harmony = new Harmony("VoidGuns");
+        Harmony harmony = new Harmony(MyPluginInfo.GUID);
         int patches = 0, failedPatches = 0;
         // Only types marked with [HarmonyPatch] are processed. The inherit flag is false, so a
         // subclass of a patch class is not picked up.
@@ -420,6 +420,6 @@ public class Plugin : BaseUnityPlugin
             }
         // The failure count appears only when it is above zero. A clean load shows just the number
         // of patches applied.
-        Log.LogInfo($"Void Guns 0.5.1 loaded ({patches} patches{(failedPatches > 0 ? $", {failedPatches} FAILED" : "")})");
+        Log.LogInfo($"{MyPluginInfo.Name} {MyPluginInfo.Version} loaded ({patches} patches{(failedPatches > 0 ? $", {failedPatches} FAILED" : "")})");
     }
 }

@@ -38,7 +38,7 @@ namespace VoidGuns.Patches
                 GunCharger.Register();
                 GunsLoot.MirrorEndlessRewards();
             }
-            catch (System.Exception e) { Plugin.Log.LogError($"Failed to register the {"Gun Charging Station"}: {e}"); }
+            catch (System.Exception e) { Plugin.Log.LogError($"Failed to register the {GunCharger.StationName}: {e}"); }
         }
     }
 }
