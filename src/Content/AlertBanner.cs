@@ -31,8 +31,7 @@ namespace VoidGuns.Content
             text = message;
             level = alertLevel;
             shownAt = Time.unscaledTime;
-            // The cue's volume argument here reuses the fade-out constant of 0.7.
-            if (alertLevel == AlertLevel.Good) ShotEffects.PlayLocal("rifle-power-cell-insert", FadeOut);
+            if (alertLevel == AlertLevel.Good) ShotEffects.PlayLocal("rifle-power-cell-insert", 0.7f);
             else Alarm.Play();
         }
 
@@ -58,9 +57,8 @@ namespace VoidGuns.Content
             float pulse = level != AlertLevel.Good && age < 1.5f
                 ? 0.75f + 0.25f * Mathf.Abs(Mathf.Sin(age * 9f)) : 1f;
 
-            // The band's vertical centre reuses FadeIn as a screen fraction, which puts it at 20%
-            // of the height.
-            var band = new Rect(0f, Screen.height * FadeIn - 32f * z, Screen.width, 64f * z);
+            // The band's vertical centre is at 20% of the height.
+            var band = new Rect(0f, Screen.height * 0.2f - 32f * z, Screen.width, 64f * z);
             var keep = GUI.color;
             GUI.color = new Color(0f, 0f, 0f, 0.45f * a);
             GUI.DrawTexture(band, Texture2D.whiteTexture);
