@@ -37,7 +37,7 @@ namespace VoidGuns.Content
         private static object lastPlatform;
 
         // Chance that a spawn first tries a point inside the station's rooms: troopers and quad
-        // shells, then eye drones. The first value is also the least a floor has to face up.
+        // shells, then eye drones.
         private const float LeaperTrooperInside = 0.85f;
         private const float SentryInside = 0.30f;
 
@@ -289,7 +289,7 @@ namespace VoidGuns.Content
                     // With gravity a trooper needs a floor under the spot with room to stand;
                     // without one a quad shell takes his place.
                     if (e.Gravity && QuadShellEnemy.Cast(at + normal * 0.5f, -normal, 8f, out RaycastHit underneath, true)
-                        && Vector3.Dot(underneath.normal, normal) > LeaperTrooperInside
+                        && Vector3.Dot(underneath.normal, normal) > 0.85f
                         && TrooperRoom(underneath.point, underneath.normal))
                     { at = underneath.point; normal = underneath.normal; }
                     else if (e.Gravity)
@@ -337,7 +337,7 @@ namespace VoidGuns.Content
                 // The cast starts at the point itself, which the outside scan lifted 1.3 m above a
                 // floor when there is gravity.
                 if (QuadShellEnemy.Cast(point.Value, -up, 8f, out RaycastHit floor, true)
-                    && Vector3.Dot(floor.normal, up) > LeaperTrooperInside
+                    && Vector3.Dot(floor.normal, up) > 0.85f
                     && TitanRoom(floor.point, floor.normal))
                 {
                     Vector3 toChest = Vector3.ProjectOnPlane(center - floor.point, floor.normal);
@@ -542,7 +542,7 @@ namespace VoidGuns.Content
             float scale = TitanSettings.Scale.Value / 1.3f;
             // The lower sphere's centre sits 0.3 plus one radius above the floor, so the capsule
             // clears the floor by 0.3 m and the floor itself does not count.
-            return !Physics.CheckCapsule(floor + up * (SentryInside + 1.4f * scale), floor + up * 3.4f * scale,
+            return !Physics.CheckCapsule(floor + up * (0.3f + 1.4f * scale), floor + up * 3.4f * scale,
                 1.4f * scale, Enemies.SightMask, QueryTriggerInteraction.Ignore);
         }
 
@@ -550,7 +550,7 @@ namespace VoidGuns.Content
         private static bool TrooperRoom(Vector3 floor, Vector3 up)
         {
             float scale = TrooperSettings.Scale.Value;
-            return !Physics.CheckCapsule(floor + up * (SentryInside + 0.5f * scale), floor + up * 1.8f * scale,
+            return !Physics.CheckCapsule(floor + up * (0.3f + 0.5f * scale), floor + up * 1.8f * scale,
                 0.5f * scale, Enemies.SightMask, QueryTriggerInteraction.Ignore);
         }
 
