@@ -25,14 +25,14 @@ namespace VoidGuns.Content
             // The search runs once; later calls reuse the cached result.
             if (Find())
             {
-                var er = FMODUnity.RuntimeManager.CreateInstance(alarm);
-                if (!er.isValid()) return;
-                er.setVolume(Plugin.AlarmVolume.Value * Plugin.Volume.Value);
-                er.start();
+                var instance = FMODUnity.RuntimeManager.CreateInstance(alarm);
+                if (!instance.isValid()) return;
+                instance.setVolume(Plugin.AlarmVolume.Value * Plugin.Volume.Value);
+                instance.start();
                 // One-shot events end by themselves and can be released straight away. Looping
                 // events are stopped with a fade after 2 s so they do not sound forever.
-                if (oneShot) er.release();
-                else { var stopper = new GameObject("VoidGuns_AlarmStop"); var fade = stopper.AddComponent<FadeOut>(); fade.Init(2f, t => { if (t >= 1f) { er.stop(STOP_MODE.ALLOWFADEOUT); er.release(); } }); }
+                if (oneShot) instance.release();
+                else { var stopper = new GameObject("VoidGuns_AlarmStop"); var fade = stopper.AddComponent<FadeOut>(); fade.Init(2f, t => { if (t >= 1f) { instance.stop(STOP_MODE.ALLOWFADEOUT); instance.release(); } }); }
             }
             else ShotEffects.PlayLocal("low-power-warning-click", 0.9f);
         }
