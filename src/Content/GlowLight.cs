@@ -62,8 +62,8 @@ internal static class GlowLight
             {
                 // The data component is reused if the object already has one, so there is never a
                 // second.
-                var added = (Component)on.GetComponent(hdType) ?? (Component)on.AddComponent(hdType);
-                if (setIntensity != null) setIntensity.Invoke(added, new object[] { lumens, lumen });
+                var data = on.GetComponent(hdType) ?? on.AddComponent(hdType);
+                if (setIntensity != null) setIntensity.Invoke(data, new object[] { lumens, lumen });
             }
             return point;
         }
