@@ -11,7 +11,7 @@ namespace VoidGuns.Content
     internal static class VirtualResources
     {
         private const string Prefix = "VoidGuns/";
-        private static readonly System.Collections.Generic.Dictionary<string, UnityEngine.Object> Assets = new System.Collections.Generic.Dictionary<string, UnityEngine.Object>();
+        private static readonly Dictionary<string, UnityEngine.Object> Assets = new Dictionary<string, UnityEngine.Object>();
 
         // One asset, its own path and its guid registered at it.
         public static void Add(GUIDUnion guid, UnityEngine.Object asset)
@@ -28,8 +28,7 @@ namespace VoidGuns.Content
         public static bool TryLoad(string path, Type type, out UnityEngine.Object result)
         {
             result = null;
-            UnityEngine.Object found;
-            if (path == null || !path.StartsWith(Prefix, StringComparison.Ordinal) || !Assets.TryGetValue(path, out found))
+            if (path == null || !path.StartsWith(Prefix, StringComparison.Ordinal) || !Assets.TryGetValue(path, out UnityEngine.Object found))
             {
                 return false;
             }
@@ -56,8 +55,7 @@ namespace VoidGuns.Content
         // original call and uses __result.
         private static bool Prefix(string __0, Type __1, ref UnityEngine.Object __result)
         {
-            UnityEngine.Object asset;
-            if (VirtualResources.TryLoad(__0, __1, out asset))
+            if (VirtualResources.TryLoad(__0, __1, out UnityEngine.Object asset))
             {
                 __result = asset;
                 return false;
