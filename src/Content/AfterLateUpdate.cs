@@ -27,14 +27,14 @@ namespace VoidGuns.Content
                 if (subs.Exists(s => s.type == typeof(Marker))) return;
 
                 // After every LateUpdate has run, but still inside PreLateUpdate and so before rendering.
-                int game = subs.FindIndex(s => s.type == typeof(PreLateUpdate.ScriptRunBehaviourLateUpdate));
+                int lateUpdate = subs.FindIndex(s => s.type == typeof(PreLateUpdate.ScriptRunBehaviourLateUpdate));
                 // If the game's LateUpdate step is missing, the pass goes at the end of
                 // PreLateUpdate instead.
-                subs.Insert(game >= 0 ? game + 1 : subs.Count,
+                subs.Insert(lateUpdate >= 0 ? lateUpdate + 1 : subs.Count,
                     new PlayerLoopSystem { type = typeof(Marker), updateDelegate = Run });
                 loop.subSystemList[i].subSystemList = subs.ToArray();
                 PlayerLoop.SetPlayerLoop(loop);
-                Plugin.Log.LogInfo("Added the gun pass to the frame loop (" + (game >= 0 ? "after LateUpdate" : "at the end of PreLateUpdate") + ")");
+                Plugin.Log.LogInfo("Added the gun pass to the frame loop (" + (lateUpdate >= 0 ? "after LateUpdate" : "at the end of PreLateUpdate") + ")");
                 return;
             }
         }
