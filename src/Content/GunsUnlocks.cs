@@ -81,9 +81,9 @@ namespace VoidGuns.Content
             {
                 // Inside a room only a bool stored under RoomKey counts; a missing key or a value
                 // of another type falls back to the local config.
-                if (PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out object value) && value is bool shown)
+                if (PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out object value) && value is bool published)
                 {
-                    return shown;
+                    return published;
                 }
 
                 return Plugin.UnlockAll.Value;
@@ -139,15 +139,15 @@ namespace VoidGuns.Content
         // writes the host's config value to the room properties when it differs from what the room holds
         private static void PublishSetting()
         {
-            bool devMode = Plugin.UnlockAll.Value;
+            bool unlockAll = Plugin.UnlockAll.Value;
             // Writes only when the room value is missing or differs, which avoids sending a
             // property update every two seconds.
-            if (PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out object value) && value is bool shown && shown == devMode)
+            if (PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out object value) && value is bool published && published == unlockAll)
             {
                 return;
             }
 
-            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [RoomKey] = devMode });
+            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [RoomKey] = unlockAll });
         }
 
         // pushes any missing items to one fabricator's session unlock pool; returns a status line
