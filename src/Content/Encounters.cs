@@ -197,14 +197,14 @@ namespace VoidGuns.Content
 
                 // Defenders are counted before the abandon check, so the count is only used for
                 // waves and completion.
-                int alive = Enemy.All.Values.Count(e2 => e2 != null && e2.EncounterId == e.Id);
+                int alive = Enemy.All.Values.Count(x => x != null && x.EncounterId == e.Id);
 
                 // Once nobody living has been within range for longer than the abandon time, every
                 // defender is removed on all clients and locally. The station is not added to
                 // done, so boarding it again can start a new roll.
                 if (Time.time - e.LastNear > Plugin.EncounterAbandonTime.Value)
                 {
-                    foreach (Enemy doomed in Enemy.All.Values.Where(e2 => e2 != null && e2.EncounterId == e.Id).ToList())
+                    foreach (Enemy doomed in Enemy.All.Values.Where(x => x != null && x.EncounterId == e.Id).ToList())
                     {
                         EnemyMessage.Send(EnemyMessage.Op.Remove, doomed.Id, EnemyKind.Sentry, default, default, true, 0f, 0f, 0f, 0);
                         Object.Destroy(doomed.gameObject);
