@@ -891,12 +891,12 @@ internal static class PvpMaps
     {
         var ship = ClientGame.Current?.PlayerShip;
         // Without a ship, any equipper in the scene is used.
-        var carried = ship != null ? ship.GameObject.GetComponentInChildren<JetpackEquipper>() : UnityEngine.Object.FindObjectOfType<JetpackEquipper>();
-        if (carried != null)
+        var equipper = ship != null ? ship.GameObject.GetComponentInChildren<JetpackEquipper>() : UnityEngine.Object.FindObjectOfType<JetpackEquipper>();
+        if (equipper != null)
         {
             // This toggles the equipper. It is called only when HasJetpack was false, so it puts
             // the jetpack on.
-            carried.ToggleEquippedItem();
+            equipper.ToggleEquippedItem();
             Plugin.Log.LogInfo("PvP: jetpack equipped (from the ship's rack)");
             return;
         }
@@ -908,8 +908,8 @@ internal static class PvpMaps
             // The fallback instantiates the jetpack from the player's loadout under the player,
             // then picks it up into its own slot and equips it. Any failure here is logged, not
             // thrown.
-            var prefab = UnityEngine.Object.Instantiate(container.GetAssetDefById(guid, true).Asset, LocalPlayer.I.Transform);
-            var item = prefab.GetComponent<Opsive.UltimateCharacterController.Items.CharacterItem>();
+            var jetpack = UnityEngine.Object.Instantiate(container.GetAssetDefById(guid, true).Asset, LocalPlayer.I.Transform);
+            var item = jetpack.GetComponent<Opsive.UltimateCharacterController.Items.CharacterItem>();
             var inventory = LocalPlayer.I.GetComponent<Opsive.UltimateCharacterController.Inventory.Inventory>();
             int slot = item.SlotID;
             inventory.PickupItem(item.ItemIdentifier, slot, 1, true, true, true, true);
@@ -1165,14 +1165,14 @@ internal static class PvpMaps
 
     /// <summary>True when the room holds a pin.</summary>
     public static bool PinInRoom => PhotonNetwork.InRoom
-        && ((Photon.Realtime.RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(RoomKey, out var v) && v is string;
+        && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out var v) && v is string;
 
     /// <summary>The pinned map(s): on the host that pinned them its own value, otherwise the room
     /// property, falling back to the local one.</summary>
     public static string Pin => !PhotonNetwork.InRoom ? offlinePin
         : PhotonNetwork.IsMasterClient && pinOwned
             ? offlinePin
-            : ((Photon.Realtime.RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(RoomKey, out var value) && value is string text
+            : PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out var value) && value is string text
                 ? text
                 : offlinePin;
 
