@@ -211,7 +211,7 @@ namespace VoidGuns.Content
             {
                 if (player.IsDead) continue;
                 // Squared distances: with a radius of 14 m, anyone within 196 m² is hit.
-                if (((player.transform.position - at).sqrMagnitude) < BlastRadius.Value * BlastRadius.Value)
+                if ((player.transform.position - at).sqrMagnitude < BlastRadius.Value * BlastRadius.Value)
                     player.ApplyHitDamage(player.MaxHitPoints.Value * 2f, null, damage, at);
             }
         }
@@ -263,7 +263,7 @@ namespace VoidGuns.Content
         }
 
         public static Vector3 SiteWorld(State state, int site)
-            => SiteArena(site) is Transform at && at != null ? at.TransformPoint(state.Sites[site]) : (Vector3)state.Sites[site];
+            => SiteArena(site) is Transform at && at != null ? at.TransformPoint(state.Sites[site]) : state.Sites[site];
 
         /// <summary>
         /// Site is clamped because it is -1 before a plant; the position is only meaningful once
@@ -681,7 +681,7 @@ namespace VoidGuns.Content
             var team = LocalTeam;
             var me = LocalPlayer.Instance;
             return Enemies.Players
-                .Where(p => p != null && p != me && !p.IsDead && PvpTeams.TeamOf(PvpScore.ActorOf(p)) == team && !roundDeadLocal(PvpScore.ActorOf(p)))
+                .Where(p => p != null && p != me && !p.IsDead && PvpTeams.TeamOf(PvpScore.ActorOf(p)) == team && !KnownRoundDead(PvpScore.ActorOf(p)))
                 .OrderBy(p => PvpScore.ActorOf(p))
                 .ToList();
         }
@@ -689,7 +689,7 @@ namespace VoidGuns.Content
         /// <summary>
         /// Only the host tracks others' round deaths; on clients this check never excludes anyone.
         /// </summary>
-        private static bool roundDeadLocal(int actor) => IsHost && roundDead.Contains(actor);
+        private static bool KnownRoundDead(int actor) => IsHost && roundDead.Contains(actor);
 
         // Only teammates inside the player's own arena can be watched; left click moves to the next one.
         public static void ApplySpectate()
