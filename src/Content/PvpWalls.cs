@@ -74,13 +74,13 @@ internal static class PvpWalls
         // so one box encloses all of them.
         Transform play = arenas[0];
         walled = play;
-        Bounds? BoundsOf = null;
+        Bounds? enclosing = null;
         void Add(Vector3 frameLocal)
         {
-            if (!BoundsOf.HasValue) { BoundsOf = new Bounds(frameLocal, Vector3.zero); return; }
-            var b = BoundsOf.Value;
+            if (!enclosing.HasValue) { enclosing = new Bounds(frameLocal, Vector3.zero); return; }
+            var b = enclosing.Value;
             b.Encapsulate(frameLocal);
-            BoundsOf = b;
+            enclosing = b;
         }
 
         for (int i = 0; i < arenas.Count; i++)
@@ -107,7 +107,7 @@ internal static class PvpWalls
             }
         }
         // If no points were added, a 20 m cube at the origin is used.
-        var extent = BoundsOf ?? new Bounds(Vector3.zero, Vector3.one * 20f);
+        var extent = enclosing ?? new Bounds(Vector3.zero, Vector3.one * 20f);
         float margin = SideMargin.Value;
         // The floor and ceiling get their own margins. With defaults of 12/2/20, a 100×40×100 hull
         // becomes 124×62×124.
