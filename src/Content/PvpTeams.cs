@@ -30,8 +30,8 @@ namespace VoidGuns.Content
         public static readonly string[] Names = { "BLUE", "RED" };
         public static readonly Color[] Colors = { new Color(0.35f, 0.65f, 1f), new Color(1f, 0.38f, 0.3f) };
 
-        public static bool IsTeamMode => PvpMatch.Mode == "TEAM DEATHMATCH"
-                                      || PvpMatch.Mode == "SEARCH & DESTROY";
+        public static bool IsTeamMode => PvpMatch.Mode == PvpMatch.TeamName
+                                      || PvpMatch.Mode == PvpMatch.BombName;
 
         static string offlineTeams;   // single-player / master before the table arrives
 
@@ -46,7 +46,7 @@ namespace VoidGuns.Content
                 // The room property wins over the local copy on other clients; a missing or
                 // non-string value falls back to the local copy, which is null outside
                 // single-player.
-                return ((RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(TeamsKey, out object v)
+                return PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(TeamsKey, out object v)
                     && v is string s ? s : offlineTeams;
             }
         }
@@ -93,7 +93,7 @@ namespace VoidGuns.Content
         public static void HostClearRoom()
         {
             if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient
-                && ((RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(TeamsKey, out object v) && v != null)
+                && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(TeamsKey, out object v) && v != null)
                 PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { [TeamsKey] = null });
             Clear();
         }
@@ -143,10 +143,9 @@ namespace VoidGuns.Content
             {
                 if (table.ContainsKey(p.ActorNumber)) continue;
                 // Counts are recomputed for each joiner, so several joiners in one pass alternate
-                // sides. Team 0 is the first entry in Names, whatever the local names say; a tie
-                // goes to team 0.
-                int red = table.Values.Count(t => t == 0), blue = table.Values.Count(t => t == 1);
-                table[p.ActorNumber] = red > blue ? 1 : 0;
+                // sides. Team 0 is the first entry in Names; a tie goes to team 0.
+                int blue = table.Values.Count(t => t == 0), red = table.Values.Count(t => t == 1);
+                table[p.ActorNumber] = blue > red ? 1 : 0;
                 changed = true;
                 Plugin.Log.LogInfo($"PvP teams: {p.NickName} joins {Names[table[p.ActorNumber]]}");
             }
@@ -186,7 +185,7 @@ namespace VoidGuns.Content
             foreach (Player p in Enemies.Players)
             {
                 // Only living teammates other than the local player get a tag.
-                if (p == null || p == (Player)lp || p.IsDead || TeamOf(PvpScore.ActorOf(p)) != mine) continue;
+                if (p == null || p == lp || p.IsDead || TeamOf(PvpScore.ActorOf(p)) != mine) continue;
                 Vector3 head = p.transform.position + p.transform.up * 2.1f;
                 Vector3 sp = cam.WorldToScreenPoint(head);
                 float dist = Vector3.Distance(cam.transform.position, head);
