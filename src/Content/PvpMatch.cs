@@ -51,13 +51,13 @@ internal static class PvpMatch
     {
         get
         {
-            string keys = Match;
-            if (keys == null)
+            string match = Match;
+            if (match == null)
             {
                 return "";
             }
             // "a,b|mode" becomes "A & B" using each map's display name.
-            return string.Join(" & ", keys.Split('|')[0].Split(',').Select(PvpMaps.DisplayName));
+            return string.Join(" & ", match.Split('|')[0].Split(',').Select(PvpMaps.DisplayName));
         }
     }
 
@@ -66,8 +66,7 @@ internal static class PvpMatch
     {
         get
         {
-            object value;
-            return PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(PvpMatch.MatchKey, out value) && value is string;
+            return PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(MatchKey, out object value) && value is string;
         }
     }
 
@@ -86,8 +85,7 @@ internal static class PvpMatch
                 // the host's own start decides; the room setting follows it and arrives later
                 return offlineMatch;
             }
-            object value;
-            if (PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(PvpMatch.MatchKey, out value) && value is string key)
+            if (PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(MatchKey, out object value) && value is string key)
             {
                 return key;
             }
@@ -107,7 +105,7 @@ internal static class PvpMatch
         matchOwned = PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom;
         if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient)
         {
-            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [PvpMatch.MatchKey] = value });
+            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [MatchKey] = value });
         }
     }
 
@@ -119,7 +117,7 @@ internal static class PvpMatch
             return "no map has spawn points yet";
         }
         string first = keys[UnityEngine.Random.Range(0, keys.Count)];
-        List<string> rest = keys.Where((string k) => k != first).ToList();
+        List<string> rest = keys.Where(k => k != first).ToList();
         // With only one usable map, both teams' maps are the same key.
         string second = rest.Count > 0 ? rest[UnityEngine.Random.Range(0, rest.Count)] : first;
         return Start(first + "," + second, TeamName);
@@ -132,7 +130,7 @@ internal static class PvpMatch
         {
             return "no map has spawn points yet";
         }
-        List<string> shuffled = keys.OrderBy((string _) => UnityEngine.Random.value).ToList();
+        List<string> shuffled = keys.OrderBy(_ => UnityEngine.Random.value).ToList();
         List<string> four = new List<string>();
         // There are always exactly four keys, repeating when fewer maps exist. With three maps,
         // shuffled as x,y,z, the result is x,y,z,x.
@@ -156,7 +154,7 @@ internal static class PvpMatch
         var ships = ResourceAssetContainer<ShipLoadoutDataContainer, ShipLoadoutData, ShipLoadoutDataDef>.Instance;
         if (HubShipManager.Instance.SelectedShipGuid.IsNull)
         {
-            ShipLoadoutDataDef ship = ships.AssetDescriptions.FirstOrDefault((ShipLoadoutDataDef d) => d != null);
+            ShipLoadoutDataDef ship = ships.AssetDescriptions.FirstOrDefault(d => d != null);
             if (ship == null)
             {
                 return "no ship to start with";
@@ -189,8 +187,8 @@ internal static class PvpMatch
 
     private static QuestAssetRef PickQuest()
     {
-        List<QuestAssetDef> all = ResourceAssetContainer<QuestAssetContainer, QuestAsset, QuestAssetDef>.Instance.AssetDescriptions.Where((QuestAssetDef d) => d?.Asset != null).ToList();
-        Plugin.Log.LogInfo("PvP quests: " + string.Join(", ", all.Select((QuestAssetDef d) => $"{d.Asset.name} ({d.Asset.QuestType}{(d.Asset.StartsInVoid ? ", starts in void" : "")})")));
+        List<QuestAssetDef> all = ResourceAssetContainer<QuestAssetContainer, QuestAsset, QuestAssetDef>.Instance.AssetDescriptions.Where(d => d?.Asset != null).ToList();
+        Plugin.Log.LogInfo("PvP quests: " + string.Join(", ", all.Select(d => $"{d.Asset.name} ({d.Asset.QuestType}{(d.Asset.StartsInVoid ? ", starts in void" : "")})")));
         var table = DataTable<QuestTable>.Instance;
         // The endless, survival and loadout-challenge quests are preferred, in that order, as long
         // as they are present and don't start in the void.
@@ -203,12 +201,12 @@ internal static class PvpMatch
         }
         // Otherwise a quest among the rest that needs no session override, doesn't start in the void
         // and isn't a "debug" one.
-        List<QuestAssetDef> playable = all.Where((QuestAssetDef d) => d?.Asset != null && !d.Asset.StartsInVoid && d.Asset.OverrideGameSessionData == null && d.Asset.name.IndexOf("debug", StringComparison.OrdinalIgnoreCase) < 0).ToList();
+        List<QuestAssetDef> playable = all.Where(d => d?.Asset != null && !d.Asset.StartsInVoid && d.Asset.OverrideGameSessionData == null && d.Asset.name.IndexOf("debug", StringComparison.OrdinalIgnoreCase) < 0).ToList();
         // Loadout challenges are picked first, then incidents, then anything other than a
         // tutorial.
-        QuestAssetDef quest = playable.FirstOrDefault((QuestAssetDef d) => d.Asset.QuestType == QuestType.LoadoutChallenge)
-            ?? playable.FirstOrDefault((QuestAssetDef d) => d.Asset.QuestType == QuestType.Incident)
-            ?? playable.FirstOrDefault((QuestAssetDef d) => d.Asset.QuestType != QuestType.Tutorial);
+        QuestAssetDef quest = playable.FirstOrDefault(d => d.Asset.QuestType == QuestType.LoadoutChallenge)
+            ?? playable.FirstOrDefault(d => d.Asset.QuestType == QuestType.Incident)
+            ?? playable.FirstOrDefault(d => d.Asset.QuestType != QuestType.Tutorial);
         return quest == null ? null : new QuestAssetRef(quest.Ref);
     }
 
@@ -311,7 +309,7 @@ internal static class PvpMatch
             // yet.
             if (sectors != null && sectors.DestinationSector == null && GameSessionManager.ActiveSession?.AvailableSectors != null)
             {
-                var sector = GameSessionManager.ActiveSession.AvailableSectors.Values.FirstOrDefault((GameSessionSector s) => s != null && s.Id >= 0);
+                var sector = GameSessionManager.ActiveSession.AvailableSectors.Values.FirstOrDefault(s => s != null && s.Id >= 0);
                 if (sector != null)
                 {
                     sectors.SetDestinationSector(sector.Id);
