@@ -34,8 +34,8 @@ internal static class PvpLoading {
 
     /// <summary>The mode's sales line, under the mode name.</summary>
     private static string About(string mode) => mode switch {
-        "SEARCH & DESTROY" => "Plant the bomb at A or B, or stop the other team. One life per round.",
-        "TEAM DEATHMATCH" => "BLUE against RED. First team to the kill limit wins.",
+        PvpMatch.BombName => "Plant the bomb at A or B, or stop the other team. One life per round.",
+        PvpMatch.TeamName => "BLUE against RED. First team to the kill limit wins.",
         _ => "Every crew member for themselves. First to the kill limit wins."
     };
 
@@ -96,7 +96,7 @@ internal static class PvpLoading {
             // between them.
             GUI.DrawTexture(new Rect(0, Screen.height * (0.4f + i * 0.05f), Screen.width, Screen.height * 0.05f + 1), Texture2D.whiteTexture);
         }
-        string mode = PvpMatch.Mode ?? "FREE FOR ALL";
+        string mode = PvpMatch.Mode ?? PvpMatch.ModeName;
         float x = 80 * s;
         float bottom = Screen.height - 90 * s;
         Color glow = Plugin.EnemyGlowColor.Value;
