@@ -79,10 +79,10 @@ namespace VoidGuns.Content
 
         public static void Bind(ConfigFile config)
         {
-            Class = config.Bind<string>("PvP", "Class", "point",
+            Class = config.Bind("PvP", "Class", "point",
                 "Your PvP class: the gun you spawn with (point, challenger, sniper, revolver, rifle_kinetic or sniper_kinetic). Picked in the match with 1-6.");
             ClassKey = config.Bind("PvP", "ClassKey", Key.B, "Opens the class picker during a PvP match.");
-            ProtectionSeconds = config.Bind<float>("PvP", "SpawnProtection", 3f,
+            ProtectionSeconds = config.Bind("PvP", "SpawnProtection", 3f,
                 "Seconds a player can't be hurt after spawning (ends early when they fire).");
             PvpLoadout.Bind(config);
         }
@@ -204,7 +204,7 @@ namespace VoidGuns.Content
             float bottom = top + height;
 
             var previous = GUI.color;
-            var team = Plugin.EnemyGlowColor.Value;
+            var glow = Plugin.EnemyGlowColor.Value;
             bool pick = PvpPhase.Current == PvpPhase.Phase.Pick;
             if (!mouse)
             {
@@ -233,7 +233,7 @@ namespace VoidGuns.Content
                 bool wearing = ReferenceEquals(gun, chosen);
                 // The chosen card takes the enemy glow colour at 0.55 alpha; hover only tints the
                 // others.
-                GUI.color = ReferenceEquals(gun, chosen) ? new Color(team.r, team.g, team.b, 0.55f)
+                GUI.color = ReferenceEquals(gun, chosen) ? new Color(glow.r, glow.g, glow.b, 0.55f)
                           : hovered ? new Color(0.15f, 0.12f, 0.2f, 0.7f) : new Color(0, 0, 0, 0.55f);
                 GUI.DrawTexture(card, Texture2D.whiteTexture);
                 GUI.color = wearing ? new Color(1, 1, 1, 0.9f) : new Color(1, 1, 1, 0.25f);

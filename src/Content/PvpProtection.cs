@@ -54,12 +54,12 @@ namespace VoidGuns.Content
                 style = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Bold };
             style.fontSize = Mathf.RoundToInt(17 * scale);
             var previous = GUI.color;
-            var team = Plugin.EnemyGlowColor.Value;
+            var glow = Plugin.EnemyGlowColor.Value;
             var rect = new Rect(0, Screen.height * 0.5f + 95 * scale, Screen.width, 26 * scale);
             GUI.color = new Color(0, 0, 0, 0.7f);
             // The timer rounds up: 2.1 seconds left shows 3.
             GUI.Label(new Rect(rect.x + 2, rect.y + 2, rect.width, rect.height), $"SPAWN PROTECTION  {Mathf.CeilToInt(until - Time.time)}", style);
-            GUI.color = new Color(Mathf.Lerp(team.r, 1, 0.4f), Mathf.Lerp(team.g, 1, 0.4f), Mathf.Lerp(team.b, 1, 0.4f), 0.95f);
+            GUI.color = new Color(Mathf.Lerp(glow.r, 1, 0.4f), Mathf.Lerp(glow.g, 1, 0.4f), Mathf.Lerp(glow.b, 1, 0.4f), 0.95f);
             GUI.Label(rect, $"SPAWN PROTECTION  {Mathf.CeilToInt(until - Time.time)}", style);
             GUI.color = previous;
         }
