@@ -87,16 +87,16 @@ internal static class PvpMovement
     {
         var locomotion = player.Locomotion;
         var repair = locomotion != null ? locomotion.GetAbility<ChannelRepairInstinct>(-1) : null;
-        var motors = locomotion != null ? locomotion.GetAbility<SpeedChangeToggle>(-1) : null;
-        if (repair == null || motors == null) return;
+        var sprint = locomotion != null ? locomotion.GetAbility<SpeedChangeToggle>(-1) : null;
+        if (repair == null || sprint == null) return;
 
         // While the ultimate is off, the live values are taken as the stock tuning every frame.
         if (!repair.IsActive)
         {
             // Ultimate not in use: remember the stock tuning, which is the half we keep.
             baseAcceleration = locomotion.MotorAcceleration;
-            baseSprintMultiplier = motors.SpeedChangeMultiplier;
-            baseSprintMax = motors.MaxSpeedChangeValue;
+            baseSprintMultiplier = sprint.SpeedChangeMultiplier;
+            baseSprintMax = sprint.MaxSpeedChangeValue;
             writtenAcceleration = baseAcceleration;
             writtenSprintMultiplier = baseSprintMultiplier;
             writtenSprintMax = baseSprintMax;
@@ -107,25 +107,25 @@ internal static class PvpMovement
 
         if (locomotion.MotorAcceleration != writtenAcceleration)
         {
-            var stock = locomotion.MotorAcceleration;
+            var raised = locomotion.MotorAcceleration;
             // Keep its timing decisions; halve its effect above the baseline.
-            writtenAcceleration = baseAcceleration + (stock - baseAcceleration) * 0.5f;
+            writtenAcceleration = baseAcceleration + (raised - baseAcceleration) * 0.5f;
             locomotion.MotorAcceleration = writtenAcceleration;
-            Log($"acceleration {baseAcceleration} -> {stock}, now {writtenAcceleration}");
+            Log($"acceleration {baseAcceleration} -> {raised}, now {writtenAcceleration}");
         }
-        if (!Mathf.Approximately(motors.SpeedChangeMultiplier, writtenSprintMultiplier))
+        if (!Mathf.Approximately(sprint.SpeedChangeMultiplier, writtenSprintMultiplier))
         {
-            var stock = motors.SpeedChangeMultiplier;
-            writtenSprintMultiplier = baseSprintMultiplier + (stock - baseSprintMultiplier) * 0.5f;
-            motors.SpeedChangeMultiplier = writtenSprintMultiplier;
-            Log($"sprint x{baseSprintMultiplier} -> x{stock}, now x{writtenSprintMultiplier}");
+            var raised = sprint.SpeedChangeMultiplier;
+            writtenSprintMultiplier = baseSprintMultiplier + (raised - baseSprintMultiplier) * 0.5f;
+            sprint.SpeedChangeMultiplier = writtenSprintMultiplier;
+            Log($"sprint x{baseSprintMultiplier} -> x{raised}, now x{writtenSprintMultiplier}");
         }
-        if (!Mathf.Approximately(motors.MaxSpeedChangeValue, writtenSprintMax))
+        if (!Mathf.Approximately(sprint.MaxSpeedChangeValue, writtenSprintMax))
         {
-            var stock = motors.MaxSpeedChangeValue;
-            writtenSprintMax = baseSprintMax + (stock - baseSprintMax) * 0.5f;
-            motors.MaxSpeedChangeValue = writtenSprintMax;
-            Log($"sprint cap {baseSprintMax} -> {stock}, now {writtenSprintMax}");
+            var raised = sprint.MaxSpeedChangeValue;
+            writtenSprintMax = baseSprintMax + (raised - baseSprintMax) * 0.5f;
+            sprint.MaxSpeedChangeValue = writtenSprintMax;
+            Log($"sprint cap {baseSprintMax} -> {raised}, now {writtenSprintMax}");
         }
     }
 
@@ -146,12 +146,11 @@ internal static class PvpMovement
         if (!PvpMaps.Active || me == null || me.IsDead) return;
 
         // It was racing to zero and showing the jetpack as out of fuel after a short hop.
-        var player = me;
         // The attribute is looked up again only when the local player object changes.
-        if (depositOf != player)
+        if (depositOf != me)
         {
-            depositOf = player;
-            var attributes = player.GetComponent<AttributeManager>();
+            depositOf = me;
+            var attributes = me.GetComponent<AttributeManager>();
             deposit = attributes != null ? attributes.GetAttribute("OxygenDeposit") : null;
         }
         // Topped up every frame during a match, so jetpack use never drains the reserve.
@@ -159,9 +158,9 @@ internal static class PvpMovement
         HalveUltimateSpeed(me);
 
         // If the sprint toggle was switched off, switch it back on once the player is on the ground.
-        var sprint = player.Locomotion != null ? player.Locomotion.GetAbility<SpeedChangeToggle>(-1) : null;
+        var sprint = me.Locomotion != null ? me.Locomotion.GetAbility<SpeedChangeToggle>(-1) : null;
         // Re-enabled only when grounded, so it does not switch back on mid-air.
-        if (sprint != null && !sprint.Enabled && player.Locomotion.Grounded)
+        if (sprint != null && !sprint.Enabled && me.Locomotion.Grounded)
         {
             sprint.Enabled = true;
             SprintPatch.Note("the ability was switched off (enabled again)");
