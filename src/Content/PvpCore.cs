@@ -283,8 +283,7 @@ namespace VoidGuns.Content
             {
                 // The live phase is stamped with the countdown's deadline, not Now, so the start
                 // instant is the same one every player already counted down to.
-                var goOn = Until;
-                Set("live", goOn);
+                Set("live", Until);
                 // The match's own clock starts now.
                 PvpScore.HostStartMatch();
                 if (PvpBomb.IsMode) PvpBomb.HostBegin();

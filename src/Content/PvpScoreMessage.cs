@@ -73,7 +73,7 @@ namespace VoidGuns.Content
                         PvpScore.HostProtected(sender.ActorNumber, graceSeconds);
                     break;
                 case 3:  // the host's scoreboard
-                    if (fromHost && a.Length >= 3 && a[1] is bool e0 && a[2] is double endsAt)
+                    if (fromHost && a.Length >= 3 && a[1] is bool ended && a[2] is double endsAt)
                     {
                         var scores = new Dictionary<int, PvpScore.Score>();
                         for (int i = 3; i + 3 < a.Length; i += 4)
@@ -82,7 +82,7 @@ namespace VoidGuns.Content
                                 && a[i + 2] is int deaths && a[i + 3] is int dmg)
                                 scores[actor] = new PvpScore.Score { Kills = kills, Deaths = deaths, Damage = dmg };
                         }
-                        PvpScore.Receive(scores, endsAt, e0);
+                        PvpScore.Receive(scores, endsAt, ended);
                     }
                     break;
                 case 4:  // the host's feed
