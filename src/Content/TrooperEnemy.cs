@@ -81,7 +81,7 @@ namespace VoidGuns.Content
         static Material flashMaterial;
         static Material flameMaterial;
 
-        protected override float BarHeight { get { return MeleeRange * scale; } }
+        protected override float BarHeight { get { return 2.5f * scale; } }
         protected override Vector3 BarUp { get { return Up; } }
 
         static readonly string[] FootBones = { "Feet.L", "Feet.R" };
@@ -161,15 +161,15 @@ namespace VoidGuns.Content
 
         static Material Glow(ref Material cache, string name, float intensity, float alpha)
         {
-            Color eyes = Plugin.HollowColors.Value ? Plugin.EnemyGlowColor.Value : new Color(0.3f, 1f, 0.35f);
+            Color glow = Plugin.HollowColors.Value ? Plugin.EnemyGlowColor.Value : new Color(0.3f, 1f, 0.35f);
             if (cache == null)
             {
                 // One material is shared by every trooper and created once. The colours are
                 // re-applied on every call, so all troopers show the most recent setting.
                 cache = new Material(Shader.Find("HDRP/Unlit")) { name = name, hideFlags = HideFlags.DontUnloadUnusedAsset };
             }
-            cache.SetColor("_UnlitColor", new Color(eyes.r, eyes.g, eyes.b, alpha));
-            cache.SetColor("_EmissiveColor", eyes * intensity);
+            cache.SetColor("_UnlitColor", new Color(glow.r, glow.g, glow.b, alpha));
+            cache.SetColor("_EmissiveColor", glow * intensity);
             cache.SetFloat("_EmissiveExposureWeight", 0.15f);
             return cache;
         }
@@ -199,7 +199,7 @@ namespace VoidGuns.Content
             {
                 int b = Array.IndexOf(model.BoneNames, bone);
                 if (b < 0) continue;
-                var height = new Vector3[clip.Frames];
+                var footPositions = new Vector3[clip.Frames];
                 float floor = float.MaxValue;
                 for (int f = 0; f < clip.Frames; f++)
                 {
@@ -212,15 +212,15 @@ namespace VoidGuns.Content
                         int k = f * bones + i;
                         m = Matrix4x4.TRS(clip.Positions[k], clip.Rotations[k], clip.Scales[k]) * m;
                     }
-                    height[f] = m.MultiplyPoint3x4(Vector3.zero);
-                    floor = Mathf.Min(floor, height[f].y);
+                    footPositions[f] = m.MultiplyPoint3x4(Vector3.zero);
+                    floor = Mathf.Min(floor, footPositions[f].y);
                 }
                 for (int f = 0; f + 1 < clip.Frames; f++)
                 {
                     // A foot counts as planted only within 0.02 of its lowest point in the clip.
                     // Only steps where both frames are planted add to the average.
-                    if (height[f].y >= floor + 0.02f || height[f + 1].y >= floor + 0.02f) continue;
-                    Vector3 d = height[f + 1] - height[f];
+                    if (footPositions[f].y >= floor + 0.02f || footPositions[f + 1].y >= floor + 0.02f) continue;
+                    Vector3 d = footPositions[f + 1] - footPositions[f];
                     // Horizontal displacement per frame times fps gives the speed. With 0.05 per
                     // frame at 30 fps, that is 1.5 units/s.
                     sum += new Vector2(d.x, d.z).magnitude * clip.Fps;
@@ -534,7 +534,7 @@ namespace VoidGuns.Content
                         // of the time.
                         walking = !walking || UnityEngine.Random.value < 0.85f;
                         // Standing around for a couple of seconds reads as "resting" rather than idling.
-                        nextWander = Time.time + (walking ? UnityEngine.Random.Range(5f, 10f) : UnityEngine.Random.Range(1f, MeleeRange));
+                        nextWander = Time.time + (walking ? UnityEngine.Random.Range(5f, 10f) : UnityEngine.Random.Range(1f, 2.5f));
                         // Stay around home rather than wandering off across the map.
                         Vector3 drift = Vector3.ProjectOnPlane(ToWorld(Home) - position, Up);
                         // Beyond 25 units from home it heads straight back instead of picking an
@@ -847,11 +847,11 @@ namespace VoidGuns.Content
             Face(face, dt, on ? 6f : 4f);
 
             // Pinned against something while trying to go elsewhere: try another way round.
-            float wantSq = want.magnitude;
+            float wantSpeed = want.magnitude;
             // It counts as stuck when it wants more than 1.5 speed but gets under a quarter of it.
             // Otherwise the timer drains back at the same rate, so brief snags don't trigger a
             // detour.
-            stuckTime = wantSq > 1.5f && velocity.magnitude < wantSq * 0.25f ? stuckTime + dt : Mathf.Max(0f, stuckTime - dt);
+            stuckTime = wantSpeed > 1.5f && velocity.magnitude < wantSpeed * 0.25f ? stuckTime + dt : Mathf.Max(0f, stuckTime - dt);
             if (stuckTime > 0.8f && Time.time >= detourUntil)
             {
                 stuckTime = 0f;
@@ -916,8 +916,7 @@ namespace VoidGuns.Content
             if (Time.time >= nextPull || stateTime < dt * 1.5f)
             {
                 nextPull = Time.time + 0.5f;
-                bool found = EnemyFall.Pull(position, InGravity ? World(gravityLocal) : (Vector3?)null, out Vector3 pull, out Vector3 landUp);
-                hasPull = found;
+                hasPull = EnemyFall.Pull(position, InGravity ? World(gravityLocal) : (Vector3?)null, out Vector3 pull, out Vector3 landUp);
                 pullLocal = Anchors.DirectionToLocal(AnchorId, pull);
                 landUpLocal = Anchors.DirectionToLocal(AnchorId, landUp);
             }
@@ -934,8 +933,8 @@ namespace VoidGuns.Content
             // the new horizon.
             upLocal = Vector3.Slerp(upLocal, landUpLocal, 1f - Mathf.Exp(-4f * dt)).normalized;
             Vector3 up = Up;
-            Vector3 pain = Vector3.ProjectOnPlane(ToWorld(LocalRotation) * Vector3.forward, up);
-            if (pain.sqrMagnitude > 0.0001f) LocalRotation = ToLocal(Quaternion.LookRotation(pain.normalized, up));
+            Vector3 levelForward = Vector3.ProjectOnPlane(ToWorld(LocalRotation) * Vector3.forward, up);
+            if (levelForward.sqrMagnitude > 0.0001f) LocalRotation = ToLocal(Quaternion.LookRotation(levelForward.normalized, up));
             if (EnemyFall.Step(this, ref fallVelocity, World(pullLocal), dt, InGravity, out RaycastHit hit))
             {
                 upLocal = InGravity ? landUpLocal : Anchors.DirectionToLocal(AnchorId, hit.normal);
@@ -966,8 +965,7 @@ namespace VoidGuns.Content
 
         bool StartDash(Vector3 direction, float distance, float time, string clip)
         {
-            Vector3 withoutUp = Vector3.ProjectOnPlane(direction, Up);
-            direction = withoutUp.normalized;
+            direction = Vector3.ProjectOnPlane(direction, Up).normalized;
             // A direction straight along Up projects to zero and stays zero after normalizing.
             // That case and dashes under 1 unit are refused.
             if (direction.sqrMagnitude < 0.5f || distance < 1f) return false;
@@ -1049,8 +1047,6 @@ namespace VoidGuns.Content
             wallNormal = Vector3.zero;
             Vector3 up = Up;
             Vector3 position = Position;
-            // The local copy shadows the field for this method.
-            float scale = this.scale;
             // Casts at knee and head height so a low rail or an overhang both count.
             if (QuadShellEnemy.Cast(position + up * 0.5f * scale, direction, step + 0.6f * scale, out RaycastHit wall, true) || QuadShellEnemy.Cast(position + up * 1.6f * scale, direction, step + 0.6f * scale, out wall, true))
             {
