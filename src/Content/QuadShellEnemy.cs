@@ -257,7 +257,7 @@ namespace VoidGuns.Content
             {
                 int bone = System.Array.IndexOf(model.BoneNames, name);
                 if (bone < 0 || root < 0) continue;
-                Vector3[] height = new Vector3[clip.Frames];
+                Vector3[] footPositions = new Vector3[clip.Frames];
                 float low = float.MaxValue;
                 for (int f = 0; f < clip.Frames; f++)
                 {
@@ -265,15 +265,15 @@ namespace VoidGuns.Content
                     int slot = f * bones + root, boneSlot = f * bones + bone;
                     // The foot's local position is put through the root's scale, rotation and
                     // translation, so its path is measured in the clip's space.
-                    height[f] = clip.Positions[slot] + clip.Rotations[slot] * Vector3.Scale(clip.Scales[slot], clip.Positions[boneSlot]);
-                    low = Mathf.Min(low, height[f].y);
+                    footPositions[f] = clip.Positions[slot] + clip.Rotations[slot] * Vector3.Scale(clip.Scales[slot], clip.Positions[boneSlot]);
+                    low = Mathf.Min(low, footPositions[f].y);
                 }
                 for (int f = 0; f + 1 < clip.Frames; f++)
                 {
                     // Only while it is planted: a foot travelling through the air would count against a speed that foot
                     // never moves at on a surface.
-                    if (height[f].y >= low + 0.02f || height[f + 1].y >= low + 0.02f) continue;
-                    Vector3 d = height[f + 1] - height[f];
+                    if (footPositions[f].y >= low + 0.02f || footPositions[f + 1].y >= low + 0.02f) continue;
+                    Vector3 d = footPositions[f + 1] - footPositions[f];
                     // Only horizontal travel (x and z) counts, converted to speed with the clip's
                     // frame rate. For example, 0.02 per frame at 30 fps is 0.6.
                     total += new Vector2(d.x, d.z).magnitude * clip.Fps; n++;
@@ -375,12 +375,12 @@ namespace VoidGuns.Content
         /// <summary>The 26 directions to the faces, edges and corners of a cube: enough to find the nearest surface around it.</summary>
         private static Vector3[] BuildDirections()
         {
-            var l = new List<Vector3>();
+            var directions = new List<Vector3>();
             for (int x = -1; x <= 1; x++)
                 for (int y = -1; y <= 1; y++)
                     for (int z = -1; z <= 1; z++)
-                        if (x != 0 || y != 0 || z != 0) l.Add(new Vector3(x, y, z).normalized);
-            return l.ToArray();
+                        if (x != 0 || y != 0 || z != 0) directions.Add(new Vector3(x, y, z).normalized);
+            return directions.ToArray();
         }
 
         public override void OnFire(Vector3 aim)
@@ -503,12 +503,12 @@ namespace VoidGuns.Content
                     break;
                 case State.Chase:
                     if (target == null) { Enter(State.Wander); break; }
-                    Vector3 head = Enemies.Chest(target), to = head - position;
+                    Vector3 chest = Enemies.Chest(target), to = chest - position;
                     float d = to.magnitude;
                     // Close enough to claw.
                     if (d < 1.3f * scale + 0.9f)
                     {
-                        Face(head - position, dt);
+                        Face(chest - position, dt);
                         if (clawCooldown <= 0f)
                         {
                             Enter(State.Claw);
@@ -522,9 +522,9 @@ namespace VoidGuns.Content
                         animator.Play("Charge", loop: false, fade: 0.08f, overrideLock: true);
                         // The call goes to OnFire on every machine, so the crouch clip and sound
                         // appear everywhere.
-                        Enemies.HostFire(this, head);
+                        Enemies.HostFire(this, chest);
                     }
-                    else Want(head - position, run, head);
+                    else Want(chest - position, run, chest);
                     break;
                 case State.Crouch:
                     if (target == null) { Enter(State.Wander); break; }
@@ -595,9 +595,9 @@ namespace VoidGuns.Content
         {
             // Movement is worked out relative to the body's own up, not gravity, so it walks on
             // walls and ceilings the same way.
-            Vector3 gravityUp = Up;
-            Vector3 want = Vector3.ProjectOnPlane(wantDir, gravityUp);
-            moveDir = Vector3.ProjectOnPlane(ToWorld(LocalRotation) * Vector3.forward, gravityUp).normalized;
+            Vector3 up = Up;
+            Vector3 want = Vector3.ProjectOnPlane(wantDir, up);
+            moveDir = Vector3.ProjectOnPlane(ToWorld(LocalRotation) * Vector3.forward, up).normalized;
             float speed = wantSpeed;
             if (speed > 0f && want.sqrMagnitude > 0.0001f)
             {
