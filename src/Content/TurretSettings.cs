@@ -75,7 +75,7 @@ namespace VoidGuns.Content
         protected override float BarHeight { get { return 4.04f; } }
         protected override float BarScale { get { return 5f; } }
 
-        public override float ShipHitboxScale { get { return TurretSettings.ShipHitbox.Value; } } // ships are far: a fatter boxing (user, 2026-10-30)
+        public override float ShipHitboxScale { get { return TurretSettings.ShipHitbox.Value; } } // ships are far: a fatter boxing
 
         protected override void Build()
         {
@@ -87,7 +87,7 @@ namespace VoidGuns.Content
                 hull.SetFloat("_Metallic", 0.85f);
                 hull.SetFloat("_Smoothness", 0.5f);
             }
-            Color glow = Plugin.HollowColors.Value ? Plugin.EnemyGlowColor.Value : EyeColor; // purple turret (user, 2026-10-30)
+            Color glow = Plugin.HollowColors.Value ? Plugin.EnemyGlowColor.Value : EyeColor; // purple turret
             Part(PrimitiveType.Sphere, transform, Vector3.zero, Vector3.one * 2.2f, hull);          // the rooted base
             Part(PrimitiveType.Cube, transform, new Vector3(0f, 0f, -0.2f), new Vector3(2.5f, 0.6f, 1.4f), hull); // the gun block, aiming along +Z
             foreach (float s in new[] { -0.45f, 0.45f })
@@ -162,10 +162,9 @@ namespace VoidGuns.Content
             if (player != null)
             {
                 best = Vector3.Distance(WorldPosition, Enemies.Chest(player));
-                CG.Game.Player.Player p = player;
                 // The delegate keeps reading the chosen thing's live position until the next Look
                 // replaces it.
-                next = () => p != null ? Enemies.Chest(p) : Vector3.zero;
+                next = () => player != null ? Enemies.Chest(player) : Vector3.zero;
             }
             Transform ship = CG.Game.ClientGame.Current?.PlayerShip != null ? CG.Game.ClientGame.Current.PlayerShip.transform : null;
             if (ship != null && !ShipMoving(ship))
@@ -191,8 +190,7 @@ namespace VoidGuns.Content
                 if (distance < best && Clear(from, drone))
                 {
                     best = distance;
-                    Transform d = drone;
-                    next = () => d != null ? d.position : Vector3.zero;
+                    next = () => drone != null ? drone.position : Vector3.zero;
                 }
             }
             if (next != null)
