@@ -591,7 +591,7 @@ namespace VoidGuns.Content
                 // only shows while firing.
                 impact.GetComponent<MeshRenderer>().sharedMaterial = beamMaterial;
                 impact.transform.position = end;
-                impact.transform.localScale = Vector3.one * (DropTime + 0.5f * Random.value);
+                impact.transform.localScale = Vector3.one * (0.9f + 0.5f * Random.value);
                 impactLight.enabled = true;
                 impactLight.transform.position = end - dir * 0.3f;   // pulled off the wall it lands on
                 GlowLight.Set(impactLight, 9000f * flicker);
@@ -664,10 +664,10 @@ namespace VoidGuns.Content
         {
             if (!stomping) return 0f;
             float a = StompAge;
-            // Rises over 0 to 0.55 seconds to a height equal to StompSlam, 0.7, falls to -0.25 by
+            // Rises over 0 to 0.55 seconds to a height of 0.7, falls to -0.25 by
             // 0.7 seconds, then returns to rest over another 0.4.
-            if (a < StompLift) return Mathf.SmoothStep(0f, StompSlam, a / StompLift);
-            if (a < StompSlam) return Mathf.Lerp(StompSlam, -0.25f, (a - StompLift) / (StompSlam - StompLift));
+            if (a < StompLift) return Mathf.SmoothStep(0f, 0.7f, a / StompLift);
+            if (a < StompSlam) return Mathf.Lerp(0.7f, -0.25f, (a - StompLift) / (StompSlam - StompLift));
             return Mathf.Lerp(-0.25f, 0f, Mathf.Clamp01((a - StompSlam) / 0.4f));
         }
 
@@ -769,7 +769,7 @@ namespace VoidGuns.Content
                 plate.gameObject.SetActive(false);
                 ShotEffects.Burst(at, Glow);
             }
-            ShotEffects.PlayAt("impact-hull-metal-1", from, 2f, 60f, StompLift);
+            ShotEffects.PlayAt("impact-hull-metal-1", from, 2f, 60f, 0.55f);
         }
 
         /// <summary>
@@ -897,7 +897,7 @@ namespace VoidGuns.Content
                     moveTo = ToLocal(surface);
                     // On the wall it faces down, with the wall's normal as its up.
                     turnTo = ToLocal(Quaternion.LookRotation(Vector3.ProjectOnPlane(-up, normal).normalized, normal));
-                    ShotEffects.PlayAt(ShotEffects.PickVariant("titanstep", 5), ToWorld(LocalPosition), WardenSettings.StepVolume.Value * 2f, 60f, StompLift);
+                    ShotEffects.PlayAt(ShotEffects.PickVariant("titanstep", 5), ToWorld(LocalPosition), WardenSettings.StepVolume.Value * 2f, 60f, 0.55f);
                     return true;
 
                 case Wall.Climbing:
@@ -944,7 +944,7 @@ namespace VoidGuns.Content
                     // f² makes the drop speed up like a fall.
                     LocalPosition = Vector3.Lerp(moveFrom, moveTo, f * f);
                     // The turn ends by f = 1/1.6, so it is upright well before landing.
-                    LocalRotation = Quaternion.Slerp(turnFrom, turnTo, Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, f * ClimbTime)));
+                    LocalRotation = Quaternion.Slerp(turnFrom, turnTo, Mathf.SmoothStep(0f, 1f, Mathf.Min(1f, f * 1.6f)));
                     // Every landing starts a stomp.
                     if (f >= 1f) { wall = Wall.Floor; nextClimb = Time.time + WardenSettings.FloorTime.Value; StartStomp(ToWorld(LocalPosition)); }
                     return true;
