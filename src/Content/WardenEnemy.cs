@@ -380,7 +380,7 @@ namespace VoidGuns.Content
                     l.StepT = -1f;
                     l.Planted = to;
                     // Each client plays its own footsteps, and only when the camera is near.
-                    if ((transform.position - (Camera.main ? Camera.main.transform.position : Vector3.zero)).sqrMagnitude < 60f * 60f)
+                    if ((transform.position - CameraPosition()).sqrMagnitude < 60f * 60f)
                         ShotEffects.PlayAt(ShotEffects.PickVariant("titanstep", 5), to, WardenSettings.StepVolume.Value, 50f,
                             Random.Range(0.62f, 0.7f));
                     continue;
@@ -542,8 +542,7 @@ namespace VoidGuns.Content
             }
 
             Vector3 origin = EyePosition;
-            float fade;
-            Vector3 dir = BeamDirection(out fade);
+            Vector3 dir = BeamDirection(out _);
             Vector3 end = origin + dir * BeamReach;
             bool onStone = QuadShellEnemy.Cast(origin, dir, BeamReach, out var hit, true);
             if (onStone) end = hit.point;
@@ -562,7 +561,7 @@ namespace VoidGuns.Content
             beamLine.SetPosition(1, end);
 
             // Its own light in the eye and where it lands, so the beam lights what is around it.
-            Color c = Plugin.HollowColors.Value ? Plugin.EnemyGlowColor.Value : EyeColor;
+            Color c = Glow;
             float flicker = 0.8f + 0.2f * Mathf.Sin(Time.time * 37f);
             if (eyeLight == null)
             {
@@ -624,7 +623,7 @@ namespace VoidGuns.Content
             ShotEffects.StopSoon(chargeChannel, 0.15f);
             // Checked after the wait because the Warden may be destroyed during the wind-up; the
             // coroutine runs on the plugin, not on this object.
-            if ((UnityEngine.Object)this == null) yield break;
+            if (this == null) yield break;
             if (ShotEffects.PlayAt("titanbeam", EyePosition, volume, 90f, 0.8f, out var beam))
             { yield return new WaitForSeconds(Mathf.Max(0.1f, WardenSettings.LaserDuration.Value - 0.3f)); ShotEffects.StopSoon(beam, 0.4f); }
             else GatlingShot.PlayKeywords(TitanSettings.LaserEvent.Value, EyePosition, 0.8f, volume, WardenSettings.LaserDuration.Value);
@@ -692,7 +691,7 @@ namespace VoidGuns.Content
                     ShotEffects.PlayAt(ShotEffects.PickVariant("titanstep", 5), centre, WardenSettings.StepVolume.Value * 2.5f, 70f, 0.5f);
                     ShotEffects.PlayAt("impact-hull-metal-1", centre, 1.6f, 60f, 0.45f);
                 }
-                ShotEffects.Burst(centre + up * 0.3f, Plugin.HollowColors.Value ? Plugin.EnemyGlowColor.Value : EyeColor);
+                ShotEffects.Burst(centre + up * 0.3f, Glow);
             }
 
             float r = WaveRadiusNow;
@@ -967,7 +966,7 @@ namespace VoidGuns.Content
                 // Eight tries 45 degrees apart with up to 50 degrees of random spread each.
                 Quaternion spin = Quaternion.AngleAxis(bearing + Random.Range(-50f, 50f) + i * 45f, up);
                 Vector3 flat = Vector3.ProjectOnPlane(transform.forward, up);
-                Vector3 dir = spin * (flat.normalized);
+                Vector3 dir = spin * flat.normalized;
                 if (!QuadShellEnemy.Cast(top, dir, 16f, out var hit, true)) continue;
                 // Walls within 6 are too close to climb to; 16 is the farthest.
                 if (hit.distance <= 6f) continue;
