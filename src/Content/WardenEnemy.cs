@@ -174,8 +174,8 @@ namespace VoidGuns.Content
             }
 
             // The head sits on the body but turns on its own, to follow its target.
-            WardenModel.PartDef head_ = model.Parts.TryGetValue("head", out var h) ? h : null;
-            headPivot = WardenModel.V(head_?.pivot);
+            WardenModel.PartDef headDef = model.Parts.TryGetValue("head", out var h) ? h : null;
+            headPivot = WardenModel.V(headDef?.pivot);
             head = new GameObject("Head").transform;
             head.SetParent(body, false);
             head.localPosition = headPivot;
@@ -422,9 +422,9 @@ namespace VoidGuns.Content
             float a = (leg.UpperLength * leg.UpperLength - leg.LowerLength * leg.LowerLength + length * length) / (2f * length);
             float h = Mathf.Sqrt(Mathf.Max(0f, leg.UpperLength * leg.UpperLength - a * a));
             // The knee bends upward, away from the ground, or outward from the hip when the leg points straight up.
-            Vector3 out_ = Vector3.ProjectOnPlane(Vector3.up, along);
-            out_ = out_.sqrMagnitude > 1e-6f ? out_.normalized : Vector3.ProjectOnPlane(new Vector3(leg.Hip.x, 0, leg.Hip.z), along).normalized;
-            Vector3 knee = hip + along * a + out_ * h;
+            Vector3 bend = Vector3.ProjectOnPlane(Vector3.up, along);
+            bend = bend.sqrMagnitude > 1e-6f ? bend.normalized : Vector3.ProjectOnPlane(new Vector3(leg.Hip.x, 0, leg.Hip.z), along).normalized;
+            Vector3 knee = hip + along * a + bend * h;
 
             Vector3 toKnee = knee - hip;
             // Current pointing basis times the inverse rest basis turns each mesh from its
@@ -748,22 +748,22 @@ namespace VoidGuns.Content
                 // A copy of the plate flies off on its own; the plate itself is hidden.
                 var renderer = plate.GetComponent<Renderer>();
                 Vector3 at = renderer != null ? renderer.bounds.center : plate.position;
-                var rise = new GameObject("VoidGuns_WardenPlate");
-                rise.transform.SetPositionAndRotation(at, plate.rotation);
+                var holder = new GameObject("VoidGuns_WardenPlate");
+                holder.transform.SetPositionAndRotation(at, plate.rotation);
                 // The copy is made at the plate's pivot and then moved under a holder centred on
                 // its bounds, so it tumbles about its visible centre.
-                var moving = Object.Instantiate(plate.gameObject, plate.position, plate.rotation);
+                var copy = Object.Instantiate(plate.gameObject, plate.position, plate.rotation);
                 // Taking lossy scale keeps the copy at the Warden's size once it is no longer
                 // under the scaled root.
-                moving.transform.localScale = plate.lossyScale;
-                moving.transform.SetParent(rise.transform, true);
+                copy.transform.localScale = plate.lossyScale;
+                copy.transform.SetParent(holder.transform, true);
 
                 // Thrown out and up, tumbling.
                 Vector3 sideways = Vector3.ProjectOnPlane(at - from, up).normalized;
-                rise.AddComponent<FlyingPlate>().Launch(
+                holder.AddComponent<FlyingPlate>().Launch(
                     sideways * Random.Range(5f, 7f) + up * Random.Range(4f, 6f),
                     Random.onUnitSphere * Random.Range(200f, 400f), -up, transform.position, up);
-                debris.Add(rise);
+                debris.Add(holder);
 
                 plate.gameObject.SetActive(false);
                 ShotEffects.Burst(at, Glow);
@@ -811,22 +811,22 @@ namespace VoidGuns.Content
             float ratio = MaxHealth > 0 ? Health / MaxHealth : 1f;
             // Full health means phase 1; under Phase3At means 3; under Phase2At means at least 2,
             // so phase 3 never falls back to 2; otherwise the phase holds.
-            int target = ratio >= 0.999f ? 1
+            int next = ratio >= 0.999f ? 1
                 : ratio < WardenSettings.Phase3At.Value ? 3
                 : ratio < WardenSettings.Phase2At.Value ? Mathf.Max(phase, 2)
                 : phase;
-            if (target == phase) return;
+            if (next == phase) return;
 
             int before = phase;
-            SetPhase(target);
+            SetPhase(next);
             // The new phase goes out to clients through AnimIndex.
             EnemyMessage.State(this, true);
 
             // A reset also clears the Sentries and pulls the Warden off any wall.
-            if (target == 1) { RemoveAdds(false); OffWall(); Plugin.Log.LogInfo($"HOLLOW Warden {Id}: reset to phase 1"); return; }
+            if (next == 1) { RemoveAdds(false); OffWall(); Plugin.Log.LogInfo($"HOLLOW Warden {Id}: reset to phase 1"); return; }
             // The first wave of Sentries comes at once on reaching phase 2.
             if (before < 2) { nextWave = 0f; Plugin.Log.LogInfo($"HOLLOW Warden {Id}: phase 2, its armour is off"); }
-            if (target == 3) { nextClimb = 0f; Plugin.Log.LogInfo($"HOLLOW Warden {Id}: phase 3, it takes to the walls"); }
+            if (next == 3) { nextClimb = 0f; Plugin.Log.LogInfo($"HOLLOW Warden {Id}: phase 3, it takes to the walls"); }
         }
 
         /// <summary>
@@ -997,9 +997,9 @@ namespace VoidGuns.Content
         public override void OnFire(Vector3 aim)
         {
             Vector3 muzzle = EyePosition;
-            // Shells are given the anchor's down as their up.
-            Vector3 up = -(ToWorld(Quaternion.identity) * Vector3.up);
-            WardenShell.Launch(muzzle, aim, up, VoidGunsApi.IsHost);
+            // Shells fall along the anchor's down.
+            Vector3 down = -(ToWorld(Quaternion.identity) * Vector3.up);
+            WardenShell.Launch(muzzle, aim, down, VoidGunsApi.IsHost);
             if (!GatlingShot.PlayKeywords("event:benedictioncannon|fire;benedictioncannon;carronade", muzzle, 0.7f, 1.3f, 0f))
                 ShotEffects.PlayAt("impact-hull-metal-1", muzzle, 1.5f, 70f, 0.5f);
         }
