@@ -181,7 +181,7 @@ namespace VoidGuns.Content
             var glow = Plugin.EnemyGlowColor.Value;
             if (cache == null)
             {
-                cache = new Material(UnityEngine.Shader.Find("HDRP/Unlit"));
+                cache = new Material(Shader.Find("HDRP/Unlit"));
                 cache.name = name;
                 cache.hideFlags = HideFlags.DontUnloadUnusedAsset;
             }
@@ -218,7 +218,7 @@ namespace VoidGuns.Content
 
         private void Steps(bool walking)
         {
-            var cam = UnityEngine.Camera.main;
+            var cam = Camera.main;
             // Steps are only voiced while a gait clip plays and the main camera is within 40 m,
             // matching the sound's 40 m range.
             bool near = walking && cam != null && (cam.transform.position - transform.position).sqrMagnitude < 40f * 40f;
@@ -398,8 +398,7 @@ namespace VoidGuns.Content
             // when the Titan died during the windup.
             ShotEffects.StopSoon(chargeChannel, 0.15f);
             if (this == null) yield break;
-            FMOD.Channel beam;
-            if (ShotEffects.PlayAt("titanbeam", GunCenter, TitanSettings.LaserVolume.Value * 0.75f, 80f, 1f, out beam))
+            if (ShotEffects.PlayAt("titanbeam", GunCenter, TitanSettings.LaserVolume.Value * 0.75f, 80f, 1f, out var beam))
             {
                 // The beam sound is cut 0.3 s before the sweep ends and then faded over 0.4 s, so
                 // it trails off as the beam finishes.
@@ -662,11 +661,10 @@ namespace VoidGuns.Content
             var to = Quaternion.AngleAxis(half * side, Up) * toTarget;
             var fromLocal = ToLocal(center + from);
             var toLocal = ToLocal(center + to);
-            var rot = Quaternion.identity;
             OnBeam(fromLocal, toLocal);
             // The sweep ends go over the network in anchor-local space, so every copy draws the
             // same sweep. Beam timing starts from each copy's own receive time.
-            EnemyMessage.Send(EnemyMessage.Op.Beam, Id, Kind, fromLocal, rot, true, toLocal.x, toLocal.y, toLocal.z, AnchorId);
+            EnemyMessage.Send(EnemyMessage.Op.Beam, Id, Kind, fromLocal, Quaternion.identity, true, toLocal.x, toLocal.y, toLocal.z, AnchorId);
             // Zero forces a damage tick on the first Beam-state frame.
             nextDamageTick = 0f;
             Enter(State.Aim);
@@ -756,12 +754,11 @@ namespace VoidGuns.Content
             var pos = Position;
             float advance = curSpeed * dt;
             // Probe for walls at knee and body height, scaled with the Titan.
-            float sc = scale;
             var step = fwd;
             // The wall probes reach the step plus 1.3 m times scale, so the body stops short of
             // walls instead of clipping into them.
-            if (QuadShellEnemy.Cast(pos + 0.6f * sc * up, step, advance + 1.3f * sc, out var wall, true)
-                || QuadShellEnemy.Cast(pos + 1.6f * sc * up, step, advance + 1.3f * sc, out wall, true))
+            if (QuadShellEnemy.Cast(pos + 0.6f * scale * up, step, advance + 1.3f * scale, out var wall, true)
+                || QuadShellEnemy.Cast(pos + 1.6f * scale * up, step, advance + 1.3f * scale, out wall, true))
             {
                 var slid = Vector3.ProjectOnPlane(Vector3.ProjectOnPlane(step, wall.normal), up);
                 // A wall that leaves little sideways slide turns the Titan around: the heading is
