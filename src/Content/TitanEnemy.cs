@@ -251,10 +251,10 @@ namespace VoidGuns.Content
             // The floors of 0.05 and 0.1 keep a zero or negative setting from dividing by zero.
             float windup = Mathf.Max(0.05f, TitanSettings.LaserWindup.Value);
             float duration = Mathf.Max(0.1f, TitanSettings.LaserDuration.Value);
-            float elapsedB = Time.time - beamStart;
+            float elapsed = Time.time - beamStart;
             // t stays 0 through the windup, then runs 0 to 1 over the duration. With a windup of 1
             // and a duration of 2, one second into firing t = 0.5.
-            t = Mathf.Clamp01((elapsedB - windup) / duration);
+            t = Mathf.Clamp01((elapsed - windup) / duration);
             var center = GunCenter;
             // Both sweep ends are stored in anchor-local space and rebuilt here, so the sweep
             // follows the anchor if it moves during the beam.
@@ -548,7 +548,7 @@ namespace VoidGuns.Content
                 case State.Aim:
                 case State.Beam:
                 {
-                    Face(BeamDirection(out float beam_t), dt * 3f);
+                    Face(BeamDirection(out float sweep), dt * 3f);
                     if (state == State.Aim && Firing)
                     {
                         Enter(State.Beam);
@@ -561,7 +561,7 @@ namespace VoidGuns.Content
                             nextDamageTick = Time.time + 0.1f;
                             DamageInBeam(0.1f);
                         }
-                        if (beam_t >= 1f)
+                        if (sweep >= 1f)
                         {
                             // The cooldown is jittered by plus or minus 1.5 s so several Titans
                             // don't fire in lockstep.
@@ -640,10 +640,10 @@ namespace VoidGuns.Content
                 // In gravity it lands with the gravity-derived up; otherwise it lands with the
                 // surface normal.
                 upLocal = InGravity ? landUpLocal : Anchors.DirectionToLocal(AnchorId, hit.normal);
-                var up2 = Up;
-                var fwd2 = Vector3.ProjectOnPlane(ToWorld(LocalRotation) * Vector3.forward, up2);
+                var landedUp = Up;
+                var landedFwd = Vector3.ProjectOnPlane(ToWorld(LocalRotation) * Vector3.forward, landedUp);
                 LocalRotation = ToLocal(Quaternion.LookRotation(
-                    fwd2.sqrMagnitude > 1e-4f ? fwd2.normalized : Vector3.ProjectOnPlane(Random.onUnitSphere, up2).normalized, up2));
+                    landedFwd.sqrMagnitude > 1e-4f ? landedFwd.normalized : Vector3.ProjectOnPlane(Random.onUnitSphere, landedUp).normalized, landedUp));
                 ShotEffects.PlayAt(ShotEffects.PickVariant("titanstep", 5), Position,
                     TitanSettings.StepVolume.Value * 1.5f, 40f, 0.85f);
             }
@@ -737,8 +737,8 @@ namespace VoidGuns.Content
                 want.Normalize();
                 // The turn rate drops from 90 to 60 degrees per second as speed rises toward run
                 // speed, so it turns wider when running.
-                float full = Mathf.Lerp(90f, 60f, curSpeed / Mathf.Max(0.1f, run));
-                fwd = Vector3.RotateTowards(fwd, want, full * Mathf.Deg2Rad * dt, 0f).normalized;
+                float turnRate = Mathf.Lerp(90f, 60f, curSpeed / Mathf.Max(0.1f, run));
+                fwd = Vector3.RotateTowards(fwd, want, turnRate * Mathf.Deg2Rad * dt, 0f).normalized;
                 // Slow down while turning sharply.
                 wantSpeed *= Mathf.Lerp(1f, 0.25f, Mathf.InverseLerp(30f, 120f, Vector3.Angle(fwd, want)));
             }
