@@ -76,7 +76,7 @@ internal static class GunDefs
     /// (the hold under "section Hold"). Kinetic guns effectively never
     /// overheat; magazines do the limiting.
     /// </summary>
-    private static GunDef Kinetic(ConfigFile config, string s, GunDef d,
+    private static GunDef Kinetic(ConfigFile config, string section, GunDef d,
         float damage, float fireRate, bool semiAuto,
         float baseSpread, float spreadPerShot, float maxSpread, float recovery,
         (float start, float end) falloff,
@@ -89,91 +89,91 @@ internal static class GunDefs
     {
         // Pose entries go in a separate section, for example "Litany AR6 Hold", keeping hand
         // tuning apart from combat numbers.
-        var hold_ = s + " Hold";
+        var holdSection = section + " Hold";
         d.Kinetic = true;
-        d.Damage = config.Bind(s, "Damage", damage,
+        d.Damage = config.Bind(section, "Damage", damage,
             "Damage per round.");
         // BepInEx clamps the value to 0.2–20 rounds per second, whatever the file holds.
-        d.FireRate = config.Bind(s, "FireRate", fireRate,
+        d.FireRate = config.Bind(section, "FireRate", fireRate,
             new ConfigDescription("Rounds per second at most.",
                 new AcceptableValueRange<float>(0.2f, 20f)));
-        d.Range = config.Bind(s, "Range", range,
+        d.Range = config.Bind(section, "Range", range,
             "Range in metres.");
-        d.SemiAuto = config.Bind(s, "SemiAuto", semiAuto,
+        d.SemiAuto = config.Bind(section, "SemiAuto", semiAuto,
             "One round per click (off: full auto).");
-        d.BaseSpread = config.Bind(s, "BaseSpread", baseSpread,
+        d.BaseSpread = config.Bind(section, "BaseSpread", baseSpread,
             "Spread when steady (degrees).");
-        d.SpreadPerShot = config.Bind(s, "SpreadPerShot", spreadPerShot,
+        d.SpreadPerShot = config.Bind(section, "SpreadPerShot", spreadPerShot,
             "Extra spread per recent shot.");
-        d.MaxSpread = config.Bind(s, "MaxSpread", maxSpread,
+        d.MaxSpread = config.Bind(section, "MaxSpread", maxSpread,
             "The most spread sustained fire builds up (degrees).");
-        d.SpreadRecovery = config.Bind(s, "SpreadRecovery", recovery,
+        d.SpreadRecovery = config.Bind(section, "SpreadRecovery", recovery,
             "How fast accuracy comes back (per second).");
-        d.FalloffStart = config.Bind(s, "FalloffStart", falloff.start,
+        d.FalloffStart = config.Bind(section, "FalloffStart", falloff.start,
             "Full damage up to this distance (m)...");
-        d.FalloffEnd = config.Bind(s, "FalloffEnd", falloff.end,
+        d.FalloffEnd = config.Bind(section, "FalloffEnd", falloff.end,
             "...falling off to no damage at this distance (m).");
         // This default does not come from the caller. Every kinetic gun writes 9999 here, so about
         // 9999 quick rounds would be needed to overheat one; the ammo totals below never get near
         // it. A player can still edit the entry.
-        d.OverheatShots = config.Bind(s, "OverheatShots", 9999f,
+        d.OverheatShots = config.Bind(section, "OverheatShots", 9999f,
             "Shots in quick succession that overheat it (kinetic: effectively never).");
         // The four heat entries are fixed for kinetic guns rather than passed in, because heat
         // never becomes the limit.
-        d.CoolRate = config.Bind(s, "CoolRate", 1f,
+        d.CoolRate = config.Bind(section, "CoolRate", 1f,
             "Heat lost per second while not firing.");
-        d.CoolDelay = config.Bind(s, "CoolDelay", 0.1f,
+        d.CoolDelay = config.Bind(section, "CoolDelay", 0.1f,
             "Seconds after a shot before it starts cooling.");
-        d.OverheatVentTime = config.Bind(s, "OverheatVentTime", 1f,
+        d.OverheatVentTime = config.Bind(section, "OverheatVentTime", 1f,
             "Seconds an overheated gun takes to vent.");
-        d.AdsDistance = config.Bind(s, "AdsDistance", ads.distance,
+        d.AdsDistance = config.Bind(section, "AdsDistance", ads.distance,
             "How far in front of the eye the gun sits when aiming (m).");
-        d.AdsSightHeight = config.Bind(s, "AdsSightHeight", ads.height,
+        d.AdsSightHeight = config.Bind(section, "AdsSightHeight", ads.height,
             "Height of the sight line above the grip (m).");
-        d.AdsSpread = config.Bind(s, "AdsSpread", ads.spread,
+        d.AdsSpread = config.Bind(section, "AdsSpread", ads.spread,
             "Spread while aiming, as a share of the hip-fire spread.");
-        d.ShotPitch = config.Bind(s, "ShotPitch", shot.pitch,
+        d.ShotPitch = config.Bind(section, "ShotPitch", shot.pitch,
             new ConfigDescription("Pitch of the shot sound.",
                 new AcceptableValueRange<float>(0.25f, 4f)));
-        d.ShotVolume = config.Bind(s, "ShotVolume", shot.volume,
+        d.ShotVolume = config.Bind(section, "ShotVolume", shot.volume,
             new ConfigDescription("Volume of the shot sound.",
                 new AcceptableValueRange<float>(0f, 2f)));
         // Per the description, fabrication reads this only on the next game start, so editing it
         // mid-game has no effect until then.
-        d.AlloyCost = config.Bind(s, "AlloyCost", alloys,
+        d.AlloyCost = config.Bind(section, "AlloyCost", alloys,
             "Alloys to fabricate one. Applies on the next game start.");
         // This is the total across all magazines, not extra rounds on top of them.
-        d.BatteryShots = config.Bind(s, "BatteryShots", ammo,
+        d.BatteryShots = config.Bind(section, "BatteryShots", ammo,
             "Total rounds (magazines included); refilled at a Gun Charging Station.");
-        d.MagazineSize = config.Bind(s, "MagazineSize", magazine,
+        d.MagazineSize = config.Bind(section, "MagazineSize", magazine,
             "Rounds per magazine.");
-        d.ReloadTime = config.Bind(s, "ReloadTime", reload,
+        d.ReloadTime = config.Bind(section, "ReloadTime", reload,
             "Seconds a reload takes.");
-        d.Recoil = config.Bind(s, "Recoil", recoil,
+        d.Recoil = config.Bind(section, "Recoil", recoil,
             "Kick per shot (the energy guns' is 1).");
         // The value is a share of the target's health, so 1 means a single hit takes all of it.
         // The range keeps it between 0 and 1.
-        d.PvpDamage = config.Bind(s, "PvpDamage", pvp,
+        d.PvpDamage = config.Bind(section, "PvpDamage", pvp,
             new ConfigDescription(
                 "A hit on a player in PvP, as a share of their health.",
                 new AcceptableValueRange<float>(0f, 1f)));
-        d.HoldOffsetAdjust = config.Bind(hold_, "HoldOffsetAdjust", hold.hold,
+        d.HoldOffsetAdjust = config.Bind(holdSection, "HoldOffsetAdjust", hold.hold,
             "Added to the carry point (right, up, forward, m).");
         // Hold angle and right-hand rotation always start at zero for kinetic guns. Only the
         // offsets and the left hand are tuned per gun.
-        d.HoldAngle = config.Bind(hold_, "HoldAngle", Vector3.zero,
+        d.HoldAngle = config.Bind(holdSection, "HoldAngle", Vector3.zero,
             "Rotation of the held gun (degrees).");
-        d.RightHandPosition = config.Bind(hold_, "RightHandPosition", hold.right,
+        d.RightHandPosition = config.Bind(holdSection, "RightHandPosition", hold.right,
             "Right wrist, in the gun's space (m, from the top of the grip).");
-        d.RightHandRotation = config.Bind(hold_, "RightHandRotation", Vector3.zero,
+        d.RightHandRotation = config.Bind(holdSection, "RightHandRotation", Vector3.zero,
             "Extra rotation of the right hand (degrees).");
-        d.LeftHandPosition = config.Bind(hold_, "LeftHandPosition", hold.left,
+        d.LeftHandPosition = config.Bind(holdSection, "LeftHandPosition", hold.left,
             "Left wrist, in the gun's space (m).");
-        d.LeftHandRotation = config.Bind(hold_, "LeftHandRotation", hold.leftRot,
+        d.LeftHandRotation = config.Bind(holdSection, "LeftHandRotation", hold.leftRot,
             "Extra rotation of the left hand (degrees).");
-        d.SprintOffset = config.Bind(hold_, "SprintOffset", hold.sprint,
+        d.SprintOffset = config.Bind(holdSection, "SprintOffset", hold.sprint,
             "While sprinting the gun moves by this (m).");
-        d.SprintAngle = config.Bind(hold_, "SprintAngle", hold.sprintRot,
+        d.SprintAngle = config.Bind(holdSection, "SprintAngle", hold.sprintRot,
             "While sprinting the gun turns by this (degrees).");
         return d;
     }
