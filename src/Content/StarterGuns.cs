@@ -104,26 +104,26 @@ internal static class StarterGuns
     private static IEnumerator Give(Transform ship)
     {
         // PlayerCount is at least 1 in a room; offline always counts as one player.
-        int players = PhotonNetwork.InRoom ? Mathf.Max(1, (int)PhotonNetwork.CurrentRoom.PlayerCount) : 1;
+        int players = PhotonNetwork.InRoom ? Mathf.Max(1, PhotonNetwork.CurrentRoom.PlayerCount) : 1;
         var shelves = ship.GetComponentsInChildren<CarryablesShelf>(false).ToList();
 
         // Each shelf is described in the log; the starboard-most one with all sockets empty is used
         var notes = new System.Collections.Generic.List<string>();
         CarryablesShelf best = null;
         float bestSide = float.MinValue;
-        foreach (var s in shelves)
+        foreach (var shelf in shelves)
         {
-            var sockets = s.CarryablesSockets.Where(socket => socket != null).ToList();
+            var sockets = shelf.CarryablesSockets.Where(socket => socket != null).ToList();
             int empty = sockets.Count(socket => socket.Payload == null);
             // The shelf's position in ship space; a larger local x is treated as further to
             // starboard.
-            float side = ship.InverseTransformPoint(s.transform.position).x;
-            notes.Add($"{s.name} at x {side:0.0} ({empty}/{sockets.Count} empty)");
+            float side = ship.InverseTransformPoint(shelf.transform.position).x;
+            notes.Add($"{shelf.name} at x {side:0.0} ({empty}/{sockets.Count} empty)");
             // Shelves with no sockets are skipped, and so are shelves with any occupied socket.
             // When x values tie, the first shelf found keeps the spot.
             if (sockets.Count > 0 && empty == sockets.Count && side > bestSide)
             {
-                best = s;
+                best = shelf;
                 bestSide = side;
             }
         }
@@ -221,8 +221,7 @@ internal static class StarterGuns
         if (markerMaterial == null)
         {
             var mint = new Color(0.35f, 1f, 0.5f);
-            var material = new Material(Shader.Find("HDRP/Unlit")) { name = "VoidGuns_StarterMarker", hideFlags = HideFlags.DontUnloadUnusedAsset };
-            markerMaterial = material;
+            markerMaterial = new Material(Shader.Find("HDRP/Unlit")) { name = "VoidGuns_StarterMarker", hideFlags = HideFlags.DontUnloadUnusedAsset };
             markerMaterial.SetColor("_UnlitColor", mint);
             // Emissive is six times the base colour, so the marker glows.
             markerMaterial.SetColor("_EmissiveColor", mint * 6f);
