@@ -26,10 +26,10 @@ namespace VoidGuns.Content
                 name = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.LowerRight, fontStyle = FontStyle.Bold };
                 warn = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.LowerRight, fontStyle = FontStyle.Bold };
             }
-            var g = Blaster.HeldLocal;
+            var gun = Blaster.HeldLocal;
             // Nothing is drawn while the cursor is free, such as in menus, or once the scope is
             // more than halfway in.
-            if (g == null || Event.current.type != EventType.Repaint || Cursor.lockState != CursorLockMode.Locked || ScopeView.Amount > 0.5f) return;
+            if (gun == null || Event.current.type != EventType.Repaint || Cursor.lockState != CursorLockMode.Locked || ScopeView.Amount > 0.5f) return;
             float z = Screen.height / 1080f;
             big.fontSize = Mathf.RoundToInt(46f * z);
             small.fontSize = Mathf.RoundToInt(20f * z);
@@ -37,17 +37,17 @@ namespace VoidGuns.Content
             warn.fontSize = Mathf.RoundToInt(15f * z);
             float right = Screen.width - 48f * z, bottom = Screen.height - 46f * z;
             bool gunCharged = GunCharger.Enabled.Value;
-            float capacity = g.Capacity;
-            float charge = Mathf.Max(0f, g.Charge);
+            float capacity = gun.Capacity;
+            float charge = Mathf.Max(0f, gun.Charge);
             bool arenaAmmo = PvpMaps.Active;
             // For example, a charge of 30 against a capacity of 120 gives 0.25. Arena ammo, or the
             // charger option being off, shows a full bar.
             float frac = gunCharged && !arenaAmmo ? Mathf.Clamp01(charge / capacity) : 1f;
-            bool kinetic = g.Def.Kinetic;
+            bool kinetic = gun.Def.Kinetic;
             // Kinetic guns count as empty only when both magazine and reserve are gone. Other guns
             // are empty below 1 charge, but only when charge applies to them.
-            bool empty = kinetic ? g.Magazine <= 0 && g.Reserve <= 0
-                : (gunCharged || g.Def.Thrown) && !arenaAmmo && charge < 1f;
+            bool empty = kinetic ? gun.Magazine <= 0 && gun.Reserve <= 0
+                : (gunCharged || gun.Def.Thrown) && !arenaAmmo && charge < 1f;
             // Below a quarter of capacity the readout turns orange.
             bool low = gunCharged && frac < 0.25f;
             Color textColor = empty ? new Color(1f, 0.3f, 0.25f)
@@ -71,9 +71,9 @@ namespace VoidGuns.Content
             float capW = 70f * z, capTop = bottom - 6f * z - 54f * z;
             if (kinetic)
             {
-                string res = arenaAmmo ? "∞" : g.Reserve.ToString();
+                string res = arenaAmmo ? "∞" : gun.Reserve.ToString();
                 Shadowed(new Rect(right - capW, capTop, capW, 54f * z - 6f * z), "/ " + res, small, new Color(textColor.r, textColor.g, textColor.b, 0.75f), z);
-                Shadowed(new Rect(right - capW - 200f * z, capTop, 200f * z, 54f * z), Mathf.Max(0, g.Magazine).ToString(), big, g.Magazine <= 0 ? new Color(1f, 0.45f, 0.3f) : textColor, z);
+                Shadowed(new Rect(right - capW - 200f * z, capTop, 200f * z, 54f * z), Mathf.Max(0, gun.Magazine).ToString(), big, gun.Magazine <= 0 ? new Color(1f, 0.45f, 0.3f) : textColor, z);
             }
             else if (gunCharged)
             {
@@ -82,10 +82,10 @@ namespace VoidGuns.Content
             }
             // With no count shown, the name drops to just above the bar.
             float nameY = gunCharged || kinetic ? capTop : bottom - 6f * z;
-            Shadowed(new Rect(right - 400f * z, nameY - 26f * z, 400f * z, 24f * z), g.Def.Name.ToUpperInvariant(), name, new Color(0.92f, 0.95f, 1f, 0.85f), z);
-            if (kinetic && g.Reloading)
+            Shadowed(new Rect(right - 400f * z, nameY - 26f * z, 400f * z, 24f * z), gun.Def.Name.ToUpperInvariant(), name, new Color(0.92f, 0.95f, 1f, 0.85f), z);
+            if (kinetic && gun.Reloading)
                 Shadowed(new Rect(right - 400f * z, nameY - 48f * z, 400f * z, 22f * z), "RELOADING", warn, new Color(1f, 0.85f, 0.4f, 0.95f), z);
-            else if (kinetic && g.Magazine <= 0 && !empty)
+            else if (kinetic && gun.Magazine <= 0 && !empty)
                 Shadowed(new Rect(right - 400f * z, nameY - 48f * z, 400f * z, 22f * z), $"PRESS {Plugin.ReloadKey.Value} TO RELOAD", warn, new Color(1f, 0.85f, 0.4f, 0.95f), z);
             else if (empty)
             {
@@ -93,7 +93,7 @@ namespace VoidGuns.Content
                 float pulse = 0.6f + 0.4f * Mathf.Abs(Mathf.Sin(Time.unscaledTime * 4f));
                 Shadowed(new Rect(right - 400f * z, nameY - 48f * z, 400f * z, 22f * z),
                     kinetic ? "NO AMMO: REFILL AT A GUN CHARGING STATION"
-                        : g.Def.Thrown ? "NO GRENADES: USE A GUN CHARGING STATION" : "NO CHARGE: USE A GUN CHARGING STATION", warn,
+                        : gun.Def.Thrown ? "NO GRENADES: USE A GUN CHARGING STATION" : "NO CHARGE: USE A GUN CHARGING STATION", warn,
                     new Color(1f, 0.35f, 0.25f, pulse), z);
             }
             GUI.color = keep;
@@ -111,19 +111,19 @@ namespace VoidGuns.Content
             if (grenadeStyle == null)
                 grenadeStyle = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleRight, fontStyle = FontStyle.Bold };
             grenadeStyle.fontSize = Mathf.RoundToInt(16f * z);
-            float left = Holster.GrenadeCooldownLeft;
-            string s = left > 0f ? $"{def.Name.ToUpperInvariant()}  {Mathf.CeilToInt(left)} s"
+            float cooldownLeft = Holster.GrenadeCooldownLeft;
+            string text = cooldownLeft > 0f ? $"{def.Name.ToUpperInvariant()}  {Mathf.CeilToInt(cooldownLeft)} s"
                 : $"{def.Name.ToUpperInvariant()}  READY [{Plugin.HolsterKey.Value}]";
             Color tint = Grenade.GlowColor;
-            var col = left > 0f ? new Color(1f, 1f, 1f, 0.6f)
+            var col = cooldownLeft > 0f ? new Color(1f, 1f, 1f, 0.6f)
                 : new Color(Mathf.Lerp(tint.r, 1f, 0.5f), Mathf.Lerp(tint.g, 1f, 0.5f), Mathf.Lerp(tint.b, 1f, 0.5f), 0.95f);
             var keep = GUI.color;
-            bool gun = Blaster.HeldLocal != null;
+            bool gunHeld = Blaster.HeldLocal != null;
             // When a gun is held, the grenade line moves left of the 190-pixel charge bar so the
             // two do not overlap.
-            float right = Screen.width - 48f * z - (gun ? 205f * z : 0f);
-            float bottom = gun ? Screen.height - 46f * z - 9f * z : Screen.height - 142f * z;
-            Shadowed(new Rect(right - 400f * z, bottom, 400f * z, 22f * z), s, grenadeStyle, col, z);
+            float right = Screen.width - 48f * z - (gunHeld ? 205f * z : 0f);
+            float bottom = gunHeld ? Screen.height - 46f * z - 9f * z : Screen.height - 142f * z;
+            Shadowed(new Rect(right - 400f * z, bottom, 400f * z, 22f * z), text, grenadeStyle, col, z);
             GUI.color = keep;
         }
 
