@@ -46,7 +46,7 @@ namespace VoidGuns.Content
             if (!(arguments[0] is int op)) return;
             if (!(arguments[1] is string gunId)) return;
             if (!(arguments[2] is float x) || !(arguments[3] is float y) || !(arguments[4] is float z)) return;
-            if (!(arguments[5] is int viewId) || !(arguments[6] is int who)) return;
+            if (!(arguments[5] is int viewId) || !(arguments[6] is int actor)) return;
 
             // An op number outside the enum matches no case and is ignored.
             switch ((Op)op)
@@ -67,8 +67,8 @@ namespace VoidGuns.Content
                 case Op.Shown:
                     // A player may only change their own holster: the claimed actor must match the
                     // sender.
-                    if (sender != null && sender.ActorNumber == who)
-                        HolsterVisuals.Set(who, string.IsNullOrEmpty(gunId) ? null : GunDefs.ById(gunId));
+                    if (sender != null && sender.ActorNumber == actor)
+                        HolsterVisuals.Set(actor, string.IsNullOrEmpty(gunId) ? null : GunDefs.ById(gunId));
                     break;
             }
         }
