@@ -60,11 +60,11 @@ namespace VoidGuns.Content
                 var root = player.transform;
                 if (entry.Value.gun.Long)
                 {
-                    var neck  = animator.GetBoneTransform(HumanBodyBones.UpperChest) ??
+                    var chest = animator.GetBoneTransform(HumanBodyBones.UpperChest) ??
                                 animator.GetBoneTransform(HumanBodyBones.Chest);
                     // With no chest bone the fallback is 1.35 m up the root, then 0.2 m behind the
                     // back.
-                    var at    = (neck != null ? neck.position : root.position + root.up * 1.35f) - root.forward * 0.2f;
+                    var at    = (chest != null ? chest.position : root.position + root.up * 1.35f) - root.forward * 0.2f;
                     // The long gun lies across the back, tilted 35 degrees about the forward axis.
                     var along = Quaternion.AngleAxis(-35f, root.forward) * root.up;
                     obj.transform.SetPositionAndRotation(at, Quaternion.LookRotation(along, -root.forward));
