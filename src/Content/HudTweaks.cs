@@ -77,14 +77,14 @@ namespace VoidGuns.Content
             {
                 // the escape menu stays — hiding it would hide the button you are about to press
                 var escape    = UnityEngine.Object.FindObjectOfType<EscapeMenu>();
-                var ours      = escape != null && escape.UIDoc != null ? escape.UIDoc.rootVisualElement : null;
+                var escapeRoot = escape != null && escape.UIDoc != null ? escape.UIDoc.rootVisualElement : null;
                 var documents = UnityEngine.Object.FindObjectsOfType<UIDocument>();
                 foreach (var doc in documents)
                 {
                     var ve = doc != null ? doc.rootVisualElement : null;
                     // Elements already at None are not recorded, so restoring never shows
                     // something the game had hidden.
-                    if (ve == null || ve == ours || ve.style.display == DisplayStyle.None) continue;
+                    if (ve == null || ve == escapeRoot || ve.style.display == DisplayStyle.None) continue;
                     endHidden.Add((ve, ve.style.display.value));
                     ve.style.display = DisplayStyle.None;
                 }
@@ -141,10 +141,10 @@ namespace VoidGuns.Content
                 else if (panelHidden)
                 {
                     // only put it back if the game means it to be shown
-                    var lp = LocalPlayer.Instance;
+                    var player = LocalPlayer.Instance;
                     // Restored from the carried payload, not a saved value: Flex only while
                     // something is carried.
-                    carryPanel.style.display = lp != null && lp.Payload != null ? DisplayStyle.Flex : DisplayStyle.None;
+                    carryPanel.style.display = player != null && player.Payload != null ? DisplayStyle.Flex : DisplayStyle.None;
                     panelHidden = false;
                 }
             }
