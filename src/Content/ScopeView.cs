@@ -11,7 +11,7 @@ internal static class ScopeView
     private static Texture2D lens;
     private static float baseFov;
     private static bool zoomed;
-    private static float lastSet = -1f;
+    private static float lastFov = -1f;
     private static float lastNear = -1f;
 
     /// <summary>0..1: how far the current hold's magnification has come - 0 for holds without a scope zoom.</summary>
@@ -84,19 +84,19 @@ internal static class ScopeView
         if (zoom > 1.001f)
         {
             // Remember the base so changing zoom between holds keeps the true 1x; leave the moment it's overwritten.
-            if (!zoomed || Mathf.Abs(camera.fieldOfView - lastSet) > 0.01f) baseFov = camera.fieldOfView;
+            if (!zoomed || Mathf.Abs(camera.fieldOfView - lastFov) > 0.01f) baseFov = camera.fieldOfView;
             // Unity's mode: vertical FOV set on one axis gives an equally magnified image on the other.
             float vertical = 2f * Mathf.Rad2Deg * Mathf.Atan(Mathf.Tan(baseFov * 0.5f * Mathf.Deg2Rad) / zoom);
             camera.fieldOfView = vertical;
-            lastSet = vertical;
+            lastFov = vertical;
             zoomed = true;
         }
         else if (zoomed)
         {
             // Same rule as the near plane: another change to the FOV since the last write is kept.
-            if (Mathf.Abs(camera.fieldOfView - lastSet) <= 0.01f) camera.fieldOfView = baseFov;
+            if (Mathf.Abs(camera.fieldOfView - lastFov) <= 0.01f) camera.fieldOfView = baseFov;
             zoomed = false;
-            lastSet = -1f;
+            lastFov = -1f;
         }
     }
 
