@@ -467,11 +467,11 @@ namespace VoidGuns.Content
             }
             pendingDrawView = 0;
             pendingDrawUntil = 0f;
-            Blaster drew = grabbable.GetComponent<Blaster>();
-            drew?.RestoreHeat(drawHeat, drawOverheated);
-            if (drew != null && drawCharge >= 0f)
+            Blaster blaster = grabbable.GetComponent<Blaster>();
+            blaster?.RestoreHeat(drawHeat, drawOverheated);
+            if (blaster != null && drawCharge >= 0f)
             {
-                drew.Charge = Mathf.Min(drawCharge, drew.Capacity);
+                blaster.Charge = Mathf.Min(drawCharge, blaster.Capacity);
             }
             AccessTools.Method(typeof(CarryableInteract), "PickupGrabable").Invoke(carrier, new object[] { grabbable });
             Plugin.Instance.StartCoroutine(ConfirmDraw(player, grabbable.GetComponent<CarryableObject>(), drawEmptiesHolster));
