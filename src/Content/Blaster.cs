@@ -396,12 +396,12 @@ namespace VoidGuns.Content
         private void HideFor(float seconds) => hiddenUntil = Time.time + seconds;
         private void UpdateHidden()
         {
-            var now = Time.time < hiddenUntil;
+            var hideNow = Time.time < hiddenUntil;
             // Renderers are switched only when the hidden state changes.
-            if (now == hidden) return;
-            hidden = now;
+            if (hideNow == hidden) return;
+            hidden = hideNow;
             foreach (var r in GetComponentsInChildren<Renderer>())
-                if (r.gameObject.layer != 15) r.enabled = !now;
+                if (r.gameObject.layer != 15) r.enabled = !hideNow;
         }
 
         private void Update()
@@ -450,13 +450,13 @@ namespace VoidGuns.Content
             var aim = Action(player, "fire2Action");
             // Aiming is refused while any sprint blend is left, so sights wait for the lowered
             // pose to clear.
-            var firing = playing && aim != null && aim.IsPressed() && sprintBlend <= 0f;
+            var aiming = playing && aim != null && aim.IsPressed() && sprintBlend <= 0f;
             if (Def.Thrown)
             {
-                Grenade.ShowArc(player, Def, firing && (Charge >= 1f || PvpMaps.Active) && Holster.GrenadeReady);
-                firing = false;
+                Grenade.ShowArc(player, Def, aiming && (Charge >= 1f || PvpMaps.Active) && Holster.GrenadeReady);
+                aiming = false;
             }
-            Ads = Mathf.MoveTowards(Ads, firing ? 1f : 0f, Time.deltaTime / Mathf.Max(0.02f, Plugin.AdsTime.Value));
+            Ads = Mathf.MoveTowards(Ads, aiming ? 1f : 0f, Time.deltaTime / Mathf.Max(0.02f, Plugin.AdsTime.Value));
 
             // Fire uses the game's own primary fire bind.
             var trigger = Action(player, "fire1Action");
