@@ -234,49 +234,49 @@ namespace VoidGuns.Content
     // The shield cell's looks: a glowing core in a dark ring, larger for tier 2.
     internal static class ShieldCellVisual
     {
-        static UnityEngine.Material core, ring;
+        static Material core, ring;
 
-        public static UnityEngine.Transform Create(UnityEngine.Transform parent, int tier)
+        public static Transform Create(Transform parent, int tier)
         {
             // Both materials are built together on first use and kept across asset unloads.
             if (core == null)
             {
-                var glow = new UnityEngine.Color(0.35f, 0.75f, 1f);
-                core = new UnityEngine.Material(UnityEngine.Shader.Find("HDRP/Unlit"));
-                core.name = "VoidGuns_ShieldCell"; core.hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
+                var glow = new Color(0.35f, 0.75f, 1f);
+                core = new Material(Shader.Find("HDRP/Unlit"));
+                core.name = "VoidGuns_ShieldCell"; core.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 core.SetColor("_UnlitColor", glow);
                 core.SetColor("_EmissiveColor", glow * 8f);
 
-                ring = new UnityEngine.Material(UnityEngine.Shader.Find("HDRP/Lit"));
-                ring.name = "VoidGuns_ShieldCellRing"; ring.hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
-                ring.SetColor("_BaseColor", new UnityEngine.Color(0.12f, 0.13f, 0.16f));
+                ring = new Material(Shader.Find("HDRP/Lit"));
+                ring.name = "VoidGuns_ShieldCellRing"; ring.hideFlags = HideFlags.DontUnloadUnusedAsset;
+                ring.SetColor("_BaseColor", new Color(0.12f, 0.13f, 0.16f));
                 ring.SetFloat("_Metallic", 0.9f);
                 ring.SetFloat("_Smoothness", 0.6f);
             }
 
-            var root = new UnityEngine.GameObject("ShieldCell").transform;
+            var root = new GameObject("ShieldCell").transform;
             root.SetParent(parent, false);
             float size = tier >= 2 ? 0.34f : 0.24f;
 
-            Part(UnityEngine.PrimitiveType.Sphere, root, UnityEngine.Vector3.zero, UnityEngine.Vector3.one * size, core);
+            Part(PrimitiveType.Sphere, root, Vector3.zero, Vector3.one * size, core);
             // A ring around the core; tier 2 gets a second one across it.
-            Part(UnityEngine.PrimitiveType.Cylinder, root, UnityEngine.Vector3.zero, new UnityEngine.Vector3(size * 1.5f, size * 0.12f, size * 1.5f), ring);
+            Part(PrimitiveType.Cylinder, root, Vector3.zero, new Vector3(size * 1.5f, size * 0.12f, size * 1.5f), ring);
             if (tier >= 2)
-                Part(UnityEngine.PrimitiveType.Cylinder, root, UnityEngine.Vector3.zero, new UnityEngine.Vector3(size * 1.5f, size * 0.12f, size * 1.5f), ring)
-                    .localRotation = UnityEngine.Quaternion.Euler(90f, 0f, 0f);
+                Part(PrimitiveType.Cylinder, root, Vector3.zero, new Vector3(size * 1.5f, size * 0.12f, size * 1.5f), ring)
+                    .localRotation = Quaternion.Euler(90f, 0f, 0f);
 
             return root;
         }
 
-        static UnityEngine.Transform Part(UnityEngine.PrimitiveType type, UnityEngine.Transform parent, UnityEngine.Vector3 at, UnityEngine.Vector3 scale, UnityEngine.Material material)
+        static Transform Part(PrimitiveType type, Transform parent, Vector3 at, Vector3 scale, Material material)
         {
-            var part = UnityEngine.GameObject.CreatePrimitive(type);
+            var part = GameObject.CreatePrimitive(type);
             // The collider is removed so the visual doesn't collide.
-            UnityEngine.Object.Destroy(part.GetComponent<UnityEngine.Collider>());
+            UnityEngine.Object.Destroy(part.GetComponent<Collider>());
             part.transform.SetParent(parent, false);
             part.transform.localPosition = at;
             part.transform.localScale = scale;
-            var renderer = part.GetComponent<UnityEngine.MeshRenderer>();
+            var renderer = part.GetComponent<MeshRenderer>();
             renderer.sharedMaterial = material;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             return part.transform;
