@@ -222,11 +222,11 @@ namespace VoidGuns.Content
             {
                 return;
             }
-            Vector3 to = step / len;
+            Vector3 direction = step / len;
 
             // The ray reaches 0.06 past the step, matching the 0.06 push off the surface below, so
             // the grenade does not sink into what it hits.
-            if (Hit(from, to, len + 0.06f, out RaycastHit hit))
+            if (Hit(from, direction, len + 0.06f, out RaycastHit hit))
             {
                 // Each bounce keeps 45% of the speed: 10 m/s comes back as 4.5.
                 Vector3 reflected = Vector3.Reflect(worldVel, hit.normal) * GrenadeBounce;
@@ -237,7 +237,7 @@ namespace VoidGuns.Content
                 {
                     // Pulled back 0.05 along the flight so the burst happens just short of the
                     // surface, not inside the enemy.
-                    localPosition = Anchors.ToLocal(anchor, hit.point - to * 0.05f);
+                    localPosition = Anchors.ToLocal(anchor, hit.point - direction * 0.05f);
                     Detonate();
                     return;
                 }
@@ -604,9 +604,9 @@ namespace VoidGuns.Content
                     new Vector3(F(a[4]), F(a[5]), F(a[6])), new Vector3(F(a[7]), F(a[8]), F(a[9])),
                     new Vector3(F(a[10]), F(a[11]), F(a[12])), mine: false, thrower: sender.ActorNumber);
             }
-            else if (kind == 1 && a[2] is int anchor2)
+            else if (kind == 1 && a[2] is int blastAnchor)
             {
-                Grenade.Explode(id, Anchors.ToWorld(anchor2, new Vector3(F(a[3]), F(a[4]), F(a[5]))));
+                Grenade.Explode(id, Anchors.ToWorld(blastAnchor, new Vector3(F(a[3]), F(a[4]), F(a[5]))));
             }
         }
 
