@@ -474,7 +474,7 @@ namespace VoidGuns.Content
                     {
                         shifted = true;
                         Vector3 push = Vector3.zero;
-                        Vector3 support = gun.forward;
+                        Vector3 barrel = gun.forward;
                         foreach (Arm arm in blaster.Def.Thrown
                             ? new[] { rig.Right } : new[] { rig.Left, rig.Right })
                         {
@@ -496,8 +496,8 @@ namespace VoidGuns.Content
                                 // Back along the barrel to where it crosses the arm's
                                 // reach, or straight toward the shoulder when the barrel
                                 // never crosses it.
-                                float along = Vector3.Dot(offset, support);
-                                // Law of cosines along the barrel: solve |offset - s*support| =
+                                float along = Vector3.Dot(offset, barrel);
+                                // Law of cosines along the barrel: solve |offset - s*barrel| =
                                 // reach for s, taking the smaller root. With along 0.8, |offset|²
                                 // 0.8 and reach 0.6, disc is 0.64 - 0.44 = 0.2, so s ≈ 0.35.
                                 float disc = along * along
@@ -506,14 +506,14 @@ namespace VoidGuns.Content
                                 // of the shoulder (positive root). Otherwise the gun moves
                                 // straight back toward the shoulder by the excess, e.g. 0.1 m when
                                 // the grip is 0.7 m off and reach is 0.6 m.
-                                Vector3 aim = disc >= 0f && along - Mathf.Sqrt(disc) > 0f
-                                    ? -support * (along - Mathf.Sqrt(disc))
+                                Vector3 pull = disc >= 0f && along - Mathf.Sqrt(disc) > 0f
+                                    ? -barrel * (along - Mathf.Sqrt(disc))
                                     : -offset.normalized * (offset.magnitude - reach);
                                 // Only the longest pull among the arms is kept, so one shift
                                 // brings every grip within reach, not just one.
-                                if (aim.sqrMagnitude > push.sqrMagnitude)
+                                if (pull.sqrMagnitude > push.sqrMagnitude)
                                 {
-                                    push = aim;
+                                    push = pull;
                                 }
                             }
                         }
@@ -581,12 +581,12 @@ namespace VoidGuns.Content
 
             // The frame stamps carry over, so a rebuild in the middle of a frame does not run the
             // same carrier twice or lose its queue.
-            var found = new Carrier { Player = player };
+            var built = new Carrier { Player = player };
             if (carrier != null)
             {
-                found.BlasterFrame = carrier.BlasterFrame;
-                found.IkFrame = carrier.IkFrame;
-                found.RanFrame = carrier.RanFrame;
+                built.BlasterFrame = carrier.BlasterFrame;
+                built.IkFrame = carrier.IkFrame;
+                built.RanFrame = carrier.RanFrame;
             }
 
             var pieces = new List<string>();
@@ -604,13 +604,13 @@ namespace VoidGuns.Content
                 Rig rig = BuildRig(animator);
                 if (rig != null)
                 {
-                    found.Rigs.Add(rig);
+                    built.Rigs.Add(rig);
                 }
             }
 
             // Without a humanoid rig that has both hands and upper arms, nothing is stored.
             // `CarrierOf` keeps returning null, and callers only place the blaster.
-            if (found.Rigs.Count == 0)
+            if (built.Rigs.Count == 0)
             {
                 return null;
             }
@@ -619,11 +619,11 @@ namespace VoidGuns.Content
             if (carrier == null)
             {
                 Plugin.Log.LogInfo(
-                    $"Gun arms for {player.name}: {found.Rigs.Count} humanoid rig(s) driven. Animators: {string.Join("; ", pieces)}");
+                    $"Gun arms for {player.name}: {built.Rigs.Count} humanoid rig(s) driven. Animators: {string.Join("; ", pieces)}");
             }
 
-            Carriers[id] = found;
-            return found;
+            Carriers[id] = built;
+            return built;
         }
 
         /// <summary>
@@ -754,7 +754,7 @@ namespace VoidGuns.Content
             }
 
             Vector3 grip = Vector3.Lerp(hand, gun.TransformPoint(arm.GripPosition), weight);
-            Quaternion gunRot = gun.rotation * arm.GripRotation;
+            Quaternion gripRot = gun.rotation * arm.GripRotation;
             var target = grip - upper;
             // The reach is clamped just inside the range the two bones can form. The triangle then
             // always exists, the cosine below stays within -1..1 and the elbow never snaps fully
@@ -804,16 +804,16 @@ namespace VoidGuns.Content
             arm.Upper.rotation = Quaternion.FromToRotation(lower - upper, elbow - upper) *
                                  arm.Upper.rotation;
 
-            Vector3 handToGrip = arm.Hand.position - arm.Lower.position;
+            Vector3 forearm = arm.Hand.position - arm.Lower.position;
             // The forearm aims at the clamped point on the shoulder-to-grip line. An out-of-reach
             // grip leaves the hand short along that line.
             Vector3 lowerToGrip = upper + dir * clamped - arm.Lower.position;
             arm.Lower.rotation =
-                Quaternion.FromToRotation(handToGrip, lowerToGrip) * arm.Lower.rotation;
+                Quaternion.FromToRotation(forearm, lowerToGrip) * arm.Lower.rotation;
 
             // The hand is turned last. Rotating the upper and lower arms carries the hand with
             // them and would undo an earlier hand rotation.
-            arm.Hand.rotation = Quaternion.Slerp(arm.Hand.rotation, gunRot, weight);
+            arm.Hand.rotation = Quaternion.Slerp(arm.Hand.rotation, gripRot, weight);
         }
 
         /// <summary>
