@@ -25,12 +25,12 @@ internal static class GatlingShot
     {
         // The shot sound name falls back to "gatling", which Find treats as the Gatling lookup
         // like any other unknown name.
-        if (Find(gun.ShotSound ?? "gatling") is not { } gatling) return false;
+        if (Find(gun.ShotSound ?? "gatling") is not { } sound) return false;
         var player = LocalPlayer.Instance;
         var boost = player != null && player.HasJetpack ? Plugin.JetpackVolumeBoost.Value : 1f;
         // A loop gets at least 0.03 seconds so it is heard at all; a one-shot passes 0, which
         // means never stop it early.
-        return PlayEvent(gatling.Event, position, gun.ShotPitch.Value, gun.ShotVolume.Value * Plugin.Volume.Value * boost, gatling.IsLoop ? Mathf.Max(0.03f, gun.LoopShotLength) : 0f);
+        return PlayEvent(sound.Event, position, gun.ShotPitch.Value, gun.ShotVolume.Value * Plugin.Volume.Value * boost, sound.IsLoop ? Mathf.Max(0.03f, gun.LoopShotLength) : 0f);
     }
 
     // Plays a game sound matching a keyword, or false when nothing matches.
