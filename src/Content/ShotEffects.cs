@@ -14,12 +14,12 @@ namespace VoidGuns.Content;
 /// </summary>
 internal static class ShotEffects
 {
-    private static readonly System.Collections.Generic.Dictionary<string, FMOD.Sound> Sounds = new();
-    private static readonly System.Collections.Generic.Dictionary<string, FMOD.Sound> LoopSounds = new();
+    private static readonly Dictionary<string, FMOD.Sound> Sounds = new();
+    private static readonly Dictionary<string, FMOD.Sound> LoopSounds = new();
     private static Material boltMaterial;
     private static Color boltColor;
     private static ChannelGroup master;
-    private static readonly System.Collections.Generic.Dictionary<string, int> lastPicked = new();
+    private static readonly Dictionary<string, int> lastPicked = new();
 
     private const float BoltLife = 0.09f;
     private const float SparkLife = 0.15f;
@@ -39,7 +39,7 @@ internal static class ShotEffects
         if (hit) Spark(end, mat, 0.1f, Vector3.zero, SparkLife, frame);
 
         // The gatling sound where it's enabled and plays, the bundled shot otherwise.
-        string name = Plugin.GatlingSound.Value ? ((GatlingShot.Play(start, blaster.Def)) ? null : "blaster-rifle-shot-1") : "blaster-rifle-shot-1";
+        string name = Plugin.GatlingSound.Value ? (GatlingShot.Play(start, blaster.Def) ? null : "blaster-rifle-shot-1") : "blaster-rifle-shot-1";
         if (name != null) PlaySound(name, start, local ? 1f : 0.85f);
     }
 
@@ -173,12 +173,12 @@ internal static class ShotEffects
       PlaySound(name, position, volume, range, true, pitch);
     }
 
-    private static void PlaySound(string name, Vector3 position, float volume, float range = 120f, bool squared = false, float pitch = 1f)
+    private static void PlaySound(string name, Vector3 position, float volume, float range = HearingRange, bool squared = false, float pitch = 1f)
     {
       PlaySound(name, position, volume, out var _, range, squared, pitch);
     }
 
-    private static bool PlaySound(string name, Vector3 position, float volume, out Channel channel, float range = 120f, bool squared = false, float pitch = 1f)
+    private static bool PlaySound(string name, Vector3 position, float volume, out Channel channel, float range = HearingRange, bool squared = false, float pitch = 1f)
     {
         channel = default;
         Camera camera = Camera.main;
