@@ -39,7 +39,7 @@ namespace VoidGuns.Tests
             Game.Do("map");
             Game.Do("click PVP");
             Game.Do("click " + mode);
-            if (mode == PvpMatch.ModeName) Game.Do("click ARMORY");
+            if (mode == PvpMatch.FreeForAllName) Game.Do("click ARMORY");
             Assert.Contains("clicked \"START MATCH\"", Game.Do("click START MATCH"));
             Game.Until(() => PvpPhase.Current == PvpPhase.Phase.Pick, 60);
             Game.Do("press Digit2");
@@ -131,7 +131,7 @@ namespace VoidGuns.Tests
         [Fact]
         public void SpawnProtectionBlocksHitsUntilTheProtectedPlayerShoots()
         {
-            Pvp.Start(PvpMatch.ModeName, "Rival");
+            Pvp.Start(PvpMatch.FreeForAllName, "Rival");
             Assert.True(PvpProtection.Active);
             Pvp.Hit("Rival", PvpScore.LocalActor, 0.5f);
             Assert.Equal(100f, Game.Me.HitPoints);
@@ -174,7 +174,7 @@ namespace VoidGuns.Tests
             PvpScore.KillLimit.Value = 1;
             try
             {
-                Pvp.Start(PvpMatch.ModeName, "Rival");
+                Pvp.Start(PvpMatch.FreeForAllName, "Rival");
                 Game.Until(() => !PvpProtection.Active, 10);
                 int rewards = CG.Profile.PlayerRewardsCollection.Instance.Items.Count;
 
@@ -201,7 +201,7 @@ namespace VoidGuns.Tests
         [Fact]
         public void AClientsEndScreenCountsDownFromTheHostsEndMessage()
         {
-            Pvp.Start(PvpMatch.ModeName, "Rival");
+            Pvp.Start(PvpMatch.FreeForAllName, "Rival");
             Game.Do("client");
             Game.Do("from Rival PvpScoreMessage 5");
             Game.Host.Wait(5);
@@ -211,7 +211,7 @@ namespace VoidGuns.Tests
         [Fact]
         public void ReturnToHubInTheEscapeMenuEndsTheMatchAtOnce()
         {
-            Pvp.Start(PvpMatch.ModeName);
+            Pvp.Start(PvpMatch.FreeForAllName);
             Game.Do("press Escape");
             Game.Do("click RETURN TO HUB");
             Assert.False(GameSessionManager.InHub);

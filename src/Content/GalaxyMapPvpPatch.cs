@@ -140,7 +140,7 @@ static class GalaxyMapPvpPatch
     }
 
     static void Pick(GalaxyMapUIController map, string mapKey) =>
-        Start(map, PvpMatch.Start(mapKey, "FREE FOR ALL"));
+        Start(map, PvpMatch.Start(mapKey, PvpMatch.FreeForAllName));
 
     static void Start(GalaxyMapUIController map, string result)
     {

@@ -55,7 +55,7 @@ namespace VoidGuns.Content
             ConfigUpgrade.Raise(BombKey, Key.F);
         }
 
-        public static bool IsMode => PvpMatch.Mode == "SEARCH & DESTROY";
+        public static bool IsMode => PvpMatch.Mode == PvpMatch.BombName;
 
         // The host publishes the state as a room property; in singleplayer the host is this player,
         // so it keeps the value locally.

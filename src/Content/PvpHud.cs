@@ -146,7 +146,7 @@ internal static class PvpHud
         var mapName = PvpMatch.MapTitle.ToUpperInvariant();
         GUI.color = Color.white;
         GUI.Label(new Rect(panel.x + 20 * scale, panel.y, panel.width * 0.6f, headerH),
-            $"{PvpMatch.Mode ?? PvpMatch.ModeName}   <size={Mathf.RoundToInt(16 * scale)}>{mapName}</size>", title);
+            $"{PvpMatch.Mode ?? PvpMatch.FreeForAllName}   <size={Mathf.RoundToInt(16 * scale)}>{mapName}</size>", title);
         // PhotonNetwork.Time is the room's shared clock, so EndsAt is compared against it while in
         // a room; offline it falls back to local time. The result is clamped to zero so an overrun
         // never shows a negative clock.
@@ -260,7 +260,7 @@ internal static class PvpCountdown
             ? PvpMatch.MapTitle
             : PvpMaps.DisplayName(PvpMaps.KeyOf(0) ?? "");
         int team = PvpTeams.LocalTeam;
-        PvpBanner.Show(PvpMatch.Mode ?? PvpMatch.ModeName,
+        PvpBanner.Show(PvpMatch.Mode ?? PvpMatch.FreeForAllName,
             team >= 0 ? $"{PvpTeams.Names[team]} TEAM  ·  {map}" : map ?? "");
         // PlayStartSong is called inside the log line, so the song plays as part of this call.
         Plugin.Log.LogInfo($"PvP: countdown ({PlayStartSong(team)})");

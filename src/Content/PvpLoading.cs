@@ -96,7 +96,7 @@ internal static class PvpLoading {
             // between them.
             GUI.DrawTexture(new Rect(0, Screen.height * (0.4f + i * 0.05f), Screen.width, Screen.height * 0.05f + 1), Texture2D.whiteTexture);
         }
-        string mode = PvpMatch.Mode ?? PvpMatch.ModeName;
+        string mode = PvpMatch.Mode ?? PvpMatch.FreeForAllName;
         float x = 80 * s;
         float bottom = Screen.height - 90 * s;
         Color glow = Plugin.EnemyGlowColor.Value;

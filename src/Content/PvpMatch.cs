@@ -22,7 +22,7 @@ internal static class PvpMatch
     /// separated by commas.
     /// </summary>
     public const string MatchKey = "VoidGuns.PvpMatch";
-    public const string ModeName = "FREE FOR ALL";
+    public const string FreeForAllName = "FREE FOR ALL";
     public const string TeamName = "TEAM DEATHMATCH";
     public const string BombName = "SEARCH & DESTROY";
     private const float ShipDistance = 6000f;
@@ -41,7 +41,7 @@ internal static class PvpMatch
             }
             int at = match.IndexOf('|');
             // A stored value with no '|' is read as free-for-all.
-            return at < 0 ? ModeName : match.Substring(at + 1);
+            return at < 0 ? FreeForAllName : match.Substring(at + 1);
         }
     }
 
@@ -141,7 +141,7 @@ internal static class PvpMatch
         return Start(string.Join(",", four), BombName);
     }
 
-    public static string Start(string mapKey, string mode = ModeName)
+    public static string Start(string mapKey, string mode = FreeForAllName)
     {
         if (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient)
         {
